@@ -1,0 +1,62 @@
+using System.Text.Json.Serialization;
+using Welvarex.Core.Entities;
+
+namespace Welvarex.Core.DTOs;
+
+/// <summary>
+/// Unknown is the first member, so an unset DomainState reads as Unknown.
+/// </summary>
+public enum DomainState
+{
+    Unknown,
+    Active,
+    ExpiringSoon,
+    Expired
+}
+
+public enum PaymentStage
+{
+    Unknown,
+    Created,
+    Awaiting,
+    Paid,
+    Activated,
+    Unmatched,
+    Failed,
+    Refunded,
+    Expired,
+    Canceled
+}
+
+/// <summary>
+/// Unlike the other state enums, Unknown is declared last, so an unset RegistrationState reads as
+/// Pending.
+/// </summary>
+public enum RegistrationState
+{
+    Pending,
+    Activating,
+    Activated,
+    Expired,
+    Cancelled,
+    Failed,
+    Unknown
+}
+
+public enum RegistrationProblem
+{
+    None,
+    Username,
+    PersonalEmail,
+    Password,
+    Plan,
+    Wait,
+    Closed,
+    Other
+}
+
+public enum RecoveryMethod
+{
+    Email,
+    TwoFactor
+}

@@ -1,0 +1,12 @@
+namespace Welvarex.Infrastructure.Fmpx;
+
+/// <summary>Сигнали з'єднання для рівня додатку.</summary>
+public enum FmpxSignal
+{
+    /// <summary>
+    /// MailArrived is zero, so a default value reads as it.
+    /// </summary>
+    MailArrived = 0,
+    Disconnected = 1,
+    LoginRequired = 2,
+}

@@ -1,0 +1,19 @@
+namespace Welvarex.Desktop.ViewModels;
+
+public enum DomainAlertKind
+{
+    ExpiringSoon,
+    Expired,
+    Blocked,
+}
+
+public enum ApprovalOutcome
+{
+    /// <summary>
+    /// Pending is value 0, so a new ApprovalOutcome starts as Pending.
+    /// </summary>
+    Pending,
+    Allowed,
+    Declined,
+    Expired,
+}
