@@ -2,7 +2,7 @@ using Welvarex.Core.Enums;
 
 namespace Welvarex.Core.DTOs;
 
-public sealed record OutboxChangedEvent(Guid OutboxId, OutboxState State, string? Error);
+public sealed record OutboxChangedEvent(Guid OutboxId, OutboxState State, string? Error = null);
 public sealed record SyncErrorEvent(Guid AccountId, string? Message);
 public sealed record ToastRequestedEvent(ToastKind Kind, string Title, string? Message = null);
 

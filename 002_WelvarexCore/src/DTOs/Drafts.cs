@@ -36,9 +36,10 @@ public sealed record SyncProgress(
     string FolderName,
     int Loaded,
     int Errors,
-    double? Percent,
-    DateTime? LastSyncUtc,
-    bool IsActive);
+    double? Percent = null,
+    DateTime? LastSyncUtc = null,
+    bool IsActive = false,
+    bool Indeterminate = false);
 
 public sealed record AIRequest(string Prompt, string? Context = null);
 public sealed record AIResponse(string Text);

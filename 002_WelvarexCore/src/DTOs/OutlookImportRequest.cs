@@ -20,4 +20,4 @@ public sealed record FolderChangedEvent(Guid AccountId, Guid FolderId);
 public sealed record AccountsChangedEvent;
 public sealed record AccountSessionEndedEvent(Guid AccountId, string Email, string Reason, string Message);
 public sealed record LoginApprovalRequestedEvent(LoginApprovalRequest Request);
-public sealed record ConnectionStatusEvent(Guid AccountId, ConnectionStatus Status, string Detail);
+public sealed record ConnectionStatusEvent(Guid AccountId, ConnectionStatus Status, string Detail = "");

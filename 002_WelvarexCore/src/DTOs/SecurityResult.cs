@@ -18,7 +18,21 @@ public enum SecurityOutcome
     NotEnabled,
     AlreadyEnabled,
     OldCodeRequired,
-    Failed
+    Failed,
+    InvalidLogin,
+    ServiceUnavailable,
+    ServerRefused,
+    Refused,
+    TryAgain,
+    WrongPassword = WrongCurrentPassword,
+    OtpRequired = TwoFactorRequired,
+    PasswordPolicy = PolicyViolation,
+    InvalidSecondFactor = WrongCode,
+    CodeMismatch = WrongCode,
+    SecondEmailRejected = WrongCode,
+    OldAddressCodeRequired = OldCodeRequired,
+    Rejected = TooManyAttempts,
+    Expired = TryAgain
 }
 
 /// <summary>

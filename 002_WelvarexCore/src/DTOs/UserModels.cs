@@ -11,7 +11,10 @@ public enum DomainState
     Unknown,
     Active,
     ExpiringSoon,
-    Expired
+    Expired,
+    PendingDelete,
+    PendingRedemption,
+    Soon = ExpiringSoon
 }
 
 public enum PaymentStage
@@ -25,7 +28,12 @@ public enum PaymentStage
     Failed,
     Refunded,
     Expired,
-    Canceled
+    Canceled,
+    InvalidCheckout,
+    UnknownOrder,
+    Activating = Paid,
+    Sent = Paid,
+    EmailMismatch = Unmatched
 }
 
 /// <summary>
@@ -40,7 +48,12 @@ public enum RegistrationState
     Expired,
     Cancelled,
     Failed,
-    Unknown
+    Unknown,
+    Created = Activated,
+    Approved = Activated,
+    Paid = Activating,
+    PaymentFailed = Cancelled,
+    Provisioning = Unknown
 }
 
 public enum RegistrationProblem
@@ -52,11 +65,17 @@ public enum RegistrationProblem
     Plan,
     Wait,
     Closed,
-    Other
+    Other,
+    Busy = Wait,
+    Unavailable = Closed,
+    Disabled = Closed,
+    Contact = PersonalEmail
 }
 
 public enum RecoveryMethod
 {
     Email,
-    TwoFactor
+    TwoFactor,
+    EmailCode = Email,
+    Totp = TwoFactor
 }

@@ -1,7 +1,8 @@
+using Welvarex.Core.Entities;
 using Welvarex.Core.Enums;
 using Welvarex.Core.ValueObjects;
 
-namespace Welvarex.Core.Entities;
+namespace Welvarex.Core.DTOs;
 
 /// <summary>
 /// An attachment the user is about to send, as the compose layer describes it.
@@ -28,7 +29,7 @@ public sealed class OutgoingMessage
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid AccountId { get; set; }
     public ComposeKind Kind { get; set; } = ComposeKind.New;
-    public EmailAddress From { get; set; }
+    public EmailAddress? From { get; set; }
     public string? TextBody { get; set; }
     public string? HtmlBody { get; set; }
 

@@ -14,5 +14,5 @@ public interface IMessageBodyRepository
     /// <summary>
     /// Records a local file path for an attachment.
     /// </summary>
-    Task SetAttachmentPathAsync(Guid attachmentId, string localPath, CancellationToken cancellationToken);
+    Task SetAttachmentPathAsync(Guid attachmentId, string? localPath, CancellationToken cancellationToken);
 }

@@ -8,5 +8,5 @@ public interface IMessageBodyService
     /// The body may still be null after this call.
     /// </summary>
     Task<MessageBody?> EnsureBodyAsync(Guid messageId, CancellationToken cancellationToken);
-    Task<string> DownloadAttachmentAsync(Guid attachmentId, CancellationToken cancellationToken);
+    Task<string> DownloadAttachmentAsync(Guid attachmentId, CancellationToken cancellationToken = default);
 }

@@ -39,7 +39,7 @@ public interface IDatabaseInitializer
 
 public interface IAccountRepository
 {
-    Task<IReadOnlyList<Account>> GetAllAsync(CancellationToken cancellationToken);
+    Task<IReadOnlyList<Account>> GetAllAsync(CancellationToken cancellationToken = default);
     /// <summary>
     /// A null result means the id matched nothing. Callers must handle it.
     /// </summary>
@@ -65,9 +65,9 @@ public interface IFolderRepository
 
 public interface IContactRepository
 {
-    Task<IReadOnlyList<Contact>> ListAsync(String? search, CancellationToken cancellationToken);
-    Task SaveAsync(Contact contact, CancellationToken cancellationToken);
-    Task DeleteAsync(Guid id, CancellationToken cancellationToken);
+    Task<IReadOnlyList<Contact>> ListAsync(String? search, CancellationToken cancellationToken = default);
+    Task SaveAsync(Contact contact, CancellationToken cancellationToken = default);
+    Task DeleteAsync(Guid id, CancellationToken cancellationToken = default);
 }
 
 public interface ICalendarRepository
@@ -75,7 +75,7 @@ public interface ICalendarRepository
     Task<IReadOnlyList<CalendarInfo>> ListCalendarsAsync(CancellationToken cancellationToken);
     Task SaveCalendarAsync(CalendarInfo calendar, CancellationToken cancellationToken);
     Task DeleteCalendarAsync(Guid id, CancellationToken cancellationToken);
-    Task<IReadOnlyList<CalendarEvent>> ListEventsAsync(CancellationToken cancellationToken);
+    Task<IReadOnlyList<CalendarEvent>> ListEventsAsync(CancellationToken cancellationToken = default);
     Task SaveEventAsync(CalendarEvent calendarEvent, CancellationToken cancellationToken);
     Task DeleteEventAsync(Guid id, CancellationToken cancellationToken);
 }
@@ -156,9 +156,9 @@ public interface IHtmlSanitizer
 
 public interface IDomainService
 {
-    Task<DomainStatus> GetStatusAsync(Guid accountId, CancellationToken cancellationToken);
-    Task<DomainRenewalOrder> BeginRenewalAsync(Guid accountId, String clientRequestId, CancellationToken cancellationToken);
-    Task<PaymentProgress> CheckPaymentAsync(Guid accountId, String orderId, CancellationToken cancellationToken);
+    Task<DomainStatus> GetStatusAsync(Guid accountId, CancellationToken cancellationToken = default);
+    Task<DomainRenewalOrder> BeginRenewalAsync(Guid accountId, String clientRequestId, CancellationToken cancellationToken = default);
+    Task<PaymentProgress> CheckPaymentAsync(Guid accountId, String orderId, CancellationToken cancellationToken = default);
 }
 
 public interface IAppLogSink

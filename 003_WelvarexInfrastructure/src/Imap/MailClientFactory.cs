@@ -1,6 +1,7 @@
 using MailKit.Net.Imap;
 using MailKit.Net.Smtp;
 using MailKit.Security;
+using Welvarex.Core.DTOs;
 using Welvarex.Core.Entities;
 using Welvarex.Core.Enums;
 using Welvarex.Core.Interfaces;
