@@ -8,6 +8,7 @@ using Welvarex.Core.Interfaces;
 using MailKit;
 using MailKit.Net.Imap;
 using Microsoft.Extensions.Logging;
+using MailFolder = Welvarex.Core.Entities.MailFolder;
 using Welvarex.Shared.Constants;
 
 namespace Welvarex.Infrastructure.Imap;
@@ -25,9 +26,9 @@ public sealed class ImapSyncService : IImapSyncService
     /// retries until cancelled or the account is gone.
     /// </summary>
     private static readonly RetryPolicy ReconnectPolicy = new(
-        MaxAttempts: int.MaxValue,
-        BaseDelay: TimeSpan.FromSeconds(2),
-        MaxDelay: TimeSpan.FromMinutes(5));
+        maxAttempts: int.MaxValue,
+        baseDelay: TimeSpan.FromSeconds(2),
+        maxDelay: TimeSpan.FromMinutes(5));
 
     private readonly IAccountRepository _accounts;
     private readonly IFolderRepository _folders;

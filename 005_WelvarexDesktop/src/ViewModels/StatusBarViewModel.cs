@@ -74,8 +74,8 @@ public sealed partial class StatusBarViewModel : ObservableObject, IDisposable
 
     public async Task RefreshOutboxAsync()
     {
-        // Dead items are left out, so the count covers only mail still waiting to go.
-        try { OutboxPending = (await _outboxUseCases.ListAsync().ConfigureAwait(true)).Count(i => i.State != Core.Enums.OutboxState.Dead); }
+        // Sent, dead and cancelled items are left out, so the count covers only mail still waiting to go.
+        try { OutboxPending = (await _outboxUseCases.ListAsync().ConfigureAwait(true)).Count(i => i.State is not (Core.Enums.OutboxState.Sent or Core.Enums.OutboxState.Dead or Core.Enums.OutboxState.Cancelled)); }
         catch (Exception e) when (e is not OperationCanceledException) { }
     }
 

@@ -120,7 +120,7 @@ public static class SettingsStoreExtensions
         return store.SetAsync(key, System.Text.Json.JsonSerializer.Serialize(value), cancellationToken);
     }
 
-    public static async Task<bool> GetBoolAsync(this ISettingsStore store, string key, bool defaultValue, CancellationToken cancellationToken = default)
+    public static async Task<bool> GetBoolAsync(this ISettingsStore store, string key, bool defaultValue = false, CancellationToken cancellationToken = default)
     {
         var value = await store.GetAsync(key, cancellationToken).ConfigureAwait(false);
         // Values other than "true" or "false" in any letter case, including null, give the

@@ -7,13 +7,15 @@ namespace Welvarex.Application.Services;
 public static class OutboxStateMachine
 {
     /// <summary>
-    /// Sent and Cancelled are terminal. Failed and NeedsReview may go back to Sending for a retry,
-    /// but an item in Sending cannot be cancelled.
+    /// Sent and Cancelled are terminal. A passing failure moves Sending to RetryScheduled, which
+    /// the processor picks up again when it is due. Failed and NeedsReview may go back to Sending
+    /// for a retry, but an item in Sending cannot be cancelled.
     /// </summary>
     private static readonly Dictionary<OutboxState, OutboxState[]> Allowed = new()
     {
         [OutboxState.Pending] = [OutboxState.Sending, OutboxState.Cancelled],
-        [OutboxState.Sending] = [OutboxState.Sent, OutboxState.Failed, OutboxState.NeedsReview],
+        [OutboxState.Sending] = [OutboxState.Sent, OutboxState.RetryScheduled, OutboxState.Failed, OutboxState.NeedsReview],
+        [OutboxState.RetryScheduled] = [OutboxState.Sending, OutboxState.Cancelled],
         [OutboxState.Failed] = [OutboxState.Sending, OutboxState.Cancelled],
         [OutboxState.NeedsReview] = [OutboxState.Sending, OutboxState.Cancelled],
         [OutboxState.Sent] = [],

@@ -43,7 +43,7 @@ public sealed class ComposeMessageUseCase
         // failing.
         if (kind == ComposeKind.New || !sourceMessageId.HasValue)
         {
-            return _composer.CreateNew(account, sourceBodyText: null);
+            return _composer.CreateNew(account);
         }
 
         var source = await _messages.GetByIdAsync(sourceMessageId.Value, cancellationToken).ConfigureAwait(false);

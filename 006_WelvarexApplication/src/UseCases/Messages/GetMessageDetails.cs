@@ -46,7 +46,7 @@ public sealed class GetMessageDetailsUseCase
     /// BodyUnavailable instead of being thrown, but cancellation still propagates.
     /// </summary>
     public async Task<MessageDetails?> ExecuteAsync(
-        Guid messageId, bool allowExternalImages, bool markAsRead, CancellationToken cancellationToken)
+        Guid messageId, bool allowExternalImages, bool markAsRead, CancellationToken cancellationToken = default)
     {
         var message = await _messages.GetByIdAsync(messageId, cancellationToken).ConfigureAwait(false);
         if (message is null)

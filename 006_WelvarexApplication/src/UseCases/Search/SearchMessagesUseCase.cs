@@ -13,7 +13,7 @@ public sealed class SearchMessagesUseCase
         => _messages = messages;
 
     public async Task<(IReadOnlyList<Message> Items, int Total)> ExecuteAsync(
-        string? text, MessageQuery filters, CancellationToken cancellationToken)
+        string? text, MessageQuery filters, CancellationToken cancellationToken = default)
     {
         var parsed = SearchQueryParser.Parse(text, filters);
         // The full-text expression goes onto the query before both calls, so items and total use

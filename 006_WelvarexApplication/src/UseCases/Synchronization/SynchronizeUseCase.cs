@@ -19,7 +19,7 @@ public sealed class SynchronizeUseCase
     public Task SyncAllAsync(CancellationToken cancellationToken)
         => _coordinator.SyncAllAsync(cancellationToken);
 
-    public Task SyncAccountAsync(Guid accountId, CancellationToken cancellationToken)
+    public Task SyncAccountAsync(Guid accountId, CancellationToken cancellationToken = default)
         => _coordinator.SyncAccountAsync(accountId, cancellationToken);
 
     /// <summary>
