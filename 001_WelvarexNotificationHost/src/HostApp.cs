@@ -14,7 +14,7 @@ namespace Welvarex.NotificationHost;
 /// <summary>The resident Avalonia application. It stays alive with no window visible, servicing the
 /// lifetime pipe and rendering toasts. It is always started through the guardian, which owns the
 /// single-instance guarantee.</summary>
-internal sealed class HostApp : Application
+internal sealed class HostApp : Avalonia.Application
 {
     /// <summary>The process exit code: success once the application asks the host to stop cleanly,
     /// non-zero when the runtime failed to start or an unhandled exception escaped.</summary>

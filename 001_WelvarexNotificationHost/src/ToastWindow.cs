@@ -9,6 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Welvarex.Notifications.Contracts;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Welvarex.NotificationHost;
 
