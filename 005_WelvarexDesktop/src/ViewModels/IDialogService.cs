@@ -12,9 +12,11 @@ public interface IDialogService
 {
     /// <summary>
     /// Resolves to a bool. The button reads "OK" and is not styled as dangerous unless the caller
-    /// says otherwise.
+    /// says otherwise (<paramref name="danger"/>, or its synonym <paramref name="destructive"/>).
+    /// With <paramref name="showCancel"/> false only the confirm button is shown, as in a notice.
     /// </summary>
-    Task<bool> ConfirmAsync(string title, string message, string confirmText = "OK", bool danger = false);
+    Task<bool> ConfirmAsync(string title, string message, string confirmText = "OK", bool danger = false,
+        bool destructive = false, bool showCancel = true);
 
     /// <summary>
     /// Unlike ConfirmAsync this gives a three-way answer, so callers must handle Cancel as separate

@@ -98,8 +98,10 @@ public sealed partial class UpdateViewModel : ObservableObject
             Message = $"Version {Update.VersionText} is available.";
             return true;
         }
-        catch (UpdateException ex)
+        catch (Exception ex) when (ex is UpdateException or HttpRequestException or TaskCanceledException)
         {
+            // The feed's network errors (unreachable host, timeout) end the check like a bad feed
+            // does; otherwise State would stay Checking and IsBusy would block every later check.
             // Automatic checks stay quiet on failure (next tick retries); manual ones say why.
             State = manual ? UpdateState.Failed : UpdateState.Idle;
             Message = manual ? ex.Message : string.Empty;
@@ -133,7 +135,7 @@ public sealed partial class UpdateViewModel : ObservableObject
             await Task.Delay(400).ConfigureAwait(true);
             _dialogs.Quit();
         }
-        catch (UpdateException ex)
+        catch (Exception ex) when (ex is UpdateException or HttpRequestException or TaskCanceledException)
         {
             State = UpdateState.Failed;
             Message = ex.Message;

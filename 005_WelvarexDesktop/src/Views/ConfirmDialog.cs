@@ -15,7 +15,7 @@ public sealed class ConfirmDialog : BaseModalWindow
     /// </summary>
     private ConfirmChoice _choice = ConfirmChoice.Cancel;
 
-    private ConfirmDialog(string title, string message, string primary, string? secondary, bool danger)
+    private ConfirmDialog(string title, string message, string primary, string? secondary, bool danger, bool showCancel)
     {
         Title = title;
         Width = 420;
@@ -31,10 +31,9 @@ public sealed class ConfirmDialog : BaseModalWindow
             Foreground = Palette.TextSecondary,
         };
 
-        var buttons = new System.Collections.Generic.List<Control>
-        {
-            ToolButton.Labeled(IconKind.None, "Cancel", () => Finish(ConfirmChoice.Cancel), ButtonVariant.Outline),
-        };
+        var buttons = new System.Collections.Generic.List<Control>();
+        if (showCancel)
+            buttons.Add(ToolButton.Labeled(IconKind.None, "Cancel", () => Finish(ConfirmChoice.Cancel), ButtonVariant.Outline));
         if (secondary is not null)
             buttons.Add(ToolButton.Labeled(IconKind.None, secondary, () => Finish(ConfirmChoice.Discard), ButtonVariant.Outline));
         // The primary button always yields Save whatever its label; danger only changes its look.
@@ -59,9 +58,9 @@ public sealed class ConfirmDialog : BaseModalWindow
         Close();
     }
 
-    public static async Task<ConfirmChoice> ShowAsync(Window? owner, string title, string message, string primary, string? secondary = null, bool danger = false)
+    public static async Task<ConfirmChoice> ShowAsync(Window? owner, string title, string message, string primary, string? secondary = null, bool danger = false, bool showCancel = true)
     {
-        var dialog = new ConfirmDialog(title, message, primary, secondary, danger);
+        var dialog = new ConfirmDialog(title, message, primary, secondary, danger, showCancel);
         if (owner is not null)
             await dialog.ShowDialog(owner);
         else

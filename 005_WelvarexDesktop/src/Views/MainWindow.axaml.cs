@@ -163,8 +163,8 @@ public sealed class MainWindow : AppWindow
         ApplyMaximizedOutset();
 
         Opened += async (_, _) => await OnOpenedAsync();
+        // Closed's shutdown work is awaited by App, which ends the process afterwards.
         Closing += (_, _) => SaveWindowState();
-        Closed += async (_, _) => await _shell.ShutdownAsync();
 
         // Capture keyboard shortcuts at the window level using tunnel routing
         // so they fire regardless of which child control has focus.
