@@ -123,7 +123,7 @@ public static class FtsQueryBuilder
             }
             var term = word.ToString().Trim('.', '-');
             word.Clear();
-            if (term.Length > 0) terms.Add("\"" + term.Replace("\"", "\"\"") + "\"*");
+            if (term.Length > 0) terms.Add("\"" + term + "\"*");
         }
         return terms.Count == 0 ? null : string.Join(' ', terms);
     }
