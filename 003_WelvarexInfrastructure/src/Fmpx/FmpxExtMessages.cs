@@ -1,5 +1,3 @@
-using Welvarex.Application.Fmpx;
-
 namespace Welvarex.Infrastructure.Fmpx;
 
 /// <summary>Codecs for the FMPX outbox, sender, subscription, domain and payment messages.</summary>

@@ -1,4 +1,23 @@
+using System.Buffers.Binary;
+
 namespace Welvarex.Infrastructure.Fmpx;
+
+// Frame layout (this project's own design; both the client and the stand-in server follow it).
+// Every frame is a 16-byte big-endian header followed by the payload, a protobuf body:
+//
+//   offset  size  field
+//   0       4     magic, ASCII "FMPX" (0x464D5058)         anything else   -> BadMagic
+//   4       1     version, 1                              anything else   -> BadVersion
+//   5       1     flags, FmpxFlags (Response 1, Error 2)  any other bit   -> BadFlags
+//   6       2     opcode, FmpxOpcode
+//   8       4     stream id: a request's id, chosen by the client, non-zero; 0 on server pushes
+//   12      4     payload length in bytes                 over the limit  -> FrameTooBig
+//   16      n     payload
+//
+// A reply carries the Response flag and echoes its request's stream id; its opcode is the reply's
+// own (HelloAck, AuthOk, Pong, ChangePasswordResult, AttachData) or else the request's. An error
+// reply is Response|Error with opcode Error and an FmpxMessages.EncodeError body. A frame without
+// the Response flag is a server push. Ack gets no reply.
 
 /// <summary>Прапорці заголовка кадру FMPX.</summary>
 [Flags]
@@ -94,4 +113,66 @@ public enum FmpxViolation
     BadVersion = 1,
     BadFlags = 2,
     FrameTooBig = 3,
+}
+
+/// <summary>One FMPX frame: header fields and the payload, read and written by the layout above.</summary>
+public sealed record FmpxFrame(FmpxOpcode Opcode, FmpxFlags Flags, uint StreamId, byte[] Payload)
+{
+    public const uint Magic = 0x464D5058;
+    public const byte Version = 1;
+    public const int HeaderSize = 16;
+
+    public static FmpxFrame Request(FmpxOpcode opcode, uint streamId, byte[] payload) =>
+        new(opcode, FmpxFlags.None, streamId, payload);
+
+    public bool IsResponse => (Flags & FmpxFlags.Response) != 0;
+
+    public bool IsError => (Flags & FmpxFlags.Error) != 0;
+
+    /// <summary>Writes header and payload with one write, so frames from several writers never interleave
+    /// as long as the writers take turns.</summary>
+    public async Task WriteAsync(Stream stream, CancellationToken cancellationToken)
+    {
+        var buffer = new byte[HeaderSize + Payload.Length];
+        BinaryPrimitives.WriteUInt32BigEndian(buffer, Magic);
+        buffer[4] = Version;
+        buffer[5] = (byte)Flags;
+        BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(6), (ushort)Opcode);
+        BinaryPrimitives.WriteUInt32BigEndian(buffer.AsSpan(8), StreamId);
+        BinaryPrimitives.WriteUInt32BigEndian(buffer.AsSpan(12), (uint)Payload.Length);
+        Payload.CopyTo(buffer, HeaderSize);
+        await stream.WriteAsync(buffer, cancellationToken).ConfigureAwait(false);
+        await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Reads the next frame, or null when the stream ends cleanly between frames. A stream that ends
+    /// inside a frame throws EndOfStreamException; a header that breaks the layout throws
+    /// FmpxProtocolException before any of its payload is read.
+    /// </summary>
+    public static async Task<FmpxFrame?> ReadAsync(Stream stream, int maxPayloadBytes, CancellationToken cancellationToken)
+    {
+        var header = new byte[HeaderSize];
+        var read = await stream.ReadAtLeastAsync(header, HeaderSize, throwOnEndOfStream: false, cancellationToken).ConfigureAwait(false);
+        if (read == 0)
+            return null;
+        if (read < HeaderSize)
+            throw new EndOfStreamException("The FMPX connection ended inside a frame header.");
+
+        if (BinaryPrimitives.ReadUInt32BigEndian(header) != Magic)
+            throw new FmpxProtocolException(FmpxViolation.BadMagic, "The peer did not send an FMPX frame.");
+        if (header[4] != Version)
+            throw new FmpxProtocolException(FmpxViolation.BadVersion, $"Unsupported FMPX version {header[4]}.");
+        if ((header[5] & ~(int)(FmpxFlags.Response | FmpxFlags.Error)) != 0)
+            throw new FmpxProtocolException(FmpxViolation.BadFlags, $"Unknown FMPX frame flags 0x{header[5]:X2}.");
+        var length = BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(12));
+        if (length > (uint)maxPayloadBytes)
+            throw new FmpxProtocolException(FmpxViolation.FrameTooBig,
+                $"An FMPX frame of {length} bytes exceeds the limit of {maxPayloadBytes}.");
+
+        var payload = new byte[length];
+        await stream.ReadExactlyAsync(payload, cancellationToken).ConfigureAwait(false);
+        return new FmpxFrame((FmpxOpcode)BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(6)), (FmpxFlags)header[5],
+            BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(8)), payload);
+    }
 }

@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace Welvarex.Infrastructure.Fmpx;
 
 /// <summary>
@@ -225,12 +227,18 @@ public static class FmpxSecurityMessages
         => new ProtoWriter().UInt(1, ctx).String(2, requestId).Bool(3, approve).ToArray();
 
     // LoginApproval: id=1, device=2, ip=3, country=4, os=5, browser=6,
-    //                requested_at_ms=7, expires_at_ms=8
+    //                requested_at_ms=7, expires_at_ms=8, code=9
+    /// <summary>
+    /// Fills the record by meaning, not by position: the id becomes the RequestId string that
+    /// Decide sends back, os the Platform, and the millisecond times the record's Unix seconds.
+    /// Country and browser have no place in the record; Ctx stays 0.
+    /// </summary>
     public static FmpxLoginApproval DecodeLoginApproval(ReadOnlySpan<byte> data)
     {
         uint id = 0;
         string device = string.Empty, ip = string.Empty, country = string.Empty, os = string.Empty, browser = string.Empty;
         long requested = 0, expires = 0;
+        string code = string.Empty;
         ProtoReader r = new(data);
         while (r.Next())
         {
@@ -246,10 +254,14 @@ public static class FmpxSecurityMessages
                 case 6 when r.Type == WireType.LengthDelimited: browser = r.ReadString(); break;
                 case 7 when r.Type == WireType.Varint: requested = (long)r.ReadVarint(); break;
                 case 8 when r.Type == WireType.Varint: expires = (long)r.ReadVarint(); break;
+                case 9 when r.Type == WireType.LengthDelimited: code = r.ReadString(); break;
                 default: r.Skip(); break;
             }
         }
-        return new FmpxLoginApproval(id, device, ip, country, os, browser, requested, expires);
+        // An absent id (0) gives an empty RequestId, which the service drops like any request
+        // without an id.
+        return new FmpxLoginApproval(0, id == 0 ? string.Empty : id.ToString(CultureInfo.InvariantCulture), code, ip,
+            device, os, requested / 1000, expires / 1000);
     }
 
     /// <summary>

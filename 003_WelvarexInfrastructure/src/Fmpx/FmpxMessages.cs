@@ -270,7 +270,7 @@ public static class FmpxMessages
         return new FmpxChange(cursor, type, mailbox, uid, from, subject, received, size);
     }
 
-    /// <summary>Payload of a server-push <see cref="FmpxMessageType.MailNew"/> frame.</summary>
+    /// <summary>Payload of a server-push <see cref="FmpxOpcode.MailNew"/> frame.</summary>
     public static byte[] EncodeMailNew(uint ctx, FmpxChange change) =>
         new ProtoWriter()
             .UInt(1, ctx)

@@ -36,11 +36,11 @@ public sealed record FmpxOutboxStatus(
     ulong UpdatedAtMs)
 {
     /// <summary>
-    /// True once the entry has reached a terminal state (Sent, Failed, Bounced, Cancelled).
+    /// True once the entry has reached a terminal state (Sent, Partial, Failed, Cancelled).
     /// </summary>
     public bool IsFinal => State is FmpxOutboxState.Sent
             or FmpxOutboxState.Failed
-            or FmpxOutboxState.Bounced
+            or FmpxOutboxState.Partial
             or FmpxOutboxState.Cancelled;
 }
 

@@ -186,12 +186,12 @@ public sealed class FmpxPremiumService : IPremiumService
     /// <summary>
     /// 0 marks an absent time and becomes null.
     /// </summary>
-    private static DateTimeOffset? FromMs(ulong ms) => ms == 0 ? null : DateTimeOffset.FromUnixTimeMilliseconds((long)Math.Min(ms, long.MaxValue / 2));
+    internal static DateTimeOffset? FromMs(ulong ms) => ms == 0 ? null : DateTimeOffset.FromUnixTimeMilliseconds((long)Math.Min(ms, long.MaxValue / 2));
 
     /// <summary>
     /// States not listed map to Unknown instead of throwing.
     /// </summary>
-    private static PaymentStage Map(FmpxPaymentState state) => state switch
+    internal static PaymentStage Map(FmpxPaymentState state) => state switch
     {
         FmpxPaymentState.Created => PaymentStage.Created,
         FmpxPaymentState.Awaiting => PaymentStage.Awaiting,

@@ -148,16 +148,16 @@ public sealed class FmpxRegistrationService : IRegistrationService
             var retry = r.RetryAfterSeconds > 0 ? TimeSpan.FromSeconds(r.RetryAfterSeconds) : (TimeSpan?)null;
 
             var order = new RegistrationOrder(
-                Succeeded: r.Ok,
+                Ok: r.Ok,
                 Problem: RegistrationProblem.None,
                 Message: string.Empty,
-                Retry: retry,
+                RetryAfter: retry,
                 RegistrationId: r.RegistrationId,
                 Address: r.Address,
                 PaymentUrl: r.PaymentUrl,
                 AmountMinor: r.AmountMinor,
                 Currency: r.Currency,
-                Expires: r.ExpiresUnix > 0 ? DateTimeOffset.FromUnixTimeSeconds(r.ExpiresUnix) : null,
+                ExpiresAt: r.ExpiresUnix > 0 ? DateTimeOffset.FromUnixTimeSeconds(r.ExpiresUnix) : null,
                 State: state,
                 Reason: r.Reason);
 
@@ -225,16 +225,16 @@ public sealed class FmpxRegistrationService : IRegistrationService
         /// caller passes one.
         /// </summary>
         private static RegistrationOrder Failure(RegistrationProblem problem, string message, TimeSpan? retry = null, string reason = "") => new(
-            Succeeded: false,
+            Ok: false,
             Problem: problem,
             Message: message,
-            Retry: retry,
+            RetryAfter: retry,
             RegistrationId: string.Empty,
             Address: string.Empty,
             PaymentUrl: string.Empty,
             AmountMinor: 0,
             Currency: string.Empty,
-            Expires: null,
+            ExpiresAt: null,
             State: RegistrationState.Unknown,
             Reason: reason);
     }

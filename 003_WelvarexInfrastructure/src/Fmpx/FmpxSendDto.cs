@@ -16,6 +16,8 @@ public enum FmpxOutboxState
     Partial = 5,
     Failed = 6,
     Canceled = 7,
+    Sent = Delivered,
+    Cancelled = Canceled,
 }
 
 /// <summary>
@@ -29,4 +31,5 @@ public enum FmpxRecipientState
     Deferred = 3,
     Failed = 4,
     Suppressed = 5,
+    Bounced = Suppressed,
 }

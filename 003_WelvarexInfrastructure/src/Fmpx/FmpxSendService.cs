@@ -63,15 +63,15 @@ public sealed class FmpxSendService
 
         // The id is the message id in "N" format, and From is sent empty.
         var submit = new FmpxOutboxSubmit(
-            Id: message.Id.ToString("N"),
+            ClientMsgId: message.Id.ToString("N"),
             From: string.Empty,
             To: Bare(message.To),
             Cc: Bare(message.Cc),
             Bcc: Bare(message.Bcc),
             Subject: message.Subject,
-            TextBody: message.TextBody ?? string.Empty,
-            HtmlBody: message.HtmlBody ?? string.Empty,
-            Attachments: uploads,
+            BodyText: message.TextBody ?? string.Empty,
+            BodyHtml: message.HtmlBody ?? string.Empty,
+            UploadIds: uploads,
             InReplyTo: message.InReplyTo ?? string.Empty,
             References: message.References);
 

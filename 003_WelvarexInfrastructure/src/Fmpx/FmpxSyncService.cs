@@ -162,9 +162,9 @@ public sealed partial class FmpxSyncService : IImapSyncService
             session.Cts.Dispose();
         }
 
-        // Signing an account out shuts the connection down, so the socket is closed
-        // rather than lingering until its idle timeout.
-        await _sessions.DisconnectAsync(accountId, hard: true).ConfigureAwait(false);
+        // Signing an account out deselects it on the server and shuts the connection down, so
+        // the socket is closed rather than lingering until its idle timeout.
+        await _sessions.DisconnectAsync(accountId, deselect: true).ConfigureAwait(false);
     }
 
     /// <summary>

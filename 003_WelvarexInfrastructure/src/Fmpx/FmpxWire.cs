@@ -22,6 +22,8 @@ public enum FmpxErrorCode
     InvalidArgument = 10,
     Conflict = 11,
     Blocked = 12,
+    InternalServerError = Internal,
+    ServiceUnavailable = Unavailable,
 }
 
 /// <summary>Типи кодування полів у protobuf-повідомленнях.</summary>

@@ -1,4 +1,5 @@
 using Welvarex.Core.Entities;
+using Welvarex.Core.Enums;
 using Welvarex.Core.Interfaces;
 
 namespace Welvarex.Infrastructure.Fmpx;
@@ -43,7 +44,7 @@ public sealed class PremiumComposeAccess : IComposeAccess
         }
         // The server is asked outside the lock, so concurrent checks may each query it; the last
         // grant written wins.
-        var status = await _premium.GetStatusAsync(account, forceRefresh: false, cancellationToken).ConfigureAwait(false);
+        var status = await _premium.GetStatusAsync(account.Id, refresh: false, cancellationToken).ConfigureAwait(false);
         if (!status.Active)
         {
             return new ComposeAccessResult.PremiumRequired();
