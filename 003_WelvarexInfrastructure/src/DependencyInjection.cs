@@ -45,7 +45,7 @@ public static class DependencyInjection
         services.AddSingleton<IDraftRepository, DraftRepository>();
         services.AddSingleton<ISettingsStore, SqliteSettingsStore>();
         services.AddSingleton<IFmpxStateRepository, FmpxStateRepository>();
-        services.AddSingleton<ISecureStorage>(_ => SecureStorageFactory.Create());
+        services.AddSingleton<ISecureStorage>(_ => SecureStorageFactory.Create(paths.DataDirectory));
         services.AddSingleton<IHtmlSanitizer, HtmlSanitizerAdapter>();
 
         // Authentication

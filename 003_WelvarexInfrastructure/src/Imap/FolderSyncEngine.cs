@@ -5,6 +5,7 @@ using Welvarex.Core.Interfaces;
 using MailKit;
 using MailKit.Search;
 using Microsoft.Extensions.Logging;
+using MailFolder = Welvarex.Core.Entities.MailFolder;
 
 namespace Welvarex.Infrastructure.Imap;
 

@@ -4,6 +4,7 @@ using Welvarex.Core.Interfaces;
 using MailKit;
 using MailKit.Net.Imap;
 using MimeKit;
+using MessageFlags = Welvarex.Core.Enums.MessageFlags;
 
 namespace Welvarex.Infrastructure.Imap;
 

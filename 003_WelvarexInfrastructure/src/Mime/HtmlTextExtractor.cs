@@ -34,7 +34,7 @@ public static class HtmlTextExtractor
                 }
 
                 if (skipDepth == 0 && tag.Id is
-                    HtmlTagId.BlockQuote or HtmlTagId.Br or HtmlTagId.P or HtmlTagId.Div or HtmlTagId.Tr or HtmlTagId.Li or
+                    HtmlTagId.BlockQuote or HtmlTagId.Br or HtmlTagId.P or HtmlTagId.Div or HtmlTagId.TR or HtmlTagId.LI or
                     HtmlTagId.H1 or HtmlTagId.H2 or HtmlTagId.H3 or HtmlTagId.H4)
                 {
                     // Opening and closing tags both add a break, so "<p>a</p><p>b</p>" gives

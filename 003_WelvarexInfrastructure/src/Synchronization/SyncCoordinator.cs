@@ -149,7 +149,12 @@ public sealed class SyncCoordinator : ISyncCoordinator
         {
             // Publishes both events and then rethrows, so direct callers still see the failure.
             _events.Publish(new ConnectionStatusEvent(accountId, ConnectionStatus.Error, ex.Message));
-            _events.Publish(new SyncErrorEvent(accountId, ConnectionErrorTranslator.Translate(ex, "server")));
+            // The sentence names the account's own server; an account already gone keeps the raw message.
+            var account = await _accounts.GetByIdAsync(accountId, CancellationToken.None).ConfigureAwait(false);
+            var error = account is null ? ex.Message
+                : account.Protocol == AccountProtocol.Fmpx ? Fmpx.FmpxConnectionErrors.Translate(ex, account.FmpxHost, account.FmpxPort)
+                : ConnectionErrorTranslator.Translate(ex, account.ImapHost, account.ImapPort);
+            _events.Publish(new SyncErrorEvent(accountId, error));
             throw;
         }
     }
