@@ -199,6 +199,24 @@ public static class Loc
         return text;
     }
 
+    /// <summary>
+    /// Records "auto", "en" or "ru" for the next start. The running process keeps its language;
+    /// only <see cref="Preference"/> follows, so the picker knows what is saved.
+    /// </summary>
+    public static void SavePreference(string value)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(PreferenceFile)!);
+            File.WriteAllText(PreferenceFile, value);
+            Preference = value;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // A preference that cannot be written leaves the saved one in place, as if unchanged.
+        }
+    }
+
     /// <summary>"auto", "en" or "ru", as written by the person; "auto" when nothing is recorded.</summary>
     private static string ReadPreference()
     {

@@ -90,7 +90,7 @@ public sealed partial class AttachmentItemViewModel : ObservableObject
             // The viewer's save and open are fire-and-forget; both catch their own failures, and
             // OpenAsync still asks for confirmation.
             _dialogs.ShowAttachmentViewer(downloaded, Name, Attachment.ContentType,
-                save: () => _ = SaveAsAsync(), open: () => _ = OpenAsync());
+                saveAs: () => _ = SaveAsAsync(), openExternal: () => _ = OpenAsync());
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

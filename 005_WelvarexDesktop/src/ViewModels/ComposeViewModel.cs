@@ -354,7 +354,7 @@ public sealed partial class ComposeViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>Save local changes and, when asked, upload them to the server's Drafts folder.</summary>
-    public async Task SaveDraftAsync(bool toServer)
+    public async Task SaveDraftAsync(bool toServer = true)
     {
         if (SelectedAccount is null)
         {

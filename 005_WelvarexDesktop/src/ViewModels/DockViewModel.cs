@@ -2,14 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Welvarex.Desktop.ViewModels;
 
-/// <summary>The bottom dock's workspace tabs.</summary>
-public enum DockTabKind
-{
-    Search,
-    Sync,
-    Console,
-}
-
 /// <summary>
 /// Holds the bottom dock state: the active tab plus the tools behind it — search results,
 /// the sync activity view and the live console.
@@ -17,7 +9,7 @@ public enum DockTabKind
 public sealed partial class DockViewModel : ObservableObject
 {
     /// <summary>
-    /// Starts on Search, the first DockTabKind member.
+    /// Starts on SyncActivity, the first DockTabKind member.
     /// </summary>
     [ObservableProperty] private DockTabKind _activeTab;
 

@@ -5,6 +5,8 @@ public enum DomainAlertKind
     ExpiringSoon,
     Expired,
     Blocked,
+    Expiring = ExpiringSoon,
+    Warning = ExpiringSoon,
 }
 
 public enum ApprovalOutcome
@@ -16,4 +18,5 @@ public enum ApprovalOutcome
     Allowed,
     Declined,
     Expired,
+    Approved = Allowed,
 }

@@ -68,7 +68,7 @@ public sealed class DomainViewModel : IDisposable
     public void StartAutomaticChecks(TimeSpan? firstDelay = null)
     {
         // ??= makes repeated calls keep one subscription and one timer.
-        _subscription ??= _events.Subscribe<AccountsChangedEvent>(_ => _ = RefreshAsync());
+        _subscription ??= _events.Subscribe<AccountsChangedEvent>(changed => _ = RefreshAsync());
         // By default the first check runs 15 seconds after start, then every CheckInterval.
         _timer ??= new System.Threading.Timer(_ => _ = RefreshAsync(), null,
             firstDelay ?? TimeSpan.FromSeconds(15), CheckInterval);

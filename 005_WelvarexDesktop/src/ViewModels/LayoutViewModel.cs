@@ -3,18 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Welvarex.Desktop.ViewModels;
 
-/// <summary>Which dock tab is showing. Values persist, so entries may only be appended.</summary>
-public enum DockTabKind
-{
-    /// <summary>
-    /// Values are stored as numbers in the saved state; Normalised maps an unknown value back to
-    /// SyncActivity.
-    /// </summary>
-    SyncActivity = 0,
-    Logs = 1,
-    Diagnostics = 2,
-}
-
 /// <summary>
 /// One saved arrangement of the panels. Sizes are absolute device-independent pixels or ratios
 /// that work at every width, so restoring a layout on a different monitor produces the same look.

@@ -159,7 +159,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         Dock.Search.OpenRequested += async (_, row) => await OpenMessageTabAsync(row.Message);
         Layout.Changed += (_, _) => Dock.ActiveTab = Layout.State.DockTab;
         // Bus events are posted to the UI thread before they touch view state.
-        events.Subscribe<AccountsChangedEvent>((AccountsChangedEvent _) =>
+        events.Subscribe<AccountsChangedEvent>((AccountsChangedEvent changed) =>
             Desktop.Controls.Ui.Post(() => { _ = TrackRecentAccountsAsync(); }));
         events.Subscribe<LoginApprovalRequestedEvent>((LoginApprovalRequestedEvent ev) =>
             Desktop.Controls.Ui.Post(() => dialogs.ShowLoginApproval(ev.Request)));
@@ -434,7 +434,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         {
             // Filters are cleared so the requested message is not hidden from the reloaded list.
             MessageList.ClearFilters();
-            await MessageList.ReloadAsync(preserveSelection: true);
+            await MessageList.ReloadAsync(resetSelection: false);
             MessageList.Selected = MessageList.Items.FirstOrDefault(i => i.Id == message.Id);
         }
         else
@@ -581,7 +581,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         {
             await _actions.DeleteAsync(messages, CancellationToken.None);
             CloseTabsOf(ids);
-            await MessageList.ReloadAsync(preserveSelection: false);
+            await MessageList.ReloadAsync(resetSelection: true);
             // When the selected row was not deleted, the selection is left as the reload set it.
             // Deletion records no undo entry.
             if (!selectionAffected) return;
@@ -632,7 +632,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         {
             await _actions.MoveAsync(messages, targetFolderId, CancellationToken.None);
             CloseTabsOf(messages.Select(m => m.Id).ToHashSet());
-            await MessageList.ReloadAsync(preserveSelection: false);
+            await MessageList.ReloadAsync(resetSelection: true);
             await Preview.ShowAsync(null);
         }
         catch (Welvarex.Core.Exceptions.OperationNotSupportedException ex)
@@ -657,7 +657,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     {
         if (Accounts.SelectedFolder?.Folder is not { } folder) return;
         await _actions.MarkAllReadAsync(folder.Id, folder.AccountId, CancellationToken.None);
-        await MessageList.ReloadAsync(preserveSelection: false);
+        await MessageList.ReloadAsync(resetSelection: true);
     }
 
     // ---- undo / redo ----------------------------------------------------

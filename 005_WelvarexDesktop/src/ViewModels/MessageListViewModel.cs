@@ -62,6 +62,10 @@ public sealed partial class MessageListViewModel : ObservableObject, IDisposable
 
     public bool IsSearching => !string.IsNullOrWhiteSpace(SearchText) || HasActiveFilters;
 
+    /// <summary>Any filter besides the search text narrows the list; the sort order is not a filter.</summary>
+    public bool HasActiveFilters => ReadFilter != MessageReadFilter.All || StarredOnly || WithAttachmentsOnly || HasLinksOnly
+        || !string.IsNullOrWhiteSpace(FromFilter) || DateFrom is not null || DateTo is not null;
+
     public string Summary => IsSearching
         ? $"{TotalCount} match{(TotalCount == 1 ? string.Empty : "es")}"
         : $"{TotalCount} messages · {UnreadCount} unread";
@@ -238,7 +242,7 @@ public sealed partial class MessageListViewModel : ObservableObject, IDisposable
             ReadFilter = MessageReadFilter.UnreadOnly,
             Limit = 1,
         }, ct).ConfigureAwait(true);
-        UnreadCount = unread.total;
+        UnreadCount = unread.Total;
     }
 
     private void NotifySummary()

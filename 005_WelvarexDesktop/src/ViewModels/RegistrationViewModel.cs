@@ -201,6 +201,49 @@ public sealed partial class RegistrationViewModel : IAsyncDisposable
         PollAsync(cts.Token);
     }
 
+    /// <summary>
+    /// Asks about the order every <see cref="PollEvery"/> until it is created or over. A network
+    /// failure only shows a notice; the next round tries again.
+    /// </summary>
+    private async Task PollAsync(CancellationToken cancellationToken)
+    {
+        if (Order is not { } placed || _session is not { } session) return;
+        try
+        {
+            while (!IsOrderOver && CreatedAddress is null)
+            {
+                await Task.Delay(PollEvery, cancellationToken).ConfigureAwait(true);
+                try
+                {
+                    var status = await session.StatusAsync(placed.RegistrationId, cancellationToken).ConfigureAwait(true);
+                    // A refusal such as a rate limit is told but keeps the order as it was.
+                    if (status.Problem == RegistrationProblem.None)
+                    {
+                        Order = status;
+                        Notice = null;
+                        IsError = false;
+                    }
+                    else
+                    {
+                        Notice = status.Message;
+                        IsError = true;
+                    }
+                }
+                catch (Exception ex) when (ex is WelvarexException or IOException or System.Net.Sockets.SocketException or TimeoutException)
+                {
+                    Notice = "Could not reach the server. Trying again…";
+                    IsError = true;
+                }
+                Step = RegistrationStep.Payment;
+                Changed?.Invoke();
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // StartOver, a new order or disposal stopped the poll.
+        }
+    }
+
     private void StopPolling()
     {
         // Cancel comes before Dispose so a running poll observes the cancellation.

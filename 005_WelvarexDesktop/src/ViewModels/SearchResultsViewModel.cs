@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Welvarex.Application.UseCases.Search;
 using Welvarex.Core.DTOs;
+using Welvarex.Core.Entities;
 
 namespace Welvarex.Desktop.ViewModels;
 

@@ -36,7 +36,7 @@ public sealed partial class StatusBarViewModel : ObservableObject, IDisposable
         _subscriptions.Add(events.Subscribe<OutboxChangedEvent>(_ => Ui.Post(() => RefreshOutboxAsync())));
         // A change to the account list may carry updated LastSyncUtc values — refresh them from
         // the repository rather than waiting for the next progress event.
-        _subscriptions.Add(events.Subscribe<AccountsChangedEvent>(_ => Ui.Post(() => _ = RefreshLastSyncAsync())));
+        _subscriptions.Add(events.Subscribe<AccountsChangedEvent>(changed => Ui.Post(() => _ = RefreshLastSyncAsync())));
         network.AvailabilityChanged += (_, _) => Ui.Post(Recompute);
         Recompute();
         _ = RefreshOutboxAsync();

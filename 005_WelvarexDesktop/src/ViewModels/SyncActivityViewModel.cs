@@ -45,7 +45,7 @@ public sealed class SyncActivityViewModel : ObservableObject, IDisposable
         _subscriptions.Add(events.Subscribe<ConnectionStatusEvent>(e => Ui.Post(() => OnStatus(e))));
         // Reloading on account changes adds and drops rows but keeps existing rows and their live
         // state.
-        _subscriptions.Add(events.Subscribe<AccountsChangedEvent>(_ => Ui.Post(() => _ = LoadAsync())));
+        _subscriptions.Add(events.Subscribe<AccountsChangedEvent>(changed => Ui.Post(() => _ = LoadAsync())));
     }
 
     public async Task LoadAsync()

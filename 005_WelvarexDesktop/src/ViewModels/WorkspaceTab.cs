@@ -17,6 +17,9 @@ public sealed partial class WorkspaceTab : ObservableObject
     /// <summary>Section tabs load lazily.</summary>
     public bool IsLoaded { get; set; }
 
+    /// <summary>A tab that shows one message rather than a section.</summary>
+    public bool IsMessage => MessageId is not null;
+
     /// <summary>Only message tabs are closable.</summary>
     public bool IsClosable => IsMessage;
 

@@ -87,7 +87,7 @@ public sealed class MessageListPanelView : Border
             BorderThickness = new Thickness(0),
             Padding = new Thickness(0),
             SelectionMode = SelectionMode.Multiple,
-            ItemTemplate = new FuncDataTemplate<MessageRowViewModel>((row, _) =>
+            ItemTemplate = new FuncDataTemplate<MessageRowViewModel>((row, scope) =>
                 row is null ? null : MessageRowTemplate.Build(row,
                     r => _ = _shell.ToggleStarAsync(r.Message)))
         };

@@ -133,6 +133,6 @@ public sealed class WorkspaceView : Grid
             ratio = _list.Bounds.Width / (_list.Bounds.Width + _preview.Bounds.Width);
         var dock = s.DockVisible && _dock.Bounds.Height > 1 ? _dock.Bounds.Height : s.DockHeight;
 
-        _layout.SetState(s with { FolderWidth = folder, ListRatio = ratio, DockHeight = dock }, persist: true);
+        _layout.SetState(s with { FolderWidth = folder, ListRatio = ratio, DockHeight = dock }, fromUserResize: true);
     }
 }

@@ -676,7 +676,7 @@ public sealed partial class CalendarView : Grid
                 // 00:00, so dropping its top at 03:00 moves its real start to 01:00.
                 _ = _vm.MoveAsync(o, newStart - (from - o.Start));
             });
-            Drag.Attach(resize, daysGrid, () => ShowDetails(block, o), (_, end) =>
+            Drag.Attach(resize, daysGrid, () => ShowDetails(block, o), (origin, end) =>
             {
                 // The new end is always placed on the block's own day. The horizontal position of
                 // the drop is ignored, so a resize cannot move an event to another day.

@@ -714,7 +714,7 @@ public sealed partial class TasksView : Grid
                 // day cell; cell c stands for first + c days, the same offset used to build it.
                 // The null check covers cells not yet stored in monthCells. A drop outside every
                 // cell changes nothing.
-                Drag.Attach(pill, grid, () => EditAsync(task), (_, p) =>
+                Drag.Attach(pill, grid, () => EditAsync(task), (origin, p) =>
                 {
                     for (var c = 0; c < 42; c++)
                     {
