@@ -10,4 +10,4 @@ namespace Welvarex.Desktop.Controls;
 /// <summary>
 /// Flat is value 0, so an unset ButtonVariant means Flat.
 /// </summary>
-public enum ButtonVariant { Flat, Outline, Accent, Success, Danger }
+public enum ButtonVariant { Flat, Outline, Accent, Success, Danger, Primary = Accent }

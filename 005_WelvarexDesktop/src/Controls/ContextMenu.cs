@@ -9,21 +9,38 @@ namespace Welvarex.Desktop.Controls;
 
 /// <summary>Declarative context-menu description — the view maps these
 /// to a real ContextMenu.</summary>
-public sealed record MenuEntry(
-    string? Header,
-    IconKind Icon = IconKind.None,
-    Action? Execute = null,
-    string? Gesture = null,
-    bool IsEnabled = true,
-    bool IsChecked = false,
-    IReadOnlyList<MenuEntry>? Children = null)
+public sealed record MenuEntry
 {
+    /// <summary>
+    /// Callers name the optional arguments (action:, isChecked:, isEnabled:), so the constructor
+    /// takes parameter names while the entry exposes properties.
+    /// </summary>
+    public MenuEntry(string? header, IconKind icon = IconKind.None, Action? action = null, string? gesture = null,
+        bool isEnabled = true, bool isChecked = false, IReadOnlyList<MenuEntry>? children = null)
+    {
+        Header = header;
+        Icon = icon;
+        Execute = action;
+        Gesture = gesture;
+        IsEnabled = isEnabled;
+        IsChecked = isChecked;
+        Children = children;
+    }
+
+    public string? Header { get; init; }
+    public IconKind Icon { get; init; }
+    public Action? Execute { get; init; }
+    public string? Gesture { get; init; }
+    public bool IsEnabled { get; init; }
+    public bool IsChecked { get; init; }
+    public IReadOnlyList<MenuEntry>? Children { get; init; }
+
     /// <summary>
     /// A null header marks a separator; every other field is then ignored.
     /// </summary>
     public bool IsSeparator => Header is null;
     /// <summary>
-    /// The cast picks the primary constructor rather than the record's copy constructor.
+    /// The cast picks the entry constructor rather than the record's copy constructor.
     /// </summary>
     public static MenuEntry Separator { get; } = new((string?)null);
 }
@@ -77,7 +94,7 @@ public static class MenuBuilder
     }
 
     /// <summary>Opens the menu beneath the given anchor control.</summary>
-    public static void ShowBelow(Control anchor, IEnumerable<MenuEntry> entries)
+    public static void ShowBelow(Control anchor, params IEnumerable<MenuEntry> entries)
     {
         // A fresh menu is built on each call, so the entries are re-read every time.
         var menu = Build(entries);

@@ -29,4 +29,5 @@ public enum IconKind
     /// mid-list renumbers every later member.
     /// </summary>
     Today,
+    Delete, Attachment, Stack, ArrowRight,
 }

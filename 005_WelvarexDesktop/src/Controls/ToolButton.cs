@@ -20,15 +20,15 @@ public class ToolButton : Button
         Focusable = true;
     }
 
-    public ToolButton(IconKind icon, string? text = null, ButtonVariant variant = ButtonVariant.Flat, string? tooltip = null) : this()
+    public ToolButton(IconKind icon, string? text = null, ButtonVariant variant = ButtonVariant.Flat, string? tip = null) : this()
     {
         SetContent(icon, text);
         Variant = variant;
         // Labelled buttons get a tooltip only when one is passed; icon-only buttons always get the
-        // tooltip argument, which may be null.
-        if (tooltip is not null || text is null)
+        // tip argument, which may be null.
+        if (tip is not null || text is null)
         {
-            ToolTip.SetTip(this, tooltip ?? text);
+            ToolTip.SetTip(this, tip ?? text);
         }
 
         if (text is null)

@@ -75,7 +75,7 @@ public static class Ui
         return control;
     }
 
-    public static T Row<T>(this T control, int row, int span = 1) where T : Control
+    public static T Row<T>(this T control, int row = 1, int span = 1) where T : Control
     {
         Grid.SetRow(control, row);
         // Likewise resets any earlier row span to the given value.
@@ -84,19 +84,22 @@ public static class Ui
     }
 
     /// <summary>
-    /// A null brush means the primary text colour; long text is cut with an ellipsis rather than
-    /// wrapping.
+    /// A null brush means the primary text colour; long text is cut with an ellipsis unless wrap
+    /// is set.
     /// </summary>
-    public static TextBlock Text(string text, IBrush? brush = null, double size = 12, FontWeight weight = FontWeight.Normal, bool mono = false) =>
+    public static TextBlock Text(string text, IBrush? brush = null, double size = 12, FontWeight weight = FontWeight.Normal, bool mono = false,
+        bool italic = false, bool wrap = false) =>
         new()
         {
             Text = text,
             Foreground = brush ?? Palette.TextPrimary,
             FontSize = size,
             FontWeight = weight,
+            FontStyle = italic ? FontStyle.Italic : FontStyle.Normal,
             FontFamily = mono ? Typography.Mono : Typography.Ui,
             VerticalAlignment = VerticalAlignment.Center,
-            TextTrimming = TextTrimming.CharacterEllipsis,
+            TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis,
+            TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
         };
 
     /// <summary>

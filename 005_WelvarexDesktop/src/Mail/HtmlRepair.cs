@@ -316,4 +316,10 @@ public static partial class HtmlRepair
 }
 
 /// <summary>The repaired markup and short notes on what was changed.</summary>
-public sealed record HtmlRepairResult(string Html, IReadOnlyList<string> Notes);
+public sealed record HtmlRepairResult(string Html, IReadOnlyList<string> Notes)
+{
+    public bool Changed => Notes.Count > 0;
+
+    /// <summary>The notes as one sentence, for the viewer's note line and the toast.</summary>
+    public string Summary => Changed ? char.ToUpperInvariant(Notes[0][0]) + string.Join(", ", Notes)[1..] + "." : "No problems found.";
+}

@@ -21,7 +21,7 @@ public static class AppStyles
     /// makes it that type's default theme. Calling this twice replaces the resources but adds every
     /// global style a second time.
     /// </summary>
-    public static void Install(Application app)
+    public static void Install(Avalonia.Application app)
     {
         OverrideFluentResources(app);
         app.Resources[typeof(ToolButton)] = CreateToolButtonTheme();
@@ -34,7 +34,7 @@ public static class AppStyles
     /// Keys must match the stock Fluent resource names exactly. A misspelt key is just stored
     /// unused, and the control keeps its stock colour with no error.
     /// </summary>
-    private static void OverrideFluentResources(Application app)
+    private static void OverrideFluentResources(Avalonia.Application app)
     {
         var r = app.Resources;
         void Set(string key, object value) => r[key] = value;

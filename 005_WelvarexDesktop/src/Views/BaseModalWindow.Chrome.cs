@@ -195,7 +195,7 @@ public class BaseModalWindow : AppWindow
         _host = new ModalHost(this, RequestClose);
         base.Content = _host;
         // Keeps the header text in step with Window.Title.
-        GetObservable(TitleProperty).Subscribe(new TitleObserver(_host.Header));
+        this.GetObservable(TitleProperty).Subscribe(new TitleObserver(_host.Header));
         _host.Header.PointerPressed += OnHeaderPressed;
         Opened += (_, _) =>
         {

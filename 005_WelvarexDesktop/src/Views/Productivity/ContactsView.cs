@@ -61,7 +61,7 @@ public sealed class ContactsView : Grid
         Children.Add(Ui.Col(Kit.VDivider(), 3));
 
         _empty = new Grid { Background = Palette.PanelBg };
-        Children.Add(Ui.Col(new Grid { Children = { _detailHost = new Border() } }, 4));
+        Children.Add(Ui.Col(new Grid { Children = { (_detailHost = new Border()) } }, 4));
 
         _vm.Changed += () => Ui.Post(Refresh);
         // The loading indicator follows IsLoading directly, without a full Refresh.

@@ -19,8 +19,8 @@ internal static class Kit
     public static KitButton Primary(string text, IconKind icon, Action onClick, string? tip = null)
         => new(text, icon, KitStyle.Primary, onClick, tip);
 
-    public static KitButton Secondary(string text, IconKind icon, Action onClick, string? tip = null)
-        => new(text, icon, KitStyle.Secondary, onClick, tip);
+    public static KitButton Secondary(string text, IconKind icon = IconKind.None, Action? action = null, string? tip = null)
+        => new(text, icon, KitStyle.Secondary, action, tip);
 
     public static KitButton Ghost(string text, IconKind icon, Action onClick, string? tip = null)
         => new(text, icon, KitStyle.Ghost, onClick, tip);
@@ -32,8 +32,9 @@ internal static class Kit
     /// With danger set, the Danger style replaces the Icon style. No text is passed, so the tooltip
     /// is the only label.
     /// </summary>
-    public static KitButton IconButton(IconKind icon, string tooltip, Action onClick, bool compact = true, bool danger = false)
-        => new(null, icon, danger ? KitStyle.Danger : KitStyle.Icon, onClick, tooltip, compact);
+    public static KitButton IconButton(IconKind icon, string tooltip, Action onClick, bool compact = true, bool danger = false,
+        bool tip = false, bool enabled = true)
+        => new(null, icon, danger ? KitStyle.Danger : KitStyle.Icon, onClick, tooltip, compact, tip) { IsEnabled = enabled };
 
     public static TextBlock Label(string text, double size = 12, IBrush? brush = null, FontWeight weight = FontWeight.Normal)
         => new() { Text = text, FontSize = size, Foreground = brush ?? Palette.TextPrimary, FontWeight = weight, VerticalAlignment = VerticalAlignment.Center };

@@ -15,4 +15,4 @@ namespace Welvarex.Desktop.Views.Productivity;
 /// <summary>
 /// Primary is value 0, so default(KitStyle) is Primary.
 /// </summary>
-public enum KitStyle { Primary, Secondary, Ghost, Danger }
+public enum KitStyle { Primary, Secondary, Ghost, Danger, Icon }

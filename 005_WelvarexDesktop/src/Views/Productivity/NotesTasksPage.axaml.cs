@@ -7,9 +7,7 @@ using Avalonia.Media;
 using Welvarex.Core.Entities;
 using Welvarex.Core.Enums;
 using Welvarex.Desktop.Controls;
-using Welvarex.Desktop.Controls.Dialogs;
 using Welvarex.Desktop.ViewModels;
-using Welvarex.Desktop.ViewModels.Productivity;
 using AutoCompleteBox = Avalonia.Controls.AutoCompleteBox;
 
 namespace Welvarex.Desktop.Views.Productivity;
