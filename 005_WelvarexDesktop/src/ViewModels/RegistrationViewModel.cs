@@ -198,7 +198,7 @@ public sealed partial class RegistrationViewModel : IAsyncDisposable
         // above has already cancelled any previous source.
         var cts = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
         _poll = cts;
-        PollAsync(cts.Token);
+        _ = PollAsync(cts.Token);
     }
 
     /// <summary>

@@ -1,0 +1,140 @@
+using Microsoft.Extensions.DependencyInjection;
+using Welvarex.Core.Entities;
+using Welvarex.Core.Enums;
+using Welvarex.Core.Interfaces;
+using Welvarex.Core.ValueObjects;
+using Welvarex.Desktop.Bootstrap;
+using Welvarex.Desktop.ViewModels;
+using Welvarex.Infrastructure;
+using Welvarex.Infrastructure.Database;
+using Welvarex.Infrastructure.Repositories;
+
+namespace Welvarex.Tests.Desktop;
+
+/// <summary>The view-model rules the shell's jobs rest on, through the container the program builds.</summary>
+public sealed class ViewModelTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("welvarex-vm-").FullName;
+
+    public ViewModelTests() => Environment.SetEnvironmentVariable("WELVAREX_DISABLE_UPDATES", "1");
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
+    }
+
+    /// <summary>Takes the server side of flag changes, so read and star need no mail server.</summary>
+    private sealed class RecordedFlags : IMailActionService
+    {
+        public List<(MessageFlags Flag, bool Set, int Count)> Calls { get; } = [];
+        public Task SetFlagAsync(IReadOnlyCollection<Guid> ids, MessageFlags flag, bool set, CancellationToken ct)
+        { Calls.Add((flag, set, ids.Count)); return Task.CompletedTask; }
+        public Task MoveAsync(IReadOnlyCollection<Guid> ids, Guid folderId, CancellationToken ct) => Task.CompletedTask;
+        public Task DeleteAsync(IReadOnlyCollection<Guid> ids, CancellationToken ct) => Task.CompletedTask;
+        public Task MarkAllReadAsync(Guid folderId, CancellationToken ct) => Task.CompletedTask;
+    }
+
+    [Fact]
+    public async Task Read_and_star_undo_per_message_redo_and_drive_command_availability()
+    {
+        var server = new RecordedFlags();
+        var shell = AppBootstrapper.Build(s => s.AddSingleton<IMailActionService>(server), _dir).GetRequiredService<MainWindowViewModel>();
+        bool Enabled(string id) => shell.Commands.Snapshot().Single(c => c.Id == id).IsEnabled;
+        Assert.False(Enabled("edit.undo"));
+        Assert.False(Enabled("compose.reply"));
+        Assert.False(Enabled("tab.close"));
+
+        var read = new Message { Flags = MessageFlags.Seen };
+        var unread = new Message();
+        shell.MessageList.SetSelectedRows([new MessageRowViewModel(read), new MessageRowViewModel(unread)]);
+        await shell.ToggleReadAsync();
+        await shell.ToggleStarAsync(unread);
+        Assert.True(read.IsRead && unread.IsRead && unread.IsStarred);
+        Assert.True(Enabled("edit.undo"));
+        Assert.False(Enabled("edit.redo"));
+
+        await shell.UndoAsync();
+        await shell.UndoAsync();
+        // Undoing "mark as read" gives each message back its own state.
+        Assert.True(read.IsRead);
+        Assert.False(unread.IsRead || unread.IsStarred);
+        Assert.False(Enabled("edit.undo"));
+        Assert.True(Enabled("edit.redo"));
+
+        await shell.RedoAsync();
+        Assert.True(unread.IsRead);
+        await shell.ToggleStarAsync(read);
+        Assert.False(shell.CanRedo);
+        Assert.Equal(
+            [(MessageFlags.Seen, true, 2), (MessageFlags.Flagged, true, 1), (MessageFlags.Flagged, false, 1),
+             (MessageFlags.Seen, true, 1), (MessageFlags.Seen, false, 1), (MessageFlags.Seen, true, 2), (MessageFlags.Flagged, true, 1)],
+            server.Calls);
+    }
+
+    [Fact]
+    public async Task A_message_tab_gets_a_capped_title_and_comes_back_on_the_next_start()
+    {
+        var provider = (ServiceProvider)AppBootstrapper.Build(dataDirectory: _dir);
+        await provider.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);
+        // Nothing listens on port 1, so the body fetch fails at once and the tab keeps its error.
+        var account = new Account { Email = "ann@example.org", ImapHost = "127.0.0.1", ImapPort = 1, SyncEnabled = false };
+        await provider.GetRequiredService<IAccountRepository>().SaveAsync(account, default);
+        var folder = new MailFolder { AccountId = account.Id, FullName = "INBOX", Role = FolderRole.Inbox };
+        await provider.GetRequiredService<IFolderRepository>().SaveAsync(folder, default);
+        var message = new Message { AccountId = account.Id, FolderId = folder.Id, Uid = 1, DateUtc = DateTime.UtcNow,
+            From = new EmailAddress("bob@example.org", "Bob"), Subject = "Quarterly figures for the northern region, final draft" };
+        await provider.GetRequiredService<IMessageRepository>().SaveAsync(message, default);
+
+        var shell = provider.GetRequiredService<MainWindowViewModel>();
+        await shell.InitializeAsync();
+        await shell.OpenMessageTabAsync(message);
+        Assert.Equal(message.Id, shell.ActiveTab.MessageId);
+        Assert.Equal("Quarterly figures for the northern regi…", shell.ActiveTab.Title);
+        // The open tabs are written in the background.
+        var settings = provider.GetRequiredService<ISettingsStore>();
+        for (var i = 0; i < 100 && (await settings.GetAsync("ui.tabs.v1"))?.Contains(message.Id.ToString()) != true; i++)
+            await Task.Delay(50);
+        await shell.ShutdownAsync();
+        shell.Dispose();
+        await provider.DisposeAsync();
+
+        await using var next = (ServiceProvider)AppBootstrapper.Build(dataDirectory: _dir);
+        var restored = next.GetRequiredService<MainWindowViewModel>();
+        await restored.InitializeAsync();
+        Assert.Contains(restored.Tabs, t => t.IsMessage && t.MessageId == message.Id);
+        await restored.ShutdownAsync();
+        restored.Dispose();
+    }
+
+    [Fact]
+    public async Task A_note_is_created_edited_trashed_and_restored_through_the_note_repository()
+    {
+        var factory = new SqliteConnectionFactory(new AppPaths(_dir));
+        await new DatabaseInitializer(factory).InitializeAsync(default);
+        var notes = new NotesViewModel(new NoteRepository(factory));
+        await notes.LoadAsync();
+
+        await notes.NewAsync();
+        notes.Title = "Groceries";
+        notes.Body = "- [ ] milk";
+        await notes.SaveAsync();
+        Assert.StartsWith("Saved ", notes.Status);
+        var note = Assert.Single(notes.Items);
+
+        notes.Body = "- [x] milk";
+        await notes.FlushAsync();
+        await notes.DeleteAsync();
+        Assert.False(notes.HasOpenNote);
+        Assert.Equal((0, 1), (notes.AllCount, notes.TrashCount));
+
+        notes.Scope = NoteScope.Trash;
+        notes.Selected = Assert.Single(notes.Items);
+        await notes.RestoreAsync();
+
+        var reread = new NotesViewModel(new NoteRepository(factory));
+        await reread.LoadAsync();
+        var stored = Assert.Single(reread.Items);
+        Assert.Equal((note.Id, "Groceries", "- [x] milk", (DateTime?)null), (stored.Id, stored.Title, stored.Body, stored.DeletedUtc));
+    }
+}
