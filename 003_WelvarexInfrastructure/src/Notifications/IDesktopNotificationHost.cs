@@ -28,7 +28,7 @@ public interface IDesktopNotificationHost : IMailNotificationSink
     /// </summary>
     Task DismissAsync(string notificationId, CancellationToken cancellationToken = default);
 
-    Task TestSoundAsync(string path, int volume, CancellationToken cancellationToken = default);
+    Task TestSoundAsync(string? path, int volume, CancellationToken cancellationToken = default);
 
     Task ShutdownHostAsync(CancellationToken cancellationToken = default);
 }
