@@ -21,8 +21,9 @@ public sealed class HoverRow : Border
     public HoverRow()
     {
         Cursor = new Cursor(StandardCursorType.Hand);
-        // A transparent background makes the whole row hit-testable, not just its content.
-        Background = Brushes.Transparent;
+        // The app styles give the row its transparent background (so the whole row is
+        // hit-testable) and the hover and selected fills; a local Background here would outrank
+        // those styles and hide the selection.
     }
 
     public bool IsSelected
