@@ -26,6 +26,8 @@ public sealed partial class CalendarView
         var startTime = Kit.TimeBox(start.TimeOfDay);
         var endDate = Kit.DatePicker(lastDay);
         var endTime = Kit.TimeBox(end.TimeOfDay);
+        // Fluent's picker asks for more width than half the dialog; it fits its column instead.
+        startTime.MinWidth = endTime.MinWidth = 0;
         var location = Kit.Input("Location", e.Location);
         var calendars = _vm.Calendars.ToList();
         var calendarPick = Kit.Dropdown(calendars, c => c.Name, Math.Max(0, calendars.FindIndex(c => c.Id == e.CalendarId)));

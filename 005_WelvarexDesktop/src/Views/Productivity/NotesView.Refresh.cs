@@ -47,6 +47,8 @@ public sealed partial class NotesView
         // The chrome is rebuilt only when something it shows changed, so typing never rebuilds the
         // toolbar under the caret.
         var current = _vm.Current;
+        // Another note opens for editing, not in the reading mode the last one was left in.
+        if (_vm.HasOpenNote && !_chromeKey.StartsWith(current.Id + ":", StringComparison.Ordinal)) _reading = false;
         var key = !_vm.HasOpenNote ? "none"
             : $"{current.Id}:{_vm.IsCurrentNew}:{current.IsFavorite}:{current.IsArchived}:{current.DeletedUtc is null}:{current.Folder}:{_reading}:"
               + string.Join('|', _vm.Folders.Select(f => f.Name));

@@ -28,6 +28,8 @@ public sealed partial class TasksView
         var notes = Kit.Input("Notes", item.Notes, multiline: true);
         var date = Kit.DatePicker(due?.Date);
         var time = Kit.TimeBox(item.HasDueTime ? due?.TimeOfDay : null);
+        // Fluent's picker asks for more width than half the dialog; it fits its column instead.
+        time.MinWidth = 0;
         var list = Kit.Input("No list", item.ListName);
         var priority = Kit.Dropdown(PriorityNames, s => s, (int)item.Priority);
         var reminder = Kit.Dropdown(TaskDates.ReminderChoices, TaskDates.ReminderText,
