@@ -3,6 +3,7 @@ using Welvarex.Core.Entities;
 using Welvarex.Core.Enums;
 using Welvarex.Core.Interfaces;
 using Welvarex.Core.ValueObjects;
+using Welvarex.Application.Services;
 using Welvarex.Desktop.Bootstrap;
 using Welvarex.Desktop.ViewModels;
 using Welvarex.Infrastructure;
@@ -136,5 +137,35 @@ public sealed class ViewModelTests : IDisposable
         await reread.LoadAsync();
         var stored = Assert.Single(reread.Items);
         Assert.Equal((note.Id, "Groceries", "- [x] milk", (DateTime?)null), (stored.Id, stored.Title, stored.Body, stored.DeletedUtc));
+    }
+
+    [Fact]
+    public async Task A_finished_weekly_task_comes_back_a_week_later_and_reminders_fire_once_in_their_window()
+    {
+        var factory = new SqliteConnectionFactory(new AppPaths(_dir));
+        await new DatabaseInitializer(factory).InitializeAsync(default);
+        var repository = new TaskRepository(factory);
+        var calendar = new CalendarRepository(factory);
+        var tasks = new TasksViewModel(repository);
+        var task = new TaskItem { Title = "Water plants", DueUtc = TaskDates.ToUtc(DateTime.Today, TimeSpan.FromHours(10)),
+            HasDueTime = true, Recurrence = Recurrence.Weekly, ReminderMinutes = 15 };
+        await tasks.SaveNewAsync(task);
+
+        await tasks.CompleteAsync(task, true);
+        var next = Assert.Single(await repository.ListAsync(false, default));
+        Assert.Equal(DateTime.Today.AddDays(7).AddHours(10), next.DueUtc!.Value.ToLocalTime());
+
+        // An event just after midnight reminds the evening before.
+        var midnight = DateTime.Today.AddDays(8);
+        var personal = new CalendarInfo { Name = "Personal" };
+        await calendar.SaveCalendarAsync(personal, default);
+        await calendar.SaveEventAsync(new CalendarEvent { CalendarId = personal.Id, Title = "Flight", StartUtc = CalendarViewModel.ToUtc(midnight.AddMinutes(10)),
+            EndUtc = CalendarViewModel.ToUtc(midnight.AddHours(2)), ReminderMinutes = 30 }, default);
+        var pump = new ReminderPump(repository, calendar, new ToastService(new EventBus()));
+        var morning = DateTime.Today.AddDays(7).AddHours(9);
+        Assert.Equal("Task reminder", Assert.Single(await pump.DueAsync(morning.AddMinutes(40), morning.AddMinutes(50))).Title);
+        Assert.Empty(await pump.DueAsync(morning.AddMinutes(40), morning.AddMinutes(50)));
+        Assert.Empty(await pump.DueAsync(morning.AddMinutes(45), morning.AddMinutes(60)));
+        Assert.Equal("Event reminder", Assert.Single(await pump.DueAsync(midnight.AddMinutes(-30), midnight.AddMinutes(-15))).Title);
     }
 }
