@@ -1,0 +1,44 @@
+#!/usr/bin/env bash
+# Stand-in for the FMPX server (the vendor's own server, which can't be had): makes a self-signed
+# certificate for localhost with openssl, puts it into the system trust store, builds the server of
+# this folder and starts it in the background. `start.sh stop` stops it.
+# Environment: WELVAREX_FMPX_PORT (default 8443), WELVAREX_FMPX_ROOT (default /tmp/welvarex-fmpx:
+# certificate, log, the running copy, and the control file "paid" that only tests write: a login
+# listed there has an active subscription, an order or registration id listed there is paid).
+set -euo pipefail
+here="$(cd "$(dirname "$0")" && pwd)"
+root="${WELVAREX_FMPX_ROOT:-/tmp/welvarex-fmpx}"
+port="${WELVAREX_FMPX_PORT:-8443}"
+
+stop() {
+  [ -f "$root/server.pid" ] && kill "$(cat "$root/server.pid")" 2>/dev/null || true
+  rm -f "$root/server.pid"
+}
+if [ "${1:-}" = stop ]; then stop; exit 0; fi
+stop
+mkdir -p "$root" /usr/local/share/ca-certificates
+rm -f "$root/paid"
+
+if [ ! -s "$root/cert.pem" ] || [ ! -s "$root/key.pem" ]; then
+  openssl req -x509 -newkey ec -pkeyopt ec_paramgen_curve:prime256v1 -nodes -days 3650 \
+    -subj "/CN=localhost" -addext "subjectAltName=DNS:localhost,IP:127.0.0.1,IP:::1" \
+    -keyout "$root/key.pem" -out "$root/cert.pem" 2>/dev/null
+fi
+if ! cmp -s "$root/cert.pem" /usr/local/share/ca-certificates/welvarex-fmpx-localhost.crt; then
+  cp "$root/cert.pem" /usr/local/share/ca-certificates/welvarex-fmpx-localhost.crt
+  update-ca-certificates >/dev/null 2>&1
+fi
+
+# Runs from a copy, so a later build of the solution never rewrites the files of the running server.
+dotnet build "$here/FmpxServer.csproj" -v quiet -nologo > "$root/build.log" || { cat "$root/build.log"; exit 1; }
+rm -rf "$root/run" && cp -r "$here/bin/Debug/net10.0" "$root/run"
+WELVAREX_FMPX_PORT="$port" WELVAREX_FMPX_ROOT="$root" \
+  nohup dotnet "$root/run/FmpxServer.dll" "$here/users.json" > "$root/server.log" 2>&1 &
+echo $! > "$root/server.pid"
+for _ in $(seq 100); do
+  (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break
+  sleep 0.2
+done
+kill -0 "$(cat "$root/server.pid")" 2>/dev/null || { cat "$root/server.log"; exit 1; }
+echo "FMPX stand-in on localhost:$port (TLS, certificate in the system trust store); log $root/server.log"
+echo "users: carol@, dave@, erin@, frank@welvarex.test (password: secret)"
