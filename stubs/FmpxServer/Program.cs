@@ -6,10 +6,8 @@
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using FmpxStandIn;
-using Welvarex.Infrastructure.Fmpx;
 
 var port = int.TryParse(Environment.GetEnvironmentVariable("WELVAREX_FMPX_PORT"), out var p) ? p : 8443;
 var root = Environment.GetEnvironmentVariable("WELVAREX_FMPX_ROOT") is { Length: > 0 } r ? r : "/tmp/welvarex-fmpx";
@@ -53,9 +51,11 @@ async Task ServeAsync(TcpClient tcp)
             await tls.AuthenticateAsServerAsync(certificate);
             await server.ServeAsync(tls, ((IPEndPoint)tcp.Client.RemoteEndPoint!).Address.ToString());
         }
-        catch (Exception e) when (e is IOException or AuthenticationException or FmpxProtocolException)
+        catch (Exception e)
         {
-            Console.WriteLine($"connection ended: {e.Message}");
+            // A dropped link, a failed TLS handshake, a frame that breaks the layout or a stand-in bug:
+            // only this connection ends.
+            Console.WriteLine($"connection ended: {e.GetType().Name}: {e.Message}");
         }
     }
 }
