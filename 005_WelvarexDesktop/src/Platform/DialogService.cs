@@ -39,11 +39,11 @@ public sealed class DialogService : IDialogService
 
     /// <summary>Shows a window modally over the owner; without one it is shown on its own and
     /// its result is lost.</summary>
-    private static async Task<TResult?> ShowModalAsync<TResult>(Window window)
+    private static async Task<TResult?> ShowModalAsync<TResult>(Window window, Window? owner = null)
     {
-        if (Owner is { IsVisible: true } owner)
+        if ((owner ?? Owner) is { IsVisible: true } shown)
         {
-            return await window.ShowDialog<TResult?>(owner);
+            return await window.ShowDialog<TResult?>(shown);
         }
 
         var closed = new TaskCompletionSource();
@@ -91,15 +91,19 @@ public sealed class DialogService : IDialogService
 
     public void OpenAccountWizard(string? email = null) => _ = OpenAccountWizardAsync(email);
 
-    /// <summary>The type picker first; the wizard opens for the chosen kind.</summary>
+    /// <summary>
+    /// The type picker first; the wizard opens for the chosen kind over the same window (once the
+    /// picker has closed, no window may be active yet).
+    /// </summary>
     private async Task OpenAccountWizardAsync(string? email)
     {
-        var kind = await AccountTypeWindow.ShowAsync(Owner);
+        var owner = Owner;
+        var kind = await AccountTypeWindow.ShowAsync(owner);
         if (kind is null) return;
         var vm = Get<AccountWizardViewModel>();
         vm.Kind = kind.Value;
         if (!string.IsNullOrWhiteSpace(email)) vm.Email = email;
-        await ShowModalAsync<bool>(new AccountWizardView(vm, this));
+        await ShowModalAsync<bool>(new AccountWizardView(vm, this), owner);
     }
 
     public void OpenSettings(string? page = null)

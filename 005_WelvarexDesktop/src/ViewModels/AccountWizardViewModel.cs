@@ -97,7 +97,7 @@ public sealed partial class AccountWizardViewModel : ObservableObject
         if (e.PropertyName is nameof(Kind) or nameof(Email) or nameof(Password) or nameof(UserName)
             or nameof(ImapHost) or nameof(ImapPort) or nameof(ImapSecurity) or nameof(SmtpHost)
             or nameof(SmtpPort) or nameof(SmtpSecurity) or nameof(FmpxHost) or nameof(FmpxPort)
-            && (_report is not null || Steps.Count > 0))
+            && (_report is not null || Steps.Count > 0 || HasError))
         {
             _report = null;
             Steps.Clear();
@@ -329,7 +329,7 @@ public sealed partial class AccountWizardViewModel : ObservableObject
                 ? "The file has no login:password lines."
                 : $"{ImportAdded} of {ImportTotal} accounts added."
                   + (ImportFailed > 0 ? $" {ImportFailed} could not be added; see the list above." : string.Empty)
-                  + (ImportSkipped > 0 ? $" {ImportSkipped} were already added." : string.Empty);
+                  + (ImportSkipped > 0 ? $" Already added before: {ImportSkipped}." : string.Empty);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -1,0 +1,71 @@
+using Microsoft.Extensions.DependencyInjection;
+using Welvarex.Application.UseCases.Accounts;
+using Welvarex.Core.Enums;
+using Welvarex.Core.Interfaces;
+using Welvarex.Desktop.Bootstrap;
+using Welvarex.Desktop.Updates;
+using Welvarex.Desktop.ViewModels;
+using Welvarex.Desktop.Views;
+using Welvarex.Tests.Mail;
+
+namespace Welvarex.Tests.Desktop;
+
+/// <summary>The program's start, its account wizard and the update check, through the container the program builds.</summary>
+public sealed class StartTests
+{
+    private static ServiceProvider Build()
+    {
+        Environment.SetEnvironmentVariable("WELVAREX_DISABLE_UPDATES", "1");
+        return (ServiceProvider)AppBootstrapper.Build(dataDirectory: Directory.CreateTempSubdirectory("welvarex-start-").FullName);
+    }
+
+    [Fact]
+    public async Task Fresh_data_folder_starts_on_the_welcome_page()
+    {
+        await using var services = Build();
+        var shell = services.GetRequiredService<MainWindowViewModel>();
+
+        await shell.InitializeAsync();
+
+        Assert.True(shell.IsInitialized);
+        Assert.True(shell.ShowWelcome);
+        Assert.False(shell.ShowWorkspace);
+        await shell.ShutdownAsync();
+    }
+
+    /// <summary>Against the mail stand-ins: Add tests first and saves; an import skips known addresses and bad lines.</summary>
+    [Fact]
+    public async Task Wizard_adds_a_tested_account_and_import_skips_known_and_bad_lines()
+    {
+        await using var services = Build();
+        await services.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);
+        var wizard = services.GetRequiredService<AccountWizardViewModel>();
+        wizard.Kind = NewAccountKind.Imap;
+        wizard.ManualServers = true;
+        (wizard.Email, wizard.Password) = ("alice@example.test", MailFixture.Password);
+        (wizard.ImapHost, wizard.ImapPort, wizard.ImapSecurity) = (MailFixture.Host, MailFixture.ImapPort, ConnectionSecurity.None);
+        (wizard.SmtpHost, wizard.SmtpPort, wizard.SmtpSecurity) = (MailFixture.Host, MailFixture.SmtpPort, ConnectionSecurity.None);
+
+        Assert.True(await wizard.AddAsync(), wizard.Status);
+        Assert.Contains(wizard.Steps, s => s.Step == ConnectionTestStep.ImapAuthentication && s.State == StepState.Success);
+
+        var file = Path.GetTempFileName();
+        await File.WriteAllLinesAsync(file, ["alice@example.test:secret", "no separator", "bob@example.test:wrong"]);
+        await wizard.ImportAsync(file);
+
+        Assert.Equal((0, 1, 1, 2), (wizard.ImportAdded, wizard.ImportFailed, wizard.ImportSkipped, wizard.ImportTotal));
+        Assert.Contains("Line 2: ignored (expected login:password)", wizard.ImportResults);
+        Assert.Single(await services.GetRequiredService<ListAccountsUseCase>().ExecuteAsync());
+    }
+
+    [Fact]
+    public async Task Unreachable_update_feed_ends_the_check_as_failed()
+    {
+        var update = new UpdateViewModel(new UpdateService(null, $"http://127.0.0.1:{MailFixture.ClosedPort()}/info.json"), null!);
+
+        Assert.False(await update.CheckAsync());
+
+        Assert.Equal(UpdateState.Failed, update.State);
+        Assert.False(update.IsBusy);
+    }
+}
