@@ -74,5 +74,5 @@ public enum ConnectionTestStep
     WelvarexConnect = FmpxConnect,
     WelvarexHandshake = FmpxHandshake,
     Connecting = FmpxConnect,
-    Authenticating = FmpxAuthentication
+    Authenticating = FmpxHandshake
 }
