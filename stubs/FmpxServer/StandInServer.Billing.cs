@@ -15,7 +15,6 @@ sealed partial class StandInServer
     ];
     private const long DomainRenewPrice = 1500;
     private readonly Dictionary<string, Order> _orders = new();
-    private readonly DateTimeOffset _domainExpiry = DateTimeOffset.UtcNow.AddDays(365);
 
     /// <summary>Whether a test listed this login or order id in the control file.</summary>
     private bool Paid(string key) =>
@@ -62,9 +61,11 @@ sealed partial class StandInServer
                 KnownOrder(user, FmpxExtMessages.DecodeQueueRequestId(body));
                 throw new Refusal(FmpxErrorCode.Conflict, "no_active_subscription");
             case FmpxOpcode.DomainInfoGet:
-                var days = (int)(_domainExpiry - DateTimeOffset.UtcNow).TotalDays;
-                return FmpxExtMessages.EncodeDomainInfo(session.Ctx, new FmpxDomainInfo(session.Ctx, user.Domain, true, FmpxDomainState.Active,
-                    _domainExpiry.ToUnixTimeSeconds(), days, false, true, DomainRenewPrice, "EUR", 1, false, ""));
+                // Within 30 days of the end the term is expiring; past it, expired (and still renewable).
+                var days = (int)Math.Floor((user.DomainExpiry - DateTimeOffset.UtcNow).TotalDays);
+                var domainState = days < 0 ? FmpxDomainState.Expired : days <= 30 ? FmpxDomainState.ExpiringSoon : FmpxDomainState.Active;
+                return FmpxExtMessages.EncodeDomainInfo(session.Ctx, new FmpxDomainInfo(session.Ctx, user.Domain, true, domainState,
+                    user.DomainExpiry.ToUnixTimeSeconds(), days, days < 0, true, DomainRenewPrice, "EUR", 1, false, ""));
             case FmpxOpcode.DomainRenewCreate:
                 var renewal = OrderFor(user, "domain", "domain", FmpxExtMessages.DecodeDomainRenewRequest(body), DomainRenewPrice);
                 return FmpxExtMessages.EncodeDomainRenewSession(session.Ctx, new FmpxDomainRenewSession(renewal.Id, user.Domain,

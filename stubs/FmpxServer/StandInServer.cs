@@ -34,6 +34,8 @@ sealed partial class StandInServer
         foreach (var s in seed.Users)
         {
             var user = AddUser(s.Login, s.Password, s.RecoveryEmail ?? "");
+            if (s.DomainDaysLeft is { } days)
+                user.DomainExpiry = DateTimeOffset.UtcNow.AddDays(days).AddHours(1);
             foreach (var m in s.Inbox ?? [])
                 Deliver(user, "INBOX", m.From, [user.Login], [], m.Subject, m.Text, "",
                     (m.Attachments ?? []).Select(a => (a.Name, a.Type, Encoding.UTF8.GetBytes(a.Text))).ToList(), []);

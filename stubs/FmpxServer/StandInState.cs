@@ -13,6 +13,8 @@ sealed class User(string login, ulong id)
 
     public string Password = "";
     public string RecoveryEmail = "";
+    /// <summary>When the domain's term ends, as this user's domain reports it (users.json "domainDaysLeft").</summary>
+    public DateTimeOffset DomainExpiry = DateTimeOffset.UtcNow.AddDays(365);
     public bool RecoveryVerified;
     public byte[]? Totp;
     public byte[]? PendingTotp;
@@ -111,6 +113,6 @@ sealed record Order(string Id, User User, string Kind, string Plan, string Crid,
 sealed record Registration(string Id, string Address, string Password, string PersonalEmail, FmpxRegisterPlan Plan, long ExpiresUnix);
 
 sealed record SeedFile(string[] Domains, SeedUser[] Users);
-sealed record SeedUser(string Login, string Password, string? RecoveryEmail, SeedMail[]? Inbox);
+sealed record SeedUser(string Login, string Password, string? RecoveryEmail, SeedMail[]? Inbox, int? DomainDaysLeft);
 sealed record SeedMail(string From, string Subject, string Text, SeedAttachment[]? Attachments);
 sealed record SeedAttachment(string Name, string Type, string Text);

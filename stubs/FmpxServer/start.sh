@@ -24,8 +24,10 @@ if [ ! -s "$root/cert.pem" ] || [ ! -s "$root/key.pem" ]; then
     -subj "/CN=localhost" -addext "subjectAltName=DNS:localhost,IP:127.0.0.1,IP:::1" \
     -keyout "$root/key.pem" -out "$root/cert.pem" 2>/dev/null
 fi
-if ! cmp -s "$root/cert.pem" /usr/local/share/ca-certificates/welvarex-fmpx-localhost.crt; then
-  cp "$root/cert.pem" /usr/local/share/ca-certificates/welvarex-fmpx-localhost.crt
+# One trusted file per root, so stand-ins with other roots (side by side) keep their certificates trusted.
+trusted="/usr/local/share/ca-certificates/welvarex-fmpx-$(printf %s "$root" | md5sum | cut -c1-8).crt"
+if ! cmp -s "$root/cert.pem" "$trusted"; then
+  cp "$root/cert.pem" "$trusted"
   update-ca-certificates >/dev/null 2>&1
 fi
 

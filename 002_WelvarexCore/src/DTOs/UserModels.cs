@@ -12,9 +12,11 @@ public enum DomainState
     Active,
     ExpiringSoon,
     Expired,
-    PendingDelete,
-    PendingRedemption,
-    Soon = ExpiringSoon
+    Soon = ExpiringSoon,
+    /// <summary>The term runs out and the domain goes unless renewed: what the server calls expiring soon.</summary>
+    PendingDelete = ExpiringSoon,
+    /// <summary>Past its term, to be reinstated by a renewal: what the server calls expired.</summary>
+    PendingRedemption = Expired
 }
 
 public enum PaymentStage
