@@ -37,6 +37,8 @@ public sealed class App : Avalonia.Application
             services.GetRequiredService<NotificationCoordinator>();
             var actions = services.GetRequiredService<NotificationActionHandler>();
             services.GetService<AccountSessionEndedHandler>();
+            // Forwards sign-in approval pushes to the event bus, which opens the approval window.
+            services.GetRequiredService<Welvarex.Core.Interfaces.ILoginApprovalService>();
 
             var shell = services.GetRequiredService<MainWindowViewModel>();
             var window = new MainWindow(shell);

@@ -26,8 +26,6 @@ public sealed partial class FmpxSyncService
             {
                 await SynchronizeAccountAsync(accountId, ct).ConfigureAwait(false);
                 connectedSince ??= _clock.UtcNow;
-                // As the IMAP IDLE loop does once it listens: the account now waits for pushes.
-                _events.Publish(new ConnectionStatusEvent(accountId, ConnectionStatus.Connected, "push"));
                 await wake.WaitAsync(SafetyPoll, ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)

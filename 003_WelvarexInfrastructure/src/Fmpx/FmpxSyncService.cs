@@ -99,6 +99,8 @@ public sealed partial class FmpxSyncService : IImapSyncService
             _events.Publish(new ConnectionStatusEvent(accountId, ConnectionStatus.Authenticating));
 
             var loaded = await SyncCoreAsync(account, client, cancellationToken).ConfigureAwait(false);
+            // As the IMAP sync does once connected; otherwise the account stays "Authenticating" (shown Offline).
+            _events.Publish(new ConnectionStatusEvent(accountId, ConnectionStatus.Connected));
 
             // This is reached only when the run completed, so a failed run keeps the previous
             // time.
