@@ -32,7 +32,11 @@ public sealed class App : Avalonia.Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            var services = AppBootstrapper.Build();
+            // Infrastructure joins the notification host on Windows only; WELVAREX_NOTIFICATION_HOST=1
+            // joins it elsewhere too (the host then starts from the application's folder).
+            var services = AppBootstrapper.Build(Environment.GetEnvironmentVariable("WELVAREX_NOTIFICATION_HOST") == "1"
+                ? AppBootstrapper.UseNotificationHost
+                : null);
             // Nothing depends on these singletons; resolving them makes their subscriptions live.
             services.GetRequiredService<NotificationCoordinator>();
             var actions = services.GetRequiredService<NotificationActionHandler>();

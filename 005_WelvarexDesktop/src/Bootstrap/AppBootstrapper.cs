@@ -4,7 +4,9 @@ using Welvarex.Desktop.Platform;
 using Welvarex.Desktop.Themes;
 using Welvarex.Desktop.Updates;
 using Welvarex.Desktop.ViewModels;
+using Welvarex.Core.Interfaces;
 using Welvarex.Infrastructure;
+using Welvarex.Infrastructure.Notifications;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Welvarex.Desktop.Bootstrap;
@@ -50,8 +52,9 @@ public static class AppBootstrapper
         services.AddSingleton<CalendarViewModel>();
         services.AddSingleton<ReminderPump>();
         // Built through a factory, so the container never resolves UpdateService's own constructor
-        // parameters. Both arguments are passed as null.
-        services.AddSingleton<UpdateService>(_ => new UpdateService(null, null));
+        // parameters. The client is its own; the feed address is UpdateService.InfoAddress unless
+        // WELVAREX_UPDATE_FEED names another (for example a local feed, see stubs/updates).
+        services.AddSingleton<UpdateService>(_ => new UpdateService(null, Environment.GetEnvironmentVariable("WELVAREX_UPDATE_FEED") is { Length: > 0 } feed ? feed : null));
         services.AddSingleton<UpdateViewModel>();
         services.AddSingleton<DomainViewModel>();
         services.AddSingleton<MessageExportService>();
@@ -77,5 +80,20 @@ public static class AppBootstrapper
         overrides?.Invoke(services);
 
         return services.BuildServiceProvider();
+    }
+
+    /// <summary>
+    /// Joins the notification host as Infrastructure does on Windows: the launcher starts the host
+    /// beside the application and the pipe client carries toasts and actions. Passed as (part of)
+    /// the overrides where Infrastructure registers the null host.
+    /// </summary>
+    public static void UseNotificationHost(IServiceCollection services)
+    {
+        services.AddSingleton<IAutostart, RegistryAutostart>();
+        services.AddSingleton<HostLauncher>();
+        services.AddSingleton<IHostLauncher>(sp => sp.GetRequiredService<HostLauncher>());
+        services.AddSingleton<NotificationHostClient>();
+        services.AddSingleton<IDesktopNotificationHost>(sp => sp.GetRequiredService<NotificationHostClient>());
+        services.AddSingleton<INotificationService>(sp => sp.GetRequiredService<NotificationHostClient>());
     }
 }

@@ -703,6 +703,8 @@ public sealed class SettingsWindow : BaseModalWindow
     {
         var section = new StackPanel { Spacing = 8, Margin = new Thickness(0, 14, 0, 0) };
         var status = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap, Foreground = Palette.TextSecondary };
+        // The offered release's notes, under the offer (the section is the only place an offer is shown).
+        var notes = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap, Foreground = Palette.TextSecondary };
         // The range is 0 to 1, so Progress is read as a fraction: 0.25 fills a quarter.
         var bar = new ProgressBar { Minimum = 0, Maximum = 1, Height = 6 };
         var check = ToolButton.Labeled(IconKind.Sync, "Check for updates", () => _ = update.CheckAsync(manual: true), ButtonVariant.Outline);
@@ -719,6 +721,8 @@ public sealed class SettingsWindow : BaseModalWindow
             bar.Value = update.Progress;
             check.IsEnabled = !update.IsBusy;
             install.IsVisible = update.State == UpdateState.Available;
+            notes.Text = update.Update?.Notes;
+            notes.IsVisible = install.IsVisible && !string.IsNullOrEmpty(notes.Text);
         }
 
         // PropertyChanged may arrive off the UI thread. Refresh is posted so the controls are only
@@ -726,6 +730,7 @@ public sealed class SettingsWindow : BaseModalWindow
         update.PropertyChanged += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(Refresh);
         section.Children.Add(Heading("Updates"));
         section.Children.Add(status);
+        section.Children.Add(notes);
         section.Children.Add(bar);
         section.Children.Add(new StackPanel
         {
