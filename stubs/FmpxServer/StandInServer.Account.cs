@@ -9,7 +9,8 @@ namespace FmpxStandIn;
 
 sealed partial class StandInServer
 {
-    private static readonly FmpxRegisterPlan[] RegisterPlans = [new("basic", 300, "EUR", "month"), new("plus", 3000, "EUR", "year")];
+    // The client's plan names: "basic" is paid once, "premium" monthly.
+    private static readonly FmpxRegisterPlan[] RegisterPlans = [new("basic", 300, "EUR", "once"), new("premium", 499, "EUR", "monthly")];
     private readonly List<Approval> _approvals = [];
     private readonly Dictionary<string, Registration> _registrations = new();
     private uint _lastApproval;

@@ -173,6 +173,8 @@ public sealed class SecurityWindow : BaseModalWindow
 		column.Children.Add(Info("Two-factor authentication", _vm.TwoFactor is null ? "Loading…" : _vm.TwoFactor.Enabled ? "Two-factor authentication is on" : "Off"));
 		column.Children.Add(Info("Second e-mail", _vm.RecoveryEmail is null ? "Loading…" : _vm.RecoveryEmail.HasEmail ? _vm.RecoveryEmail.MaskedEmail : "Off"));
 		column.Children.Add(Text("Use the tabs on the left to change the password, set up two-factor authentication or add a second e-mail."));
+		// LoadAsync reports its failure (such as a session that has to sign in again) under the empty section.
+		column.Children.Add(Notice(string.Empty));
 		return Kit.Card(column);
 	}
 
