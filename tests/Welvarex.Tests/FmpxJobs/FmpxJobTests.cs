@@ -146,6 +146,23 @@ public sealed class FmpxJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task An_expiring_domain_needs_attention_and_its_renewal_only_awaits_payment()
+    {
+        var device = await DeviceAsync();
+        // dave's domain term ends in 12 days (stand-in users.json).
+        var account = await AddAccountAsync(device, "dave@welvarex.test");
+        var domains = device.GetRequiredService<IDomainService>();
+
+        var status = await domains.GetStatusAsync(account.Id);
+        var order = await domains.BeginRenewalAsync(account.Id, "domain-renew-test");
+        var progress = await domains.CheckPaymentAsync(account.Id, order.Order.OrderId);
+
+        Assert.Equal(DomainState.ExpiringSoon, status.State);
+        Assert.True(status.NeedsAttention && status.CanRenew);
+        Assert.Equal(PaymentStage.Awaiting, progress.Stage);
+    }
+
+    [Fact]
     public async Task Two_factor_is_enabled_with_a_code_from_the_secret_and_then_asked_at_sign_in()
     {
         var device = await DeviceAsync();
