@@ -196,14 +196,9 @@ public sealed partial class ContactsViewModel : ObservableObject
         _filling = true;
         Selected = null;
         _filling = false;
-        Edit(new Contact(), isNew: true, editing: true);
-
         // A contact started under a group filter gets that group, so it matches the filter after
-        // saving.
-        if (Filter == ContactFilter.Group)
-        {
-            Group = FilterGroup;
-        }
+        // saving. It is set before Edit, whose Changed builds the editor from these fields.
+        Edit(new Contact { Group = Filter == ContactFilter.Group ? FilterGroup : string.Empty }, isNew: true, editing: true);
     }
 
     /// <summary>Edits the selected contact.</summary>

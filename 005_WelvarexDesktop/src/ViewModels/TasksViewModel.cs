@@ -248,7 +248,9 @@ public sealed partial class TasksViewModel : ObservableObject
         Selection.Clear();
         await LoadAsync();
     }
-    public Task BulkCompleteAsync() => BulkAsync(t => { t.IsDone = true; return _repository.SaveAsync(t); });
+    // Goes through CompleteAsync, as the board's Done column does, so a recurring task gets its
+    // next occurrence; a task already done is left alone.
+    public Task BulkCompleteAsync() => BulkAsync(t => t.IsDone ? Task.CompletedTask : CompleteAsync(t, true));
     public Task BulkDeleteAsync() => BulkAsync(t => _repository.DeleteAsync(t.Id));
     public Task BulkPriorityAsync(TaskPriority priority) => BulkAsync(t => { t.Priority = priority; return _repository.SaveAsync(t); });
 

@@ -50,7 +50,9 @@ public sealed partial class CalendarView : Grid
         var header = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), Margin = new Thickness(20, 14, 20, 10) };
         header.Children.Add(_toolbar);
         header.Children.Add(Ui.Col(BuildRightBar(), 2));
-        right.Children.Add(header);
+        // Held in a viewer (no bar) so a week or day title wider than the page is cut at its edge;
+        // otherwise its width would widen the column below and push the grid past the window.
+        right.Children.Add(new ScrollViewer { Content = header, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled });
         right.Children.Add(Ui.Row(_loading));
         right.Children.Add(Ui.Row(_content, 2));
         Children.Add(Ui.Col(right, 2));

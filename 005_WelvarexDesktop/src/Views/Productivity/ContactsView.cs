@@ -73,18 +73,23 @@ public sealed class ContactsView : Grid
 
     private void BuildSidebar()
     {
-        _sidebar.Children.Clear();
-        var newContact = Kit.Primary("New contact", IconKind.Plus, () => _vm.New());
-        newContact.HorizontalAlignment = HorizontalAlignment.Stretch;
-        newContact.HorizontalContentAlignment = HorizontalAlignment.Center;
-        _sidebar.Children.Add(newContact);
-        var search = Kit.Search("Search contacts");
-        search.Margin = new Thickness(0, 10, 0, 6);
-        search.Text = _vm.Search;
-        // Writes back only on a real difference, so the view model is not set again with the value
-        // it already holds.
-        search.Input.TextChanged += (_, _) => { if (_vm.Search != search.Text) _vm.Search = search.Text; };
-        _sidebar.Children.Add(search);
+        // The button and the search box are made once and kept: a box made anew on each change
+        // would lose the focus after the first letter typed.
+        if (_sidebar.Children.Count > 2) _sidebar.Children.RemoveRange(2, _sidebar.Children.Count - 2);
+        if (_sidebar.Children.Count == 0)
+        {
+            var newContact = Kit.Primary("New contact", IconKind.Plus, () => _vm.New());
+            newContact.HorizontalAlignment = HorizontalAlignment.Stretch;
+            newContact.HorizontalContentAlignment = HorizontalAlignment.Center;
+            _sidebar.Children.Add(newContact);
+            var search = Kit.Search("Search contacts");
+            search.Margin = new Thickness(0, 10, 0, 6);
+            search.Text = _vm.Search;
+            // Writes back only on a real difference, so the view model is not set again with the value
+            // it already holds.
+            search.Input.TextChanged += (_, _) => { if (_vm.Search != search.Text) _vm.Search = search.Text; };
+            _sidebar.Children.Add(search);
+        }
 
         _sidebar.Children.Add(Kit.Caption("Contacts"));
         _sidebar.Children.Add(Kit.SideItem(IconKind.Contacts, "All contacts", _vm.TotalCount, _vm.Filter == ContactFilter.All, () => _vm.Filter = ContactFilter.All));
@@ -193,7 +198,7 @@ public sealed class ContactsView : Grid
 
         // Only rebuild the detail panel when something it shows actually changed, so editing a field or
         // typing a search never flashes it away.
-        var key = _vm.IsEditing ? "edit:" + _vm.CurrentId : _vm.Current is { } c ? $"view:{c.Id}:{c.UpdatedUtc.Ticks}" : "none";
+        var key = _vm.IsEditing ? "edit:" + _vm.CurrentId : _vm.Current is { } c ? $"view:{c.Id}:{c.UpdatedUtc.Ticks}" : $"none:{_vm.TotalCount == 0}";
         if (key == _shownKey) return;
         _shownKey = key;
         _detailHost.Child = _vm.IsEditing ? BuildEditor() : _vm.Current is { } current ? BuildDetail(current) : BuildEmptyDetail();
@@ -303,7 +308,8 @@ public sealed class ContactsView : Grid
         if (open is not null)
         {
             text.Cursor = new Cursor(StandardCursorType.Hand);
-            text.PointerPressed += (_, _) => Links.Open(open);
+            // The selectable text marks its own presses handled, so the handler asks for those too.
+            text.AddHandler(PointerPressedEvent, (_, _) => Links.Open(open), handledEventsToo: true);
         }
         grid.Children.Add(Ui.Col(text, 2));
         if (copy is not null)

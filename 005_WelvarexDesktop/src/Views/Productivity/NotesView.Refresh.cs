@@ -115,8 +115,9 @@ public sealed partial class NotesView
             {
                 var name = await KitDialog.PromptAsync(this, "New folder", "Folder name", "", "Save", "For example Work, Ideas");
                 if (name is not null) await _vm.MoveToFolderAsync(name);
-                // A cancelled prompt leaves "New folder…" picked, so the picker is drawn again.
-                _chromeKey = string.Empty;
+                // A cancelled prompt leaves "New folder…" picked, so the picker is drawn again. The
+                // key keeps the note's id, so the note stays in reading mode if it was.
+                _chromeKey = _vm.Current.Id + ":";
                 Refresh();
                 return;
             }

@@ -116,6 +116,9 @@ public sealed partial class NotesView : Grid
             if (!_syncing && _vm.Body != (_body.Text ?? string.Empty)) _vm.Body = _body.Text ?? string.Empty;
         };
         _body.KeyDown += OnEditorKey;
+        // Left-aligned, the box would shrink to its longest line, and a click beside a shorter line
+        // or below a short note would miss it; it takes the editor's width up to the 760 cap.
+        _bodyHost.SizeChanged += (_, e) => _body.Width = Math.Clamp(e.NewSize.Width - 56, 0, 760);
 
         _editor = BuildEditor();
 
@@ -164,20 +167,24 @@ public sealed partial class NotesView : Grid
 
     private void BuildSidebar()
     {
-        _sidebar.Children.Clear();
+        // The button and the search box are made once and kept: a box made anew on each change
+        // would lose the focus after the first letter typed.
+        if (_sidebar.Children.Count > 2) _sidebar.Children.RemoveRange(2, _sidebar.Children.Count - 2);
+        if (_sidebar.Children.Count == 0)
+        {
+            var create = Kit.Primary("New note", IconKind.Plus, () => _ = _vm.NewAsync(), "New note (Ctrl+N)");
+            create.HorizontalAlignment = HorizontalAlignment.Stretch;
+            create.HorizontalContentAlignment = HorizontalAlignment.Center;
+            _sidebar.Children.Add(create);
 
-        var create = Kit.Primary("New note", IconKind.Plus, () => _ = _vm.NewAsync(), "New note (Ctrl+N)");
-        create.HorizontalAlignment = HorizontalAlignment.Stretch;
-        create.HorizontalContentAlignment = HorizontalAlignment.Center;
-        _sidebar.Children.Add(create);
-
-        var search = Kit.Search("Search notes");
-        search.Margin = new Thickness(0, 10, 0, 6);
-        search.Text = _vm.Search;
-        // Skips assigning when equal, so text set from the view model doesn't write back a value
-        // the view model already holds.
-        search.Input.TextChanged += (_, _) => { if (_vm.Search != search.Text) _vm.Search = search.Text; };
-        _sidebar.Children.Add(search);
+            var search = Kit.Search("Search notes");
+            search.Margin = new Thickness(0, 10, 0, 6);
+            search.Text = _vm.Search;
+            // Skips assigning when equal, so text set from the view model doesn't write back a value
+            // the view model already holds.
+            search.Input.TextChanged += (_, _) => { if (_vm.Search != search.Text) _vm.Search = search.Text; };
+            _sidebar.Children.Add(search);
+        }
 
         _sidebar.Children.Add(Kit.Caption("Notes"));
         _sidebar.Children.Add(Kit.SideItem(IconKind.Edit, "All notes", _vm.AllCount, _vm.Scope == NoteScope.All,
