@@ -102,7 +102,13 @@ public sealed class ImapSyncService : IImapSyncService
             }
 
             account.LastSyncUtc = _clock.UtcNow;
-            await _accounts.SaveAsync(account, cancellationToken).ConfigureAwait(false);
+            // Saved onto a fresh read, so settings saved while this sync ran stay and an account
+            // removed meanwhile is not written back.
+            if (await _accounts.GetByIdAsync(accountId, cancellationToken).ConfigureAwait(false) is { } current)
+            {
+                current.LastSyncUtc = account.LastSyncUtc;
+                await _accounts.SaveAsync(current, cancellationToken).ConfigureAwait(false);
+            }
             // Disconnect ignores the token so a cancel arriving this late cannot cut off the
             // logout; on exceptions the using only disposes the client.
             await client.DisconnectAsync(true, CancellationToken.None).ConfigureAwait(false);
@@ -251,7 +257,13 @@ public sealed class ImapSyncService : IImapSyncService
             // A round ended only by the renewal timer skips the sync and goes straight back into
             // IDLE.
             if (changed)
+            {
+                // Read again, so notify switches changed while this session idles count for what
+                // arrives now.
+                account = await _accounts.GetByIdAsync(account.Id, ct).ConfigureAwait(false) ?? account;
+                folder = await _folders.GetByIdAsync(folder.Id, ct).ConfigureAwait(false) ?? folder;
                 await _engine.SyncAsync(account, folder, inbox, ct).ConfigureAwait(false);
+            }
         }
     }
 
@@ -265,6 +277,8 @@ public sealed class ImapSyncService : IImapSyncService
             await Task.Delay(AppConstants.PollingInterval, ct).ConfigureAwait(false);
             // NOOP gives the server a chance to report mailbox changes before the sync.
             await client.NoOpAsync(ct).ConfigureAwait(false);
+            account = await _accounts.GetByIdAsync(account.Id, ct).ConfigureAwait(false) ?? account;
+            folder = await _folders.GetByIdAsync(folder.Id, ct).ConfigureAwait(false) ?? folder;
             await _engine.SyncAsync(account, folder, inbox, ct).ConfigureAwait(false);
         }
     }

@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 using Welvarex.Core.Entities;
 using Welvarex.Desktop.Controls;
 using Welvarex.Desktop.ViewModels;
@@ -69,7 +70,8 @@ public sealed class ComposeWindow : BaseModalWindow
         root.Children.Add(Ui.Row(BuildStatus(), 5));
 
         Content = root;
-        KeyDown += OnKeyDown;
+        // Tunnelled, so Ctrl+Enter reaches it before the multi-line editor takes Enter as a new line.
+        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
         // Autosave starts only once the window is shown, and the editor gets focus for typing
         // straight away.
         Opened += (_, _) =>
@@ -317,6 +319,8 @@ public sealed class ComposeWindow : BaseModalWindow
         var preview = new ScrollViewer
         {
             IsVisible = false,
+            // The renderer's light paper: its light-form text is dark and would vanish on the dark panel.
+            Background = HtmlRenderer.PaperBackgroundFor(false),
             Content = new ContentControl(),
         };
 
@@ -479,7 +483,9 @@ public sealed class ComposeWindow : BaseModalWindow
         if (await _vm.ConfirmCloseAsync())
         {
             _closeConfirmed = true;
-            Close();
+            // Posted: run straight from the question's own closing, the close was ignored and
+            // the window stayed open.
+            Dispatcher.UIThread.Post(Close);
         }
     }
 }

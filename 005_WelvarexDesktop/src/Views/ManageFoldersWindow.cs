@@ -47,8 +47,13 @@ public sealed class ManageFoldersWindow : BaseModalWindow
                 // the row.
                 check.Bind(ToggleButton.IsCheckedProperty,
                     new Binding(nameof(row.NotificationsEnabled)) { Source = row, Mode = BindingMode.TwoWay });
-                // Every later toggle saves that row.
-                check.IsCheckedChanged += (_, _) => vm.SaveFolderAsync(row);
+                // Every later toggle saves that row. The event comes before the binding has
+                // written the click back, so the row takes the box's state first.
+                check.IsCheckedChanged += (_, _) =>
+                {
+                    row.NotificationsEnabled = check.IsChecked == true;
+                    _ = vm.SaveFolderAsync(row);
+                };
                 list.Children.Add(check);
             }
         };

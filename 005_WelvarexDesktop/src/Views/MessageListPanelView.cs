@@ -161,10 +161,10 @@ public sealed class MessageListPanelView : Border
         };
 
         // Lazy paging: fetch the next page as the user scrolls toward the bottom.
-        _list.AttachedToVisualTree += (_, _) =>
+        _list.TemplateApplied += (_, _) =>
         {
-            // The ScrollViewer only exists once the list's template is applied, so it is looked up
-            // on attach. If none is found, paging never triggers.
+            // The ScrollViewer only exists once the list's template is applied (not yet when the
+            // list is attached), so it is looked up then. If none is found, paging never triggers.
             var scroll = _list.FindDescendantOfType<ScrollViewer>();
             if (scroll is not null)
                 scroll.ScrollChanged += (_, _) =>

@@ -14,7 +14,7 @@ public sealed class ControlsCollection;
 public sealed class ControlsTests
 {
     /// <summary>Controls need Avalonia's services and its UI thread; one headless session serves the class.</summary>
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(Avalonia.Application));
+    internal static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(Avalonia.Application));
 
     [Fact]
     public void Compose_markup_becomes_html_and_plain_text()

@@ -33,10 +33,12 @@ public sealed class MailFixture : IAsyncDisposable
     public ServiceProvider Services { get; }
     public Account Account { get; } = NewAccount();
 
-    private MailFixture() =>
-        Services = new ServiceCollection().AddWelvarexApplication().AddWelvarexInfrastructure(_dir).BuildServiceProvider();
+    /// <param name="build">Builds the container on the scratch folder instead (the desktop's AppBootstrapper).</param>
+    private MailFixture(Func<string, IServiceProvider>? build) =>
+        Services = (ServiceProvider)(build?.Invoke(_dir)
+            ?? new ServiceCollection().AddWelvarexApplication().AddWelvarexInfrastructure(_dir).BuildServiceProvider());
 
-    public static async Task<MailFixture> CreateAsync()
+    public static async Task<MailFixture> CreateAsync(Func<string, IServiceProvider>? build = null)
     {
         foreach (var user in new[] { "alice", "bob" })
         {
@@ -48,7 +50,7 @@ public sealed class MailFixture : IAsyncDisposable
                 await folder.CloseAsync(expunge: true);
             }
         }
-        var fixture = new MailFixture();
+        var fixture = new MailFixture(build);
         await fixture.Get<IDatabaseInitializer>().InitializeAsync(default);
         var report = await fixture.Get<TestAccountConnectionUseCase>().ExecuteAsync(fixture.Account, Password);
         // Adding starts the account's sync; its first pass is awaited so it can't overwrite a test's edits.
