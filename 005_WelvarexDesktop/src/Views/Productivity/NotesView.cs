@@ -116,9 +116,14 @@ public sealed partial class NotesView : Grid
             if (!_syncing && _vm.Body != (_body.Text ?? string.Empty)) _vm.Body = _body.Text ?? string.Empty;
         };
         _body.KeyDown += OnEditorKey;
-        // Left-aligned, the box would shrink to its longest line, and a click beside a shorter line
-        // or below a short note would miss it; it takes the editor's width up to the 760 cap.
-        _bodyHost.SizeChanged += (_, e) => _body.Width = Math.Clamp(e.NewSize.Width - 56, 0, 760);
+        // Left-aligned, the box and the reading view would shrink to their longest line: a click
+        // beside a shorter line would miss the box and a centred line would not move. Both take the
+        // editor's width up to the 760 cap.
+        _bodyHost.SizeChanged += (_, e) =>
+        {
+            _body.Width = Math.Clamp(e.NewSize.Width - 56, 0, 760);
+            if (_bodyHost.Child is ScrollViewer { Content: StackPanel reading }) reading.Width = _body.Width;
+        };
 
         _editor = BuildEditor();
 
@@ -551,6 +556,7 @@ public sealed partial class NotesView : Grid
             {
                 Content = new StackPanel
                 {
+                    Width = _body.Width,
                     MaxWidth = 760,
                     HorizontalAlignment = HorizontalAlignment.Left,
                     Margin = new Thickness(32, 6, 24, 60),
