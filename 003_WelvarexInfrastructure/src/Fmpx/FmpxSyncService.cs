@@ -105,7 +105,12 @@ public sealed partial class FmpxSyncService : IImapSyncService
             // This is reached only when the run completed, so a failed run keeps the previous
             // time.
             account.LastSyncUtc = _clock.UtcNow;
-            await _accounts.SaveAsync(account, cancellationToken).ConfigureAwait(false);
+            // Saved onto a fresh read, as the IMAP sync does, so settings saved meanwhile stay.
+            if (await _accounts.GetByIdAsync(accountId, cancellationToken).ConfigureAwait(false) is { } current)
+            {
+                current.LastSyncUtc = account.LastSyncUtc;
+                await _accounts.SaveAsync(current, cancellationToken).ConfigureAwait(false);
+            }
             _events.Publish(new SyncProgressEvent(new SyncProgress(
                 accountId, account.Email, null, loaded, 0, 1, account.LastSyncUtc)));
         }
