@@ -114,12 +114,7 @@ public static class DependencyInjection
         if (OperatingSystem.IsWindows() &&
             Environment.GetEnvironmentVariable("WELVAREX_DISABLE_NOTIFICATION_HOST") != "1")
         {
-            services.AddSingleton<IAutostart, RegistryAutostart>();
-            services.AddSingleton<HostLauncher>();
-            services.AddSingleton<IHostLauncher>(sp => sp.GetRequiredService<HostLauncher>());
-            services.AddSingleton<NotificationHostClient>();
-            services.AddSingleton<IDesktopNotificationHost>(sp => sp.GetRequiredService<NotificationHostClient>());
-            services.AddSingleton<INotificationService>(sp => sp.GetRequiredService<NotificationHostClient>());
+            services.AddNotificationHost();
         }
         else
         {
@@ -128,6 +123,21 @@ public static class DependencyInjection
         }
 
         services.AddSingleton<IAIService, NullAIService>();
+        return services;
+    }
+
+    /// <summary>
+    /// Joins the notification host: the launcher starts the host beside the application and the
+    /// pipe client carries toasts and actions.
+    /// </summary>
+    public static IServiceCollection AddNotificationHost(this IServiceCollection services)
+    {
+        services.AddSingleton<IAutostart, RegistryAutostart>();
+        services.AddSingleton<HostLauncher>();
+        services.AddSingleton<IHostLauncher>(sp => sp.GetRequiredService<HostLauncher>());
+        services.AddSingleton<NotificationHostClient>();
+        services.AddSingleton<IDesktopNotificationHost>(sp => sp.GetRequiredService<NotificationHostClient>());
+        services.AddSingleton<INotificationService>(sp => sp.GetRequiredService<NotificationHostClient>());
         return services;
     }
 }

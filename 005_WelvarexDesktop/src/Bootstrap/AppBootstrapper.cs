@@ -87,13 +87,5 @@ public static class AppBootstrapper
     /// beside the application and the pipe client carries toasts and actions. Passed as (part of)
     /// the overrides where Infrastructure registers the null host.
     /// </summary>
-    public static void UseNotificationHost(IServiceCollection services)
-    {
-        services.AddSingleton<IAutostart, RegistryAutostart>();
-        services.AddSingleton<HostLauncher>();
-        services.AddSingleton<IHostLauncher>(sp => sp.GetRequiredService<HostLauncher>());
-        services.AddSingleton<NotificationHostClient>();
-        services.AddSingleton<IDesktopNotificationHost>(sp => sp.GetRequiredService<NotificationHostClient>());
-        services.AddSingleton<INotificationService>(sp => sp.GetRequiredService<NotificationHostClient>());
-    }
+    public static void UseNotificationHost(IServiceCollection services) => services.AddNotificationHost();
 }
