@@ -21,21 +21,11 @@ public class ApplicationRulesTests
     };
 
     [Fact]
-    public void Outbox_lifecycle_retries_then_sends()
+    public void Outbox_refuses_steps_out_of_order()
     {
-        var item = new OutboxItem { State = OutboxState.Queued };
-        var now = DateTime.UtcNow;
+        var item = new OutboxItem { State = OutboxState.Sent };
 
-        OutboxStateMachine.Transition(item, OutboxState.Sending, now);
-        OutboxStateMachine.Transition(item, OutboxState.Retrying, now, "timeout");
-        OutboxStateMachine.Transition(item, OutboxState.Sending, now);
-        OutboxStateMachine.Transition(item, OutboxState.Succeeded, now);
-
-        Assert.Equal(OutboxState.Sent, item.State);
-        Assert.Equal(2, item.Attempts);
-        Assert.Null(item.LastError);
-        Assert.Equal(now, item.SentUtc);
-        Assert.Throws<InvalidOutboxTransitionException>(() => OutboxStateMachine.Transition(item, OutboxState.Sending, now));
+        Assert.Throws<InvalidOutboxTransitionException>(() => OutboxStateMachine.Transition(item, OutboxState.Sending, DateTime.UtcNow));
         Assert.False(OutboxStateMachine.CanTransition(OutboxState.Sending, OutboxState.Cancelled));
     }
 

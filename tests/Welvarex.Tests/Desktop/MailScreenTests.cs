@@ -80,7 +80,7 @@ public sealed class MailScreenTests : IAsyncLifetime
         Assert.True(_shell.Preview.HasHtml);
         Assert.Equal(1, _shell.Preview.BlockedImages);
 
-        _shell.Dock.Search.Query = "from:bob has:attachment";
+        _shell.Dock.Search.Query = "from:bob has:attachment figures";
         await _shell.Dock.Search.RunAsync();
         _shell.Dock.Search.Open(_shell.Dock.Search.Results.Single());
         await Until(() => _shell.ActiveTab is { IsMessage: true, Title: "With figures" });

@@ -1,8 +1,12 @@
+using System.Globalization;
+using System.Reflection;
+using System.Runtime.Loader;
 using Microsoft.Extensions.DependencyInjection;
 using Welvarex.Application.UseCases.Accounts;
 using Welvarex.Core.Enums;
 using Welvarex.Core.Interfaces;
 using Welvarex.Desktop.Bootstrap;
+using Welvarex.Desktop.Localization;
 using Welvarex.Desktop.Updates;
 using Welvarex.Desktop.ViewModels;
 using Welvarex.Desktop.Views;
@@ -67,5 +71,32 @@ public sealed class StartTests
 
         Assert.Equal(UpdateState.Failed, update.State);
         Assert.False(update.IsBusy);
+    }
+
+    /// <summary>The language is read once per process, so the next start is a fresh load of the program's assemblies.</summary>
+    [Fact]
+    public void The_chosen_language_is_read_again_at_the_next_start()
+    {
+        var home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("welvarex-language-").FullName);
+        try
+        {
+            Loc.SavePreference("ru");
+            var loc = new NextStart().LoadFromAssemblyPath(typeof(Loc).Assembly.Location).GetType(typeof(Loc).FullName!)!;
+            loc.GetMethod(nameof(Loc.Install))!.Invoke(null, null);
+
+            Assert.Equal("ru", loc.GetProperty(nameof(Loc.Language))!.GetValue(null));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+            CultureInfo.DefaultThreadCurrentUICulture = null;
+        }
+    }
+
+    private sealed class NextStart() : AssemblyLoadContext(isCollectible: true)
+    {
+        protected override Assembly? Load(AssemblyName name) =>
+            File.Exists(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
     }
 }

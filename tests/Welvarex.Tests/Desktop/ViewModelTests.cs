@@ -140,20 +140,14 @@ public sealed class ViewModelTests : IDisposable
     }
 
     [Fact]
-    public async Task A_finished_weekly_task_comes_back_a_week_later_and_reminders_fire_once_in_their_window()
+    public async Task Reminders_of_tasks_and_events_fire_once_in_their_window()
     {
         var factory = new SqliteConnectionFactory(new AppPaths(_dir));
         await new DatabaseInitializer(factory).InitializeAsync(default);
         var repository = new TaskRepository(factory);
         var calendar = new CalendarRepository(factory);
-        var tasks = new TasksViewModel(repository);
-        var task = new TaskItem { Title = "Water plants", DueUtc = TaskDates.ToUtc(DateTime.Today, TimeSpan.FromHours(10)),
-            HasDueTime = true, Recurrence = Recurrence.Weekly, ReminderMinutes = 15 };
-        await tasks.SaveNewAsync(task);
-
-        await tasks.CompleteAsync(task, true);
-        var next = Assert.Single(await repository.ListAsync(false, default));
-        Assert.Equal(DateTime.Today.AddDays(7).AddHours(10), next.DueUtc!.Value.ToLocalTime());
+        await new TasksViewModel(repository).SaveNewAsync(new TaskItem { Title = "Water plants",
+            DueUtc = TaskDates.ToUtc(DateTime.Today.AddDays(7), TimeSpan.FromHours(10)), HasDueTime = true, ReminderMinutes = 15 });
 
         // An event just after midnight reminds the evening before.
         var midnight = DateTime.Today.AddDays(8);

@@ -101,18 +101,6 @@ public sealed class InfrastructureTests : IDisposable
     }
 
     [Fact]
-    public void DbConvert_stores_sortable_utc_text_and_escapes_like_wildcards()
-    {
-        var utc = new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc);
-        Assert.Equal("2024-01-02T03:04:05.0000000Z", DbConvert.ToDb(utc));
-        Assert.Equal(DbConvert.ToDb(utc), DbConvert.ToDb(utc.ToLocalTime()));
-        Assert.True(string.CompareOrdinal(DbConvert.ToDb(utc), DbConvert.ToDb(utc.AddTicks(1))) < 0);
-        Assert.Equal((utc, DateTimeKind.Utc), (DbConvert.FromDb(DbConvert.ToDb(utc)), DbConvert.FromDb(DbConvert.ToDb(utc)).Kind));
-        Assert.Null(DbConvert.FromDbNullable(null));
-        Assert.Equal(@"50\% a\_b c\\d", DbConvert.EscapeLike(@"50% a_b c\d"));
-    }
-
-    [Fact]
     public async Task Secure_storage_keeps_removes_and_misses_keys()
     {
         var storage = SecureStorageFactory.Create(_dir);

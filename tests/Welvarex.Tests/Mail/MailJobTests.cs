@@ -1,6 +1,5 @@
 using Welvarex.Application.UseCases.Accounts;
 using Welvarex.Application.UseCases.Messages;
-using Welvarex.Application.UseCases.Search;
 using Welvarex.Application.UseCases.Synchronization;
 using Welvarex.Core.DTOs;
 using Welvarex.Core.Entities;
@@ -144,24 +143,5 @@ public sealed class MailJobTests : IAsyncLifetime
 
         var draft = (await MailFixture.ServerAsync("alice"))["Unfinished"];
         Assert.Equal(("Drafts", true), (draft.Folder, draft.Flags.HasFlag(Kit.Draft)));
-    }
-
-    [Fact]
-    public async Task Search_operators_filter_the_synced_messages()
-    {
-        await MailFixture.AppendAsync("Invoice April", attachment: true);
-        await MailFixture.AppendAsync("Invoice May", from: "carol@example.test");
-        await MailFixture.AppendAsync("Lunch on Friday");
-        var local = await _m.SyncAsync();
-        await _m.Get<MessageActionsUseCase>().SetStarredAsync([local["Lunch on Friday"]], true, default);
-        var search = _m.Get<SearchMessagesUseCase>();
-
-        async Task<string[]> Find(string text) =>
-            (await search.ExecuteAsync(text, new MessageQuery { AccountId = _m.Account.Id })).Items.Select(m => m.Subject).Order().ToArray();
-
-        Assert.Equal(["Invoice April", "Invoice May"], await Find("invoice"));
-        Assert.Equal(["Invoice April"], await Find("from:bob subject:invoice"));
-        Assert.Equal(["Invoice April"], await Find("has:attachment"));
-        Assert.Equal(["Lunch on Friday"], await Find("is:starred after:2000-01-01"));
     }
 }

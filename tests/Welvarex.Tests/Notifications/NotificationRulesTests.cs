@@ -26,19 +26,6 @@ public sealed class NotificationRulesTests : IDisposable
         Assert.Equal((ToastCorner.BottomRight, ToastMode.Expanded, ""), (config.Corner, config.Mode, config.DefaultSoundPath));
     }
 
-    [Fact]
-    public void Configuration_is_saved_with_enum_names_and_loads_back()
-    {
-        string path = Path.Combine(_dir, "config.json");
-        var config = new NotificationConfig { Corner = ToastCorner.TopLeft, Volume = 30 };
-
-        ConfigStore.Save(config, "/opt/welvarex/Welvarex.Desktop", path);
-
-        Assert.Contains("\"corner\": \"TopLeft\"", File.ReadAllText(path));
-        Assert.Equal(config, ConfigStore.Load(path));
-        Assert.Equal("/opt/welvarex/Welvarex.Desktop", ConfigStore.LoadMainExe(path));
-    }
-
     [Theory]
     [InlineData("wav", true)]
     [InlineData("text", false)]

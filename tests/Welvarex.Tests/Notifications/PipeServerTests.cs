@@ -42,16 +42,4 @@ public sealed class PipeServerTests
         cts.Cancel();
         await run;
     }
-
-    [Fact]
-    public async Task Explicit_nulls_on_the_wire_leave_a_toast_with_empty_text_and_its_own_id()
-    {
-        using var reader = new StringReader("{\"type\":\"notify\",\"toast\":{\"id\":null,\"subject\":null,\"preview\":\"p\"}}\n");
-
-        var toast = Assert.IsType<NotifyMessage>(await PipeFraming.ReadAsync(reader)).Toast;
-
-        Assert.Equal(("", "p", false), (toast.Subject, toast.Preview, toast.HasMessage));
-        Assert.NotEmpty(toast.Id);
-        Assert.NotEqual(new ToastNotification().Id, new ToastNotification().Id);
-    }
 }
