@@ -11,7 +11,9 @@ smtp_port="${WELVAREX_SMTP_PORT:-10025}"
 
 stop() {
   [ -f "$root/smtp.pid" ] && kill "$(cat "$root/smtp.pid")" 2>/dev/null || true
-  [ -f "$root/run/master.pid" ] && kill "$(cat "$root/run/master.pid")" 2>/dev/null || true
+  # Dovecot refuses to start while the old master runs, so its exit is awaited.
+  [ -f "$root/run/master.pid" ] && pid=$(cat "$root/run/master.pid") && kill "$pid" 2>/dev/null \
+    && while kill -0 "$pid" 2>/dev/null; do sleep 0.1; done || true
   rm -f "$root/smtp.pid"
 }
 if [ "${1:-}" = stop ]; then stop; exit 0; fi
