@@ -7,6 +7,7 @@ using Welvarex.Core.Entities;
 using Welvarex.Core.Enums;
 using Welvarex.Core.Exceptions;
 using Welvarex.Core.Interfaces;
+using Welvarex.Core.ValueObjects;
 using Welvarex.Desktop.Views;
 using Welvarex.Shared.Constants;
 
@@ -157,6 +158,11 @@ public sealed partial class AccountWizardViewModel : ObservableObject
     public async Task<bool> TestAsync()
     {
         if (IsBusy) return false;
+        if (!EmailAddress.TryParse(Email, out _))
+        {
+            SetStatus("Enter a valid email address.", true);
+            return false;
+        }
         if (!IsWelvarex && !ManualServers && _detectedFor != Email.Trim() && !await DetectAsync().ConfigureAwait(true))
         {
             return false;

@@ -58,6 +58,22 @@ public sealed class StartTests
         Assert.Single(await services.GetRequiredService<ListAccountsUseCase>().ExecuteAsync());
     }
 
+    /// <summary>Refused before any server is asked, with detected or manual servers alike.</summary>
+    [Fact]
+    public async Task Wizard_refuses_an_empty_or_malformed_address_and_says_why()
+    {
+        await using var services = Build();
+        await services.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);
+        var wizard = services.GetRequiredService<AccountWizardViewModel>();
+        wizard.Kind = NewAccountKind.Imap;
+
+        Assert.False(await wizard.AddAsync());
+        Assert.Equal(("Enter a valid email address.", true), (wizard.Status, wizard.HasError));
+        (wizard.ManualServers, wizard.Email, wizard.ImapHost, wizard.SmtpHost) = (true, "alice@", MailFixture.Host, MailFixture.Host);
+        Assert.False(await wizard.TestAsync());
+        Assert.Equal(("Enter a valid email address.", true, false), (wizard.Status, wizard.HasError, wizard.IsBusy));
+    }
+
     [Fact]
     public async Task Unreachable_update_feed_ends_the_check_as_failed()
     {
