@@ -57,9 +57,10 @@ public sealed record EmailAddress(string Address, string? Name = null)
 
     /// <summary>
     /// Parses a list separated by commas or semicolons, skipping the entries that are not
-    /// addresses. Separators inside a quoted display name do not split it.
+    /// addresses (or, with <paramref name="keepInvalid"/>, keeping them as typed, so a check can
+    /// name them). Separators inside a quoted display name do not split it.
     /// </summary>
-    public static IEnumerable<EmailAddress> ParseList(string? text)
+    public static IEnumerable<EmailAddress> ParseList(string? text, bool keepInvalid = false)
     {
         if (string.IsNullOrWhiteSpace(text)) yield break;
         var start = 0;
@@ -73,7 +74,9 @@ public sealed record EmailAddress(string Address, string? Name = null)
             else if (c == '>') angled = false;
             else if ((c == ',' || c == ';') && !quoted && !angled)
             {
-                if (TryParse(text[start..Math.Min(i, text.Length)], out var address)) yield return address;
+                var entry = text[start..Math.Min(i, text.Length)].Trim();
+                if (TryParse(entry, out var address)) yield return address;
+                else if (keepInvalid && entry.Length > 0) yield return new EmailAddress(entry);
                 start = i + 1;
             }
         }

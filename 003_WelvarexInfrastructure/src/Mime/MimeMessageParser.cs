@@ -93,16 +93,12 @@ public static class MimeMessageParser
 
     private static long SizeOf(MimePart part)
     {
-        // A declared size wins even if the content differs. 0 means the size is unknown.
+        // A declared size wins even if the content differs; otherwise the decoded content is
+        // measured. 0 means the size is unknown.
         if (part.ContentDisposition?.Size is { } size) return size;
-        try
-        {
-            var stream = part.Content?.Stream;
-            return stream is { CanSeek: true } ? stream.Length : 0;
-        }
-        catch (NotSupportedException)
-        {
-            return 0;
-        }
+        if (part.Content is null) return 0;
+        using var measure = new MimeKit.IO.MeasuringStream();
+        part.Content.DecodeTo(measure);
+        return measure.Length;
     }
 }

@@ -135,6 +135,17 @@ public sealed class MailScreenTests : IAsyncLifetime
     });
 
     [Fact]
+    public Task Compose_refuses_a_bad_address_beside_a_good_one_and_keeps_what_was_typed() => OnUi(async () =>
+    {
+        await _shell.ComposeAsync();
+        var compose = _screens.Composed.Single();
+        (compose.Subject, compose.To) = ("Plan", "bob@example.test; not-an-address");
+
+        Assert.False(await compose.SendAsync());
+        Assert.Equal(("Invalid recipient: not-an-address", "bob@example.test; not-an-address"), (compose.Error, compose.To));
+    });
+
+    [Fact]
     public Task Attachments_save_and_warn_and_messages_export_as_eml_and_mbox_and_the_sender_joins_contacts() => OnUi(async () =>
     {
         var body = new BodyBuilder { TextBody = "files" };
@@ -149,6 +160,8 @@ public sealed class MailScreenTests : IAsyncLifetime
         var dir = Directory.CreateTempSubdirectory("welvarex-export-").FullName;
 
         Assert.True(exe.IsDangerous && !exe.CanView && text.CanView);
+        // The decoded size, not that of the base64 text.
+        Assert.Equal("2 B", exe.SizeText);
         _screens.Confirm = false;
         await exe.OpenAsync();
         Assert.Empty(_screens.Opened);
