@@ -1,12 +1,22 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Themes.Fluent;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using Welvarex.Core.Entities;
 using Welvarex.Core.Interfaces;
 using Welvarex.Desktop.Bootstrap;
+using Welvarex.Desktop.Styles;
 using Welvarex.Desktop.ViewModels;
+using Welvarex.Desktop.Views.Productivity;
 
 namespace Welvarex.Tests.Desktop;
 
 /// <summary>The contacts, calendar and tasks jobs through the view models the program's container builds.</summary>
+[Collection(nameof(ControlsTests))]
 public sealed class ProductivityTests : IAsyncDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("welvarex-prod-").FullName;
@@ -124,4 +134,40 @@ public sealed class ProductivityTests : IAsyncDisposable
         Assert.Equal((0, 2), (tasks.CompletedCount, tasks.InboxCount));
         Assert.True(tasks.All.Single(t => t.Title == "Buy milk").InProgress);
     }
+
+    /// <summary>Clicked with the pointer, as a button takes the focus, on the program's themed notes view.</summary>
+    [Fact]
+    public Task Notes_toolbar_formats_the_selection_and_leaves_the_caret_after_a_new_marker() => ControlsTests.Session.Dispatch(async () =>
+    {
+        var shell = (await StartAsync()).GetRequiredService<MainWindowViewModel>();
+        var app = Avalonia.Application.Current!;
+        if (!app.Styles.OfType<FluentTheme>().Any()) { app.Styles.Add(new FluentTheme()); AppStyles.Install(app); }
+        var window = new Window { Width = 1400, Height = 900, Content = new NotesView(shell) };
+        window.Show();
+        await shell.Notes.LoadAsync();
+        await shell.Notes.NewAsync();
+        var body = window.GetVisualDescendants().OfType<TextBox>().Single(t => t.AcceptsReturn);
+        string Click(string tip, string text, int start, int end)
+        {
+            shell.Notes.Body = text;
+            body.Focus();
+            (body.SelectionStart, body.SelectionEnd) = (start, end);
+            Dispatcher.UIThread.RunJobs();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            var button = window.GetVisualDescendants().OfType<Button>().Single(b => ToolTip.GetTip(b) as string == tip);
+            var point = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value;
+            window.MouseDown(point, MouseButton.Left);
+            window.MouseUp(point, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+            return body.Text!;
+        }
+
+        Assert.Equal("**Weekly** plan", Click("Bold (Ctrl+B)", "Weekly plan", 0, 6));
+        Assert.Equal("- one\n- two", Click("Bulleted list", "one\ntwo", 0, 7));
+        Click("Bulleted list", "", 0, 0);
+        window.KeyTextInput("x");
+        Assert.Equal("- x", body.Text);
+        window.Close();
+        return 0;
+    }, CancellationToken.None);
 }

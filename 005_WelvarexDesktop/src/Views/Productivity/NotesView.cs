@@ -390,8 +390,9 @@ public sealed partial class NotesView : Grid
     {
         var bar = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(28, 4, 24, 8) };
         // The enabled state is fixed from _reading when the toolbar is built, so it must be
-        // rebuilt after reading mode changes.
-        void Add(Control c) { c.Margin = new Thickness(0, 0, 2, 0); c.IsEnabled = !_reading; bar.Children.Add(c); }
+        // rebuilt after reading mode changes. The buttons take no focus: the body would drop its
+        // selection before they act on it.
+        void Add(Control c) { c.Margin = new Thickness(0, 0, 2, 0); c.IsEnabled = !_reading; c.Focusable = false; bar.Children.Add(c); }
         void Sep() => bar.Children.Add(new Border { Width = 1, Height = 18, Background = Palette.Border, Margin = new Thickness(6, 0), VerticalAlignment = VerticalAlignment.Center });
 
         Add(Kit.IconButton(IconKind.Undo, "Undo (Ctrl+Z)", () => { _body.Focus(); _body.Undo(); }, enabled: true));
@@ -401,12 +402,17 @@ public sealed partial class NotesView : Grid
         // The menu handler is attached after construction because it needs the button as its
         // anchor, and the variable is not yet assigned inside its own initializer.
         var heading = Kit.IconButton(IconKind.Heading, "Heading", () => { }, enabled: true);
-        heading.Click += (_, _) => Kit.Menu(heading,
-        [
-            ("Heading 1", IconKind.Heading, () => Lines("h1"), false),
-            ("Heading 2", IconKind.Heading, () => Lines("h2"), false),
-            ("Heading 3", IconKind.Heading, () => Lines("h3"), false),
-        ]);
+        heading.Click += (_, _) =>
+        {
+            // The menu takes the focus and the body drops its selection, so it is read at the click.
+            var range = Selection();
+            Kit.Menu(heading,
+            [
+                ("Heading 1", IconKind.Heading, () => Lines("h1", range), false),
+                ("Heading 2", IconKind.Heading, () => Lines("h2", range), false),
+                ("Heading 3", IconKind.Heading, () => Lines("h3", range), false),
+            ]);
+        };
         Add(heading);
         Add(Kit.IconButton(IconKind.Bold, "Bold (Ctrl+B)", () => Wrap("**", "**", "bold")));
         Add(Kit.IconButton(IconKind.Italic, "Italic (Ctrl+I)", () => Wrap("*", "*", "italic")));
@@ -478,9 +484,9 @@ public sealed partial class NotesView : Grid
     }
 
     /// <summary>Applies a heading / list / quote / alignment to the selected lines.</summary>
-    private void Lines(string kind)
+    private void Lines(string kind, (int Start, int End)? range = null)
     {
-        var (start, end) = Selection();
+        var (start, end) = range ?? Selection();
         var text = _body.Text ?? string.Empty;
 
         // The search starts at start - 1 so a caret at the end of a line stays on that line. In
@@ -499,8 +505,9 @@ public sealed partial class NotesView : Grid
         _body.SelectionEnd = lineEnd;
         _body.SelectedText = block;
         // The whole rewritten block stays selected, so pressing the same button again toggles the
-        // same lines.
-        _body.SelectionStart = lineStart;
+        // same lines; a caret goes to the end of its line, after an inserted marker, so typing
+        // keeps the marker.
+        _body.SelectionStart = start == end ? lineStart + block.Length : lineStart;
         _body.SelectionEnd = lineStart + block.Length;
     }
 
