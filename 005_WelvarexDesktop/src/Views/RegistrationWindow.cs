@@ -60,13 +60,9 @@ public sealed class RegistrationWindow : BaseModalWindow
         // View-model changes are routed through Ui.Post before Render touches any controls.
         void Changed() => Ui.Post(Render);
         _vm.Changed += Changed;
-        Closed += async (_, _) =>
-        {
-            // The handler is unsubscribed before disposing, so a late change cannot render into a
-            // closed window.
-            _vm.Changed -= Changed;
-            await _vm.DisposeAsync();
-        };
+        // Unsubscribed, so a late change cannot render into a closed window. The view model is
+        // disposed once, by DialogService.ShowRegistrationAsync that made it.
+        Closed += (_, _) => _vm.Changed -= Changed;
         KeyDown += (_, e) =>
         {
             // Enter is ignored while a request is running, so it cannot submit twice. It is also
