@@ -200,6 +200,7 @@ public sealed partial class FmpxSessionManager : IAsyncDisposable, IDisposable
             Attach(account.Id, entry, client, account);
             entry.Client = client;
             attached = true;
+            Signal?.Invoke(account.Id, FmpxSignal.SignedIn);
         }
         finally
         {

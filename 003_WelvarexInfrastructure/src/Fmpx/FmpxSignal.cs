@@ -9,4 +9,6 @@ public enum FmpxSignal
     MailArrived = 0,
     Disconnected = 1,
     LoginRequired = 2,
+    /// <summary>A sign-in with the password succeeded, e.g. "Sign in again" after a password change.</summary>
+    SignedIn = 3,
 }

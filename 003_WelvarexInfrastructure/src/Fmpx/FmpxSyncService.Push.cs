@@ -11,7 +11,8 @@ public sealed partial class FmpxSyncService
     /// The push listener of one account. Each round synchronises, which also (re)connects the
     /// session whose pushes wake the next round; between rounds it waits for a signal (new mail, a
     /// dropped connection) or the safety poll. Failures back off by <see cref="ReconnectPolicy"/>,
-    /// and a run of connection resets, or a sign-in the user has to renew, waits a whole safety poll.
+    /// a run of connection resets waits a whole safety poll, and a sign-in the user has to renew
+    /// waits for that sign-in (<see cref="FmpxSignal.SignedIn"/>) or the safety poll.
     /// </summary>
     private async Task PushLoopAsync(Guid accountId, SemaphoreSlim wake, CancellationToken ct)
     {
@@ -50,7 +51,9 @@ public sealed partial class FmpxSyncService
                     accountId, ex.GetType().Name, delay.TotalSeconds);
                 if (ex is not ReauthenticationRequiredException)
                     _events.Publish(new ConnectionStatusEvent(accountId, ConnectionStatus.Reconnecting, ex.Message));
-                if (!await DelayAsync(delay, ct).ConfigureAwait(false))
+                // The signals of this failed round are spent; only one that comes later ends the wait.
+                while (ex is ReauthenticationRequiredException && wake.Wait(0)) { }
+                if (!await DelayAsync(delay, ex is ReauthenticationRequiredException ? wake : null, ct).ConfigureAwait(false))
                     break;
             }
         }

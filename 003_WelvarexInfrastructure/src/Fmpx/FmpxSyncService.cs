@@ -208,13 +208,13 @@ public sealed partial class FmpxSyncService : IImapSyncService
 
     /// <summary>
     /// Returns false on cancellation instead of throwing, so a caller can leave its loop with a
-    /// plain check.
+    /// plain check. A release of <paramref name="wake"/>, when given, ends the wait early.
     /// </summary>
-    private static async Task<bool> DelayAsync(TimeSpan delay, CancellationToken ct)
+    private static async Task<bool> DelayAsync(TimeSpan delay, SemaphoreSlim? wake, CancellationToken ct)
     {
         try
         {
-            await Task.Delay(delay, ct).ConfigureAwait(false);
+            await (wake?.WaitAsync(delay, ct) ?? Task.Delay(delay, ct)).ConfigureAwait(false);
             return true;
         }
         catch (OperationCanceledException)
