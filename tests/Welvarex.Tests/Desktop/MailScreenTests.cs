@@ -212,7 +212,7 @@ public sealed class MailScreenTests : IAsyncLifetime
     }
 
     /// <summary>The windows: answers questions as the test sets them and records what would open.</summary>
-    private sealed class Screens : IDialogService
+    internal sealed class Screens : IDialogService
     {
         public bool Confirm = true;
         public ConfirmChoice SaveChoice = ConfirmChoice.Cancel;

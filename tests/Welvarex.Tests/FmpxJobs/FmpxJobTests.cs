@@ -1,14 +1,15 @@
 using System.Buffers.Binary;
 using System.Security.Cryptography;
 using Microsoft.Extensions.DependencyInjection;
-using Welvarex.Application;
 using Welvarex.Application.UseCases.Accounts;
 using Welvarex.Core.DTOs;
 using Welvarex.Core.Entities;
 using Welvarex.Core.Enums;
 using Welvarex.Core.Interfaces;
 using Welvarex.Core.ValueObjects;
-using Welvarex.Infrastructure;
+using Welvarex.Desktop.Bootstrap;
+using Welvarex.Desktop.ViewModels;
+using Welvarex.Tests.Desktop;
 
 namespace Welvarex.Tests.FmpxJobs;
 
@@ -16,14 +17,16 @@ namespace Welvarex.Tests.FmpxJobs;
 /// The Welvarex-account jobs through the client as the program wires it, against the FMPX stand-in
 /// (stubs/FmpxServer, started by test.sh; WELVAREX_FMPX_PORT and WELVAREX_FMPX_ROOT as there). Each
 /// "device" is one install with its own data folder, so its own database, secure store and device key.
+/// A test that changes a user's state has a user of its own in the stand-in's users.json.
 /// </summary>
 public sealed class FmpxJobTests : IAsyncLifetime
 {
-    private static readonly int Port = int.TryParse(Environment.GetEnvironmentVariable("WELVAREX_FMPX_PORT"), out var p) ? p : 8443;
-    private static readonly string PaidFile = Path.Combine(
-        Environment.GetEnvironmentVariable("WELVAREX_FMPX_ROOT") is { Length: > 0 } root ? root : "/tmp/welvarex-fmpx", "paid");
+    internal static readonly int Port = int.TryParse(Environment.GetEnvironmentVariable("WELVAREX_FMPX_PORT"), out var p) ? p : 8443;
+    internal static readonly string Root = Environment.GetEnvironmentVariable("WELVAREX_FMPX_ROOT") is { Length: > 0 } root ? root : "/tmp/welvarex-fmpx";
+    internal static readonly string PaidFile = Path.Combine(Root, "paid");
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
     private readonly List<(string Dir, ServiceProvider Services)> _devices = [];
+    private readonly MailScreenTests.Screens _screens = new();
 
     public Task InitializeAsync() => Task.CompletedTask;
 
@@ -41,21 +44,25 @@ public sealed class FmpxJobTests : IAsyncLifetime
     private async Task<IServiceProvider> DeviceAsync()
     {
         var dir = Directory.CreateTempSubdirectory("welvarex-fmpx-job-").FullName;
-        var services = new ServiceCollection().AddWelvarexApplication().AddWelvarexInfrastructure(dir).BuildServiceProvider();
+        var services = (ServiceProvider)AppBootstrapper.Build(s => s.AddSingleton<IDialogService>(_screens), dir);
         _devices.Add((dir, services));
         await services.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);
         return services;
     }
 
     /// <summary>The wizard's way: the connection test signs in with the password, the account keeps its token.</summary>
-    private static async Task<Account> AddAccountAsync(IServiceProvider device, string login)
+    private static async Task<Account> AddAccountAsync(IServiceProvider device, string login, string password = "secret")
     {
         var account = new Account { Email = login, UserName = login, Protocol = AccountProtocol.Fmpx, FmpxHost = "localhost", FmpxPort = Port };
-        var report = await device.GetRequiredService<TestAccountConnectionUseCase>().ExecuteAsync(account, "secret");
+        var report = await device.GetRequiredService<TestAccountConnectionUseCase>().ExecuteAsync(account, password);
         Assert.True(report.Success, report.FirstFailure?.Message);
-        await device.GetRequiredService<AddAccountUseCase>().ExecuteAsync(account, "secret", report);
+        await device.GetRequiredService<AddAccountUseCase>().ExecuteAsync(account, password, report);
         return account;
     }
+
+    /// <summary>The last code the stand-in "mailed" to an address: it prints them to its log.</summary>
+    private static string CodeMailedTo(string address) =>
+        File.ReadLines(Path.Combine(Root, "server.log")).Last(l => l.StartsWith($"[mail to {address}]")).Split(": ")[1][..8];
 
     private static async Task<IReadOnlyList<Message>> SyncedAsync(IServiceProvider device, Account account, FolderRole role)
     {
@@ -183,6 +190,50 @@ public sealed class FmpxJobTests : IAsyncLifetime
         Assert.True(wrongCode.OneTimeCodeRejected);
         Assert.True(withCode.Success);
         Assert.True(disabled.IsDone);
+    }
+
+    [Fact]
+    public async Task A_recovery_email_survives_a_wrong_code_and_is_confirmed_with_the_mailed_one()
+    {
+        var device = await DeviceAsync();
+        var account = await AddAccountAsync(device, "ivy@welvarex.test");
+        var security = new SecurityViewModel(account, device.GetRequiredService<ISecurityService>());
+        await security.LoadAsync();
+
+        Assert.True(await security.RequestEmailAsync("ivy.home@example.org"));
+        Assert.False(await security.ConfirmEmailAsync("00000000"));
+        // A wrong code is told, and the code panel stays open for another try.
+        Assert.True(security.EmailCodeSent && security.IsError);
+        Assert.True(await security.ConfirmEmailAsync(CodeMailedTo("ivy.home@example.org")));
+        Assert.Equal(("i***@example.org", true), (security.RecoveryEmail!.MaskedEmail, security.RecoveryEmail.Verified));
+    }
+
+    [Fact]
+    public async Task A_password_change_refuses_a_wrong_current_one_and_signing_in_again_reconnects_at_once()
+    {
+        var device = await DeviceAsync();
+        var (connecting, connected) = (new SemaphoreSlim(0), new SemaphoreSlim(0));
+        using var onStatus = device.GetRequiredService<IEventBus>().Subscribe<ConnectionStatusEvent>(e =>
+            (e.Status == ConnectionStatus.Connecting ? connecting : e.Status == ConnectionStatus.Connected ? connected : null)?.Release());
+        // Adding the account starts its sync: a full sync, then the push loop's own round.
+        var account = await AddAccountAsync(device, "gina@welvarex.test");
+        var security = new SecurityViewModel(account, device.GetRequiredService<ISecurityService>());
+        await security.BeginTwoFactorAsync();
+        var secret = security.Enrollment!.Secret;
+        Assert.True(await security.ConfirmTwoFactorAsync(Totp(secret)));
+        Assert.True(await connected.WaitAsync(Wait) && await connected.WaitAsync(Wait));
+
+        Assert.False(await security.ChangePasswordAsync("wrong", "Changed-pass-2", "Changed-pass-2", Totp(secret)));
+        Assert.Equal("The current password is wrong.", security.Notice);
+        while (connecting.Wait(0)) { }
+        Assert.True(await security.ChangePasswordAsync("secret", "Changed-pass-2", "Changed-pass-2", Totp(secret)));
+        // The server ended the session: the push loop's next round finds the account signed out.
+        Assert.True(security.NeedsReconnect && await connecting.WaitAsync(Wait));
+        await Task.Delay(1000);
+        Assert.True(await security.ReconnectAsync(Totp(secret)));
+
+        Assert.Equal("Signed in.", security.Notice);
+        Assert.True(await connected.WaitAsync(Wait));
     }
 
     [Fact]
