@@ -156,17 +156,19 @@ public sealed class FmpxJobTests : IAsyncLifetime
     public async Task An_expiring_domain_needs_attention_and_its_renewal_only_awaits_payment()
     {
         var device = await DeviceAsync();
-        // dave's domain term ends in 12 days (stand-in users.json).
+        // dave's domain term ends in 12 days (stand-in users.json). The banner's dialog builds its view model so.
         var account = await AddAccountAsync(device, "dave@welvarex.test");
-        var domains = device.GetRequiredService<IDomainService>();
+        var renew = new DomainRenewViewModel(account, device.GetRequiredService<IDomainService>(), _screens, device.GetRequiredService<AppSettings>());
 
-        var status = await domains.GetStatusAsync(account.Id);
-        var order = await domains.BeginRenewalAsync(account.Id, "domain-renew-test");
-        var progress = await domains.CheckPaymentAsync(account.Id, order.Order.OrderId);
+        await renew.LoadAsync();
+        await renew.BeginAsync();
+        await renew.CheckPaymentAsync();
 
-        Assert.Equal(DomainState.ExpiringSoon, status.State);
-        Assert.True(status.NeedsAttention && status.CanRenew);
-        Assert.Equal(PaymentStage.Awaiting, progress.Stage);
+        Assert.Equal(DomainState.ExpiringSoon, renew.Status!.State);
+        Assert.True(renew.Status.NeedsAttention && renew.Status.CanRenew);
+        Assert.Equal(renew.Order!.Order.PaymentUrl, Assert.Single(_screens.Opened));
+        Assert.Equal(("The payment has not been received yet. Try again in a few seconds.", false),
+            (renew.Notice, renew.Renewed));
     }
 
     [Fact]
@@ -206,6 +208,20 @@ public sealed class FmpxJobTests : IAsyncLifetime
         Assert.True(security.EmailCodeSent && security.IsError);
         Assert.True(await security.ConfirmEmailAsync(CodeMailedTo("ivy.home@example.org")));
         Assert.Equal(("i***@example.org", true), (security.RecoveryEmail!.MaskedEmail, security.RecoveryEmail.Verified));
+    }
+
+    [Fact]
+    public async Task A_forgotten_password_is_reset_with_the_mailed_code_and_the_new_one_signs_in()
+    {
+        var device = await DeviceAsync();
+        var recovery = new PasswordRecoveryViewModel(device.GetRequiredService<IPasswordRecoveryService>(), "localhost", Port, "hal@welvarex.test");
+
+        await recovery.ContinueAsync(recovery.Login);
+        Assert.False(await recovery.ResetAsync("00000000", "Recovered-pass1", "Recovered-pass1"));
+        Assert.Equal((RecoveryStep.Verify, "The code is wrong or expired."), (recovery.Step, recovery.Notice));
+        Assert.True(await recovery.ResetAsync(CodeMailedTo("hal.home@example.org"), "Recovered-pass1", "Recovered-pass1"));
+
+        await AddAccountAsync(device, "hal@welvarex.test", "Recovered-pass1");
     }
 
     [Fact]
