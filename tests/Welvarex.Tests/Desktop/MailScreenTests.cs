@@ -216,9 +216,9 @@ public sealed class MailScreenTests : IAsyncLifetime
     private FolderNodeViewModel Folder(FolderRole role) => _shell.Accounts.Accounts.Single().Folders.Single(f => f.Folder.Role == role);
 
     /// <summary>Runs a job on the headless UI thread, where the view models post their updates.</summary>
-    private static Task OnUi(Func<Task> job) => ControlsTests.Session.Dispatch(async () => { await job(); return 0; }, CancellationToken.None);
+    internal static Task OnUi(Func<Task> job) => ControlsTests.Session.Dispatch(async () => { await job(); return 0; }, CancellationToken.None);
 
-    private static async Task Until(Func<bool> done)
+    internal static async Task Until(Func<bool> done)
     {
         for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
         Assert.True(done());

@@ -137,7 +137,7 @@ public sealed class ProductivityTests : IAsyncDisposable
 
     /// <summary>Clicked with the pointer, as a button takes the focus, on the program's themed notes view.</summary>
     [Fact]
-    public Task Notes_toolbar_formats_the_selection_and_leaves_the_caret_after_a_new_marker() => ControlsTests.Session.Dispatch(async () =>
+    public Task Notes_toolbar_formats_the_selection_and_leaves_the_caret_after_a_new_marker() => MailScreenTests.OnUi(async () =>
     {
         var shell = (await StartAsync()).GetRequiredService<MainWindowViewModel>();
         var app = Avalonia.Application.Current!;
@@ -168,6 +168,5 @@ public sealed class ProductivityTests : IAsyncDisposable
         window.KeyTextInput("x");
         Assert.Equal("- x", body.Text);
         window.Close();
-        return 0;
-    }, CancellationToken.None);
+    });
 }

@@ -113,6 +113,6 @@ public sealed class StartTests
     private sealed class NextStart() : AssemblyLoadContext(isCollectible: true)
     {
         protected override Assembly? Load(AssemblyName name) =>
-            File.Exists(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+            Path.Combine(AppContext.BaseDirectory, name.Name + ".dll") is var path && File.Exists(path) ? LoadFromAssemblyPath(path) : null;
     }
 }

@@ -21,7 +21,7 @@ public sealed class RegistrationScreenTests : IDisposable
         .GetField("_applicationLifetime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
 
     [Fact]
-    public Task A_new_address_waits_unpaid_and_once_paid_is_handed_to_the_wizard() => ControlsTests.Session.Dispatch(async () =>
+    public Task A_new_address_waits_unpaid_and_once_paid_is_handed_to_the_wizard() => MailScreenTests.OnUi(async () =>
     {
         await using var services = (ServiceProvider)AppBootstrapper.Build(null, _dir);
         await services.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);
@@ -37,13 +37,13 @@ public sealed class RegistrationScreenTests : IDisposable
         {
             var registering = wizard.RegisterAsync();
             var window = main.OwnedWindows.OfType<RegistrationWindow>().Single();
-            await Until(() => Shows(window, "Continue to payment"));
+            await MailScreenTests.Until(() => Shows(window, "Continue to payment"));
             Assert.True(Shows(window, "Basic · 3.00 EUR once") && Shows(window, "Premium · 4.99 EUR / month"));
             foreach (var (hint, text) in new[] { ("name", name), ("you@example.com", "me@example.org"),
                          ("Password", "Quite-new-pass1"), ("Repeat the password", "Quite-new-pass1") })
                 window.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Watermark == hint).Text = text;
             Click(window, "Continue to payment");
-            await Until(() => Shows(window, "Waiting for the payment"));
+            await MailScreenTests.Until(() => Shows(window, "Waiting for the payment"));
             await Task.Delay(4000); // a poll of the order: still unpaid
             Assert.True(Shows(window, "Waiting for the payment"));
 
@@ -51,7 +51,7 @@ public sealed class RegistrationScreenTests : IDisposable
             var id = File.ReadLines(Path.Combine(FmpxJobTests.Root, "server.log"))
                 .Last(l => l.EndsWith($" for {name}@welvarex.test: awaiting payment")).Split(' ')[1];
             await File.AppendAllTextAsync(FmpxJobTests.PaidFile, id + "\n");
-            await Until(() => Shows(window, "Your mailbox is ready"));
+            await MailScreenTests.Until(() => Shows(window, "Your mailbox is ready"));
             Click(window, "Sign in");
             await registering;
 
@@ -62,8 +62,7 @@ public sealed class RegistrationScreenTests : IDisposable
             main.Close();
             Lifetime.SetValue(Avalonia.Application.Current, null);
         }
-        return 0;
-    }, CancellationToken.None);
+    });
 
     public void Dispose()
     {
@@ -76,10 +75,4 @@ public sealed class RegistrationScreenTests : IDisposable
 
     private static void Click(Window window, string label) => window.GetLogicalDescendants().OfType<Button>()
         .First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == label)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
-    }
 }
