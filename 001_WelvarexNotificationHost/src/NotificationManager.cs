@@ -44,7 +44,7 @@ internal sealed class NotificationManager
     public void Dismiss(string id)
     {
         _queue.RemoveAll(t => t.Id == id);
-        if (_visible.Find(e => e.Toast.Id == id) is { } entry) Remove(entry);
+        if (_visible.Find(e => e.View.Notification.Id == id) is { } entry) Remove(entry);
         Pump();
     }
 
@@ -79,7 +79,7 @@ internal sealed class NotificationManager
             IToastView view = _createView(toast, Config);
             view.ActionRequested += OnActionRequested;
             view.DragMoved += OnDragMoved;
-            _visible.Add(new Entry(toast, view, Config.Mode, TimeSpan.FromSeconds(Config.DurationSeconds)));
+            _visible.Add(new Entry(view, Config.Mode, TimeSpan.FromSeconds(Config.DurationSeconds)));
         }
         Layout(screen);
     }
@@ -137,7 +137,7 @@ internal sealed class NotificationManager
         // Any action closes its toast.
         Remove(entry);
         Pump();
-        if (action != NotificationActionKind.Close) ActionTaken?.Invoke(entry.Toast, action);
+        if (action != NotificationActionKind.Close) ActionTaken?.Invoke(entry.View.Notification, action);
     }
 
     /// <summary>dx and dy are measured from the press point; final marks the release.</summary>
@@ -162,9 +162,8 @@ internal sealed class NotificationManager
         Pump();
     }
 
-    private sealed class Entry(ToastNotification toast, IToastView view, ToastMode mode, TimeSpan lifetime)
+    private sealed class Entry(IToastView view, ToastMode mode, TimeSpan lifetime)
     {
-        public ToastNotification Toast { get; } = toast;
         public IToastView View { get; } = view;
         public ToastMode Mode { get; } = mode;
         public TimeSpan Remaining { get; set; } = lifetime;
