@@ -70,6 +70,8 @@ internal sealed class NotificationManager
     /// <summary>Moves waiting toasts into free slots, then lays the stack out.</summary>
     private void Pump()
     {
+        // Nothing shown or waiting: nothing to place or lay out, so the idle tick skips the screen lookup.
+        if (_visible.Count == 0 && _queue.Count == 0) return;
         ScreenArea screen = Screen();
         int capacity = Math.Min(Config.MaxVisible, ToastLayout.FitCount(Config.Mode, screen));
         while (_queue.Count > 0 && _visible.Count < capacity)
