@@ -74,7 +74,7 @@ public sealed record EmailAddress(string Address, string? Name = null)
             else if (c == '>') angled = false;
             else if ((c == ',' || c == ';') && !quoted && !angled)
             {
-                var entry = text[start..Math.Min(i, text.Length)].Trim();
+                var entry = text[start..i].Trim();
                 if (TryParse(entry, out var address)) yield return address;
                 else if (keepInvalid && entry.Length > 0) yield return new EmailAddress(entry);
                 start = i + 1;
