@@ -44,16 +44,17 @@ public sealed partial class FmpxSyncService
                 connectedSince = null;
                 attempt++;
                 resets = IsConnectionReset(ex) ? resets + 1 : 0;
-                var delay = ex is ReauthenticationRequiredException || resets >= ResetsBeforeLongPause
+                var needsSignIn = ex is ReauthenticationRequiredException;
+                var delay = needsSignIn || resets >= ResetsBeforeLongPause
                     ? SafetyPoll
                     : ReconnectPolicy.GetDelay(attempt);
                 _logger.LogWarning("FMPX push session for {Account} failed ({Error}); next attempt in {Delay:0}s",
                     accountId, ex.GetType().Name, delay.TotalSeconds);
-                if (ex is not ReauthenticationRequiredException)
+                if (!needsSignIn)
                     _events.Publish(new ConnectionStatusEvent(accountId, ConnectionStatus.Reconnecting, ex.Message));
                 // The signals of this failed round are spent; only one that comes later ends the wait.
-                while (ex is ReauthenticationRequiredException && wake.Wait(0)) { }
-                if (!await DelayAsync(delay, ex is ReauthenticationRequiredException ? wake : null, ct).ConfigureAwait(false))
+                while (needsSignIn && wake.Wait(0)) { }
+                if (!await DelayAsync(delay, needsSignIn ? wake : null, ct).ConfigureAwait(false))
                     break;
             }
         }
