@@ -71,22 +71,22 @@ public sealed partial class NotesView
         else
         {
             _headerActions.Children.Add(Kit.IconButton(_reading ? IconKind.Edit : IconKind.Eye,
-                _reading ? "Back to editing" : "Show the formatted note", ToggleReading, tip: true));
-            _headerActions.Children.Add(Kit.IconButton(IconKind.Save, "Save now", () => _ = _vm.SaveAsync(), tip: true));
+                _reading ? "Back to editing" : "Show the formatted note", ToggleReading));
+            _headerActions.Children.Add(Kit.IconButton(IconKind.Save, "Save now", () => _ = _vm.SaveAsync()));
             if (_vm.IsCurrentNew)
             {
                 // A note never saved is simply dropped; there is nothing to put in the trash.
-                _headerActions.Children.Add(Kit.IconButton(IconKind.Trash, "Discard", () => _ = _vm.DeleteAsync(), tip: true));
+                _headerActions.Children.Add(Kit.IconButton(IconKind.Trash, "Discard", () => _ = _vm.DeleteAsync()));
             }
             else
             {
                 var favorite = Kit.IconButton(IconKind.Star, current.IsFavorite ? "Remove from favorites" : "Add to favorites",
-                    () => _ = _vm.ToggleFavoriteAsync(current), tip: true);
+                    () => _ = _vm.ToggleFavoriteAsync(current));
                 favorite.IsOn = current.IsFavorite;
                 _headerActions.Children.Add(favorite);
                 _headerActions.Children.Add(Kit.IconButton(IconKind.Archive, current.IsArchived ? "Unarchive" : "Archive",
-                    () => _ = _vm.SetArchivedAsync(!current.IsArchived), tip: true));
-                _headerActions.Children.Add(Kit.IconButton(IconKind.Trash, "Move to trash", () => _ = TrashAsync(current), tip: true));
+                    () => _ = _vm.SetArchivedAsync(!current.IsArchived)));
+                _headerActions.Children.Add(Kit.IconButton(IconKind.Trash, "Move to trash", () => _ = TrashAsync(current)));
             }
             _folderHost.Child = BuildFolderPicker(current.Folder);
             _toolbarHost.Child = BuildToolbar();
