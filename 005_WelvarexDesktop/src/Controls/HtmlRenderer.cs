@@ -294,6 +294,7 @@ public sealed partial class HtmlRenderer
             // Cells without a width share what per cent widths leave over, and never less than the average.
             var fallback = known.Count > 0 ? Math.Max(known.Average(), (100 - known.Sum()) / (cells.Count - known.Count)) : 1;
 
+            var rowStyle = StyleOf(row, style);
             var grid = new Grid();
             var column = 0;
             for (var i = 0; i < cells.Count; i++)
@@ -307,7 +308,7 @@ public sealed partial class HtmlRenderer
                 {
                     Padding = new Thickness(padding),
                     Background = BackgroundOf(cells[i]),
-                    Child = BlockOf(cells[i], StyleOf(cells[i], StyleOf(row, style))),
+                    Child = BlockOf(cells[i], StyleOf(cells[i], rowStyle)),
                 };
                 Grid.SetColumn(cell, column);
                 Grid.SetColumnSpan(cell, spans[i]);
