@@ -127,7 +127,12 @@ public sealed partial class NotesViewModel : ObservableObject
         Changed?.Invoke();
     }
 
-    private void Open(Note note, bool isNew)
+    private void Open(Note note, bool isNew) => Show(note, isNew, hasOpenNote: true);
+
+    /// <summary>Leaves a blank note in place, so Title and Body are empty.</summary>
+    private void Close() => Show(new Note(), isNew: false, hasOpenNote: false);
+
+    private void Show(Note note, bool isNew, bool hasOpenNote)
     {
         _autosave?.Cancel();
         _opening = true;
@@ -136,23 +141,7 @@ public sealed partial class NotesViewModel : ObservableObject
         _dirty = false;
         Title = note.Title;
         Body = note.Body;
-        HasOpenNote = true;
-        _opening = false;
-        Status = string.Empty;
-        OnPropertyChanged(nameof(Selected));
-        Changed?.Invoke();
-    }
-
-    private void Close()
-    {
-        _autosave?.Cancel();
-        _opening = true;
-        Current = new Note();
-        _isNew = false;
-        _dirty = false;
-        Title = string.Empty;
-        Body = string.Empty;
-        HasOpenNote = false;
+        HasOpenNote = hasOpenNote;
         _opening = false;
         Status = string.Empty;
         OnPropertyChanged(nameof(Selected));
