@@ -26,7 +26,7 @@ public sealed partial class AccountWizardViewModel : ObservableObject
     private readonly DiscoverSettingsUseCase _discover;
     private readonly TestAccountConnectionUseCase _test;
     private readonly AddAccountUseCase _add;
-    private readonly ListAccountsUseCase _list;
+    private readonly IAccountRepository _accounts;
     private readonly IDialogService _dialogs;
     private readonly IEventBus _events;
 
@@ -71,12 +71,12 @@ public sealed partial class AccountWizardViewModel : ObservableObject
     [ObservableProperty] private bool _isAwaitingImportCode;
 
     public AccountWizardViewModel(DiscoverSettingsUseCase discover, TestAccountConnectionUseCase test,
-        AddAccountUseCase add, ListAccountsUseCase list, IDialogService dialogs, IEventBus events)
+        AddAccountUseCase add, IAccountRepository accounts, IDialogService dialogs, IEventBus events)
     {
         _discover = discover;
         _test = test;
         _add = add;
-        _list = list;
+        _accounts = accounts;
         _dialogs = dialogs;
         _events = events;
     }
@@ -308,8 +308,8 @@ public sealed partial class AccountWizardViewModel : ObservableObject
             }
             ImportTotal = entries.Count;
 
-            var known = (await _list.ExecuteAsync(cancel.Token).ConfigureAwait(true))
-                .Select(a => a.Account.Email).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var known = (await _accounts.GetAllAsync(cancel.Token).ConfigureAwait(true))
+                .Select(a => a.Email).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (var (login, secret) in entries)
             {
                 cancel.Token.ThrowIfCancellationRequested();
@@ -462,6 +462,6 @@ public sealed partial class AccountWizardViewModel : ObservableObject
     }
 
     private async Task<bool> IsKnownAsync(string email)
-        => (await _list.ExecuteAsync().ConfigureAwait(true))
-            .Any(a => string.Equals(a.Account.Email, email, StringComparison.OrdinalIgnoreCase));
+        => (await _accounts.GetAllAsync().ConfigureAwait(true))
+            .Any(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase));
 }
