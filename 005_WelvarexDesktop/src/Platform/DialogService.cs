@@ -46,11 +46,17 @@ public sealed class DialogService : IDialogService
             return await window.ShowDialog<TResult?>(shown);
         }
 
+        await ShowAloneAsync(window);
+        return default;
+    }
+
+    /// <summary>Shows a window on its own, with no owner, and completes once it has closed.</summary>
+    internal static async Task ShowAloneAsync(Window window)
+    {
         var closed = new TaskCompletionSource();
         window.Closed += (_, _) => closed.TrySetResult();
         window.Show();
         await closed.Task;
-        return default;
     }
 
     private static void ShowModeless(Window window)
@@ -106,8 +112,10 @@ public sealed class DialogService : IDialogService
         await ShowModalAsync<bool>(new AccountWizardView(vm, this), owner);
     }
 
-    public void OpenSettings(string? page = null)
-        => _ = ShowModalAsync<object>(new SettingsWindow(Get<SettingsViewModel>(), Get<MainWindowViewModel>(), page));
+    public void OpenSettings(string? page = null) => _ = ShowSettingsAsync(page);
+
+    private Task ShowSettingsAsync(string? page)
+        => ShowModalAsync<object>(new SettingsWindow(Get<SettingsViewModel>(), Get<MainWindowViewModel>(), page));
 
     public void ShowAttachmentViewer(string path, string fileName, string contentType, Action saveAs, Action openExternal)
         => ShowModeless(new AttachmentViewerWindow(path, fileName, contentType, saveAs, openExternal));
@@ -146,8 +154,7 @@ public sealed class DialogService : IDialogService
 
     /// <summary>There is no separate update window: the offer, its notes and "Update now" live in
     /// the Updates section of Settings → About.</summary>
-    public Task ShowUpdateAsync() => ShowModalAsync<object>(
-        new SettingsWindow(Get<SettingsViewModel>(), Get<MainWindowViewModel>(), "about"));
+    public Task ShowUpdateAsync() => ShowSettingsAsync("about");
 
     /// <summary>
     /// Closing the main window runs the shell's shutdown work, after which the application ends

@@ -4,6 +4,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Welvarex.Desktop.Controls;
+using Welvarex.Desktop.Platform;
 
 namespace Welvarex.Desktop.Views.Productivity;
 
@@ -62,10 +63,7 @@ public sealed class KitDialog : BaseModalWindow
         }
 
         // Outside a window tree there is nothing to be modal to, so the dialog opens on its own.
-        var closed = new TaskCompletionSource();
-        dialog.Closed += (_, _) => closed.TrySetResult();
-        dialog.Show();
-        await closed.Task;
+        await DialogService.ShowAloneAsync(dialog);
         return dialog._confirmed;
     }
 
