@@ -224,6 +224,12 @@ public sealed class MailScreenTests : IAsyncLifetime
         Assert.True(done());
     }
 
+    /// <summary>Polls up to 100 × 50 ms for what is written in the background; asserts nothing, the caller's next steps tell.</summary>
+    internal static async Task WaitFor(Func<Task<bool>> done)
+    {
+        for (var i = 0; i < 100 && !await done(); i++) await Task.Delay(50);
+    }
+
     /// <summary>The windows: answers questions as the test sets them and records what would open.</summary>
     internal sealed class Screens : IDialogService
     {

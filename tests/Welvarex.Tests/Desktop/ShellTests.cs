@@ -136,8 +136,7 @@ public sealed class ShellTests : IDisposable
             shell.Palette.ExecuteSelected();
             Assert.False(shell.Palette.IsOpen);
             var settings = services.GetRequiredService<ISettingsStore>();
-            for (var i = 0; i < 100 && (await settings.GetAsync("ui.layout.preset.v2") != "Focus" || await settings.GetAsync("ui.theme") != "Light"); i++)
-                await Task.Delay(50);
+            await MailScreenTests.WaitFor(async () => await settings.GetAsync("ui.layout.preset.v2") == "Focus" && await settings.GetAsync("ui.theme") == "Light");
             await shell.ShutdownAsync();
         }
 

@@ -94,8 +94,7 @@ public sealed class ViewModelTests : IDisposable
         Assert.Equal("Quarterly figures for the northern regi…", shell.ActiveTab.Title);
         // The open tabs are written in the background.
         var settings = provider.GetRequiredService<ISettingsStore>();
-        for (var i = 0; i < 100 && (await settings.GetAsync("ui.tabs.v1"))?.Contains(message.Id.ToString()) != true; i++)
-            await Task.Delay(50);
+        await MailScreenTests.WaitFor(async () => (await settings.GetAsync("ui.tabs.v1"))?.Contains(message.Id.ToString()) == true);
         await shell.ShutdownAsync();
         shell.Dispose();
         await provider.DisposeAsync();
