@@ -34,16 +34,6 @@ public sealed class ShellTests : IDisposable
         public void EnsureStarted() { }
     }
 
-    private sealed class RecordedFlags : IMailActionService
-    {
-        public TaskCompletionSource<(MessageFlags, bool, Guid)> Set { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public Task SetFlagAsync(IReadOnlyCollection<Guid> ids, MessageFlags flag, bool set, CancellationToken ct)
-        { Set.TrySetResult((flag, set, ids.Single())); return Task.CompletedTask; }
-        public Task MoveAsync(IReadOnlyCollection<Guid> ids, Guid folderId, CancellationToken ct) => Task.CompletedTask;
-        public Task DeleteAsync(IReadOnlyCollection<Guid> ids, CancellationToken ct) => Task.CompletedTask;
-        public Task MarkAllReadAsync(Guid folderId, CancellationToken ct) => Task.CompletedTask;
-    }
-
     [Fact]
     public async Task New_mail_becomes_a_host_toast_whose_mark_read_and_open_act_in_the_app()
     {
@@ -55,7 +45,7 @@ public sealed class ShellTests : IDisposable
             return Task.CompletedTask;
         });
         Task run = server.RunAsync(cts.Token);
-        var flags = new RecordedFlags();
+        var flags = new ViewModelTests.RecordedFlags();
         await using var services = (ServiceProvider)AppBootstrapper.Build(s =>
         {
             AppBootstrapper.UseNotificationHost(s);
@@ -82,7 +72,8 @@ public sealed class ShellTests : IDisposable
         Assert.Equal((message.Id.ToString("N"), "Bob", "Lunch"), (toast.MessageId, toast.SenderName, toast.Subject));
 
         Assert.True(await server.TrySendAsync(new ActionMessage(toast.Id, NotificationActionKind.MarkRead, toast.MessageId, toast.AccountId)));
-        Assert.Equal((MessageFlags.Read, true, message.Id), await flags.Set.Task.WaitAsync(cts.Token));
+        var (flag, set, ids) = await flags.Set.Task.WaitAsync(cts.Token);
+        Assert.Equal((MessageFlags.Read, true, message.Id), (flag, set, ids.Single()));
         var shell = services.GetRequiredService<MainWindowViewModel>();
         Assert.True(await server.TrySendAsync(new ActionMessage(toast.Id, NotificationActionKind.Open, toast.MessageId, toast.AccountId)));
         while (shell.ActiveTab.MessageId != message.Id) await Task.Delay(50, cts.Token);

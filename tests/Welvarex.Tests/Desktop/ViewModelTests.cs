@@ -25,12 +25,14 @@ public sealed class ViewModelTests : IDisposable
         try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
     }
 
-    /// <summary>Takes the server side of flag changes, so read and star need no mail server.</summary>
-    private sealed class RecordedFlags : IMailActionService
+    /// <summary>Takes the server side of flag changes, so read and star need no mail server: each call, and the first
+    /// one with its message ids.</summary>
+    internal sealed class RecordedFlags : IMailActionService
     {
         public List<(MessageFlags Flag, bool Set, int Count)> Calls { get; } = [];
+        public TaskCompletionSource<(MessageFlags, bool, Guid[])> Set { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public Task SetFlagAsync(IReadOnlyCollection<Guid> ids, MessageFlags flag, bool set, CancellationToken ct)
-        { Calls.Add((flag, set, ids.Count)); return Task.CompletedTask; }
+        { Calls.Add((flag, set, ids.Count)); Set.TrySetResult((flag, set, ids.ToArray())); return Task.CompletedTask; }
         public Task MoveAsync(IReadOnlyCollection<Guid> ids, Guid folderId, CancellationToken ct) => Task.CompletedTask;
         public Task DeleteAsync(IReadOnlyCollection<Guid> ids, CancellationToken ct) => Task.CompletedTask;
         public Task MarkAllReadAsync(Guid folderId, CancellationToken ct) => Task.CompletedTask;
