@@ -11,6 +11,7 @@ using Welvarex.Desktop.ViewModels;
 using Welvarex.Infrastructure.Notifications;
 using Welvarex.Notifications.Contracts;
 using Welvarex.Tests.Mail;
+using Welvarex.Tests.Notifications;
 
 namespace Welvarex.Tests.Desktop;
 
@@ -29,11 +30,6 @@ public sealed class ShellTests : IDisposable
         try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
     }
 
-    private sealed class NoLauncher : IHostLauncher
-    {
-        public void EnsureStarted() { }
-    }
-
     [Fact]
     public async Task New_mail_becomes_a_host_toast_whose_mark_read_and_open_act_in_the_app()
     {
@@ -49,7 +45,7 @@ public sealed class ShellTests : IDisposable
         await using var services = (ServiceProvider)AppBootstrapper.Build(s =>
         {
             AppBootstrapper.UseNotificationHost(s);
-            s.AddSingleton<IHostLauncher>(new NoLauncher());
+            s.AddSingleton<IHostLauncher>(new NotificationHostClientTests.NoLauncher());
             s.AddSingleton<IMailActionService>(flags);
         }, _dir);
         await services.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);

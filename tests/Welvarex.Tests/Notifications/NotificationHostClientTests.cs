@@ -1,12 +1,15 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using Welvarex.Infrastructure.Notifications;
 using Welvarex.Notifications.Contracts;
+using Welvarex.Tests.Desktop;
 
 namespace Welvarex.Tests.Notifications;
 
+/// <summary>In the serial collection: the host pipe name is one per user.</summary>
+[Collection(nameof(ControlsTests))]
 public sealed class NotificationHostClientTests
 {
-    private sealed class NoLauncher : IHostLauncher
+    internal sealed class NoLauncher : IHostLauncher
     {
         public void EnsureStarted() { }
     }
