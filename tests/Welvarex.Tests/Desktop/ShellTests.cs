@@ -1,10 +1,8 @@
 using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using Welvarex.Core.DTOs;
-using Welvarex.Core.Entities;
 using Welvarex.Core.Enums;
 using Welvarex.Core.Interfaces;
-using Welvarex.Core.ValueObjects;
 using Welvarex.Desktop.Bootstrap;
 using Welvarex.Desktop.Themes;
 using Welvarex.Desktop.ViewModels;
@@ -49,13 +47,7 @@ public sealed class ShellTests : IDisposable
             s.AddSingleton<IMailActionService>(flags);
         }, _dir);
         await services.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);
-        var account = new Account { Email = "ann@example.org", ImapHost = "127.0.0.1", ImapPort = 1, SyncEnabled = false };
-        await services.GetRequiredService<IAccountRepository>().SaveAsync(account, default);
-        var folder = new MailFolder { AccountId = account.Id, FullName = "INBOX", Role = FolderRole.Inbox };
-        await services.GetRequiredService<IFolderRepository>().SaveAsync(folder, default);
-        var message = new Message { AccountId = account.Id, FolderId = folder.Id, Uid = 1, DateUtc = DateTime.UtcNow,
-            From = new EmailAddress("bob@example.org", "Bob"), Subject = "Lunch" };
-        await services.GetRequiredService<IMessageRepository>().SaveAsync(message, default);
+        var (account, folder, message) = await ViewModelTests.SeedMessageAsync(services, "Lunch");
         // The start resolves these two; the host client is the one AppBootstrapper.UseNotificationHost joins.
         services.GetRequiredService<NotificationCoordinator>();
         services.GetRequiredService<NotificationActionHandler>();

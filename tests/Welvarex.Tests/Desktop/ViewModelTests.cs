@@ -2,13 +2,13 @@ using Microsoft.Extensions.DependencyInjection;
 using Welvarex.Core.Entities;
 using Welvarex.Core.Enums;
 using Welvarex.Core.Interfaces;
-using Welvarex.Core.ValueObjects;
 using Welvarex.Application.Services;
 using Welvarex.Desktop.Bootstrap;
 using Welvarex.Desktop.ViewModels;
 using Welvarex.Infrastructure;
 using Welvarex.Infrastructure.Database;
 using Welvarex.Infrastructure.Repositories;
+using Welvarex.Tests.Infrastructure;
 
 namespace Welvarex.Tests.Desktop;
 
@@ -36,6 +36,18 @@ public sealed class ViewModelTests : IDisposable
         public Task MoveAsync(IReadOnlyCollection<Guid> ids, Guid folderId, CancellationToken ct) => Task.CompletedTask;
         public Task DeleteAsync(IReadOnlyCollection<Guid> ids, CancellationToken ct) => Task.CompletedTask;
         public Task MarkAllReadAsync(Guid folderId, CancellationToken ct) => Task.CompletedTask;
+    }
+
+    /// <summary>Ann's account on 127.0.0.1 port 1, without sync, its INBOX, and in it one message from Bob.</summary>
+    internal static async Task<(Account Account, MailFolder Folder, Message Message)> SeedMessageAsync(IServiceProvider services, string subject)
+    {
+        var account = new Account { Email = "ann@example.org", ImapHost = "127.0.0.1", ImapPort = 1, SyncEnabled = false };
+        await services.GetRequiredService<IAccountRepository>().SaveAsync(account, default);
+        var folder = new MailFolder { AccountId = account.Id, FullName = "INBOX", Role = FolderRole.Inbox };
+        await services.GetRequiredService<IFolderRepository>().SaveAsync(folder, default);
+        var message = InfrastructureTests.NewMessage(account.Id, folder.Id, 1, subject, MessageFlags.None);
+        await services.GetRequiredService<IMessageRepository>().SaveAsync(message, default);
+        return (account, folder, message);
     }
 
     [Fact]
@@ -81,13 +93,7 @@ public sealed class ViewModelTests : IDisposable
         var provider = (ServiceProvider)AppBootstrapper.Build(dataDirectory: _dir);
         await provider.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);
         // Nothing listens on port 1, so the body fetch fails at once and the tab keeps its error.
-        var account = new Account { Email = "ann@example.org", ImapHost = "127.0.0.1", ImapPort = 1, SyncEnabled = false };
-        await provider.GetRequiredService<IAccountRepository>().SaveAsync(account, default);
-        var folder = new MailFolder { AccountId = account.Id, FullName = "INBOX", Role = FolderRole.Inbox };
-        await provider.GetRequiredService<IFolderRepository>().SaveAsync(folder, default);
-        var message = new Message { AccountId = account.Id, FolderId = folder.Id, Uid = 1, DateUtc = DateTime.UtcNow,
-            From = new EmailAddress("bob@example.org", "Bob"), Subject = "Quarterly figures for the northern region, final draft" };
-        await provider.GetRequiredService<IMessageRepository>().SaveAsync(message, default);
+        var (_, _, message) = await SeedMessageAsync(provider, "Quarterly figures for the northern region, final draft");
 
         var shell = provider.GetRequiredService<MainWindowViewModel>();
         await shell.InitializeAsync();

@@ -36,7 +36,7 @@ public sealed class InfrastructureTests : IDisposable
         return (account, folder);
     }
 
-    private static Message NewMessage(Guid accountId, Guid folderId, uint uid, string subject, MessageFlags flags) => new()
+    internal static Message NewMessage(Guid accountId, Guid folderId, uint uid, string subject, MessageFlags flags) => new()
     {
         AccountId = accountId, FolderId = folderId, Uid = uid, Subject = subject, Flags = flags,
         From = new EmailAddress("bob@example.org", "Bob"), DateUtc = DateTime.UtcNow
