@@ -27,15 +27,13 @@ public sealed class ProductivityTests : IAsyncDisposable
     private async Task<ServiceProvider> StartAsync()
     {
         _provider = (ServiceProvider)AppBootstrapper.Build(dataDirectory: _dir);
-        await _provider.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);
-        return _provider;
+        return await DataFolder.InitializedAsync(_provider);
     }
 
     public async ValueTask DisposeAsync()
     {
         if (_provider is not null) await _provider.DisposeAsync();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
+        DataFolder.Delete(_dir);
     }
 
     [Fact]

@@ -24,8 +24,7 @@ public sealed class ShellTests : IDisposable
 
     public void Dispose()
     {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
+        DataFolder.Delete(_dir);
     }
 
     [Fact]
@@ -40,13 +39,12 @@ public sealed class ShellTests : IDisposable
         });
         Task run = server.RunAsync(cts.Token);
         var flags = new ViewModelTests.RecordedFlags();
-        await using var services = (ServiceProvider)AppBootstrapper.Build(s =>
+        await using var services = await DataFolder.InitializedAsync(AppBootstrapper.Build(s =>
         {
             AppBootstrapper.UseNotificationHost(s);
             s.AddSingleton<IHostLauncher>(new NotificationHostClientTests.NoLauncher());
             s.AddSingleton<IMailActionService>(flags);
-        }, _dir);
-        await services.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);
+        }, _dir));
         var (account, folder, message) = await ViewModelTests.SeedMessageAsync(services, "Lunch");
         // The start resolves these two; the host client is the one AppBootstrapper.UseNotificationHost joins.
         services.GetRequiredService<NotificationCoordinator>();

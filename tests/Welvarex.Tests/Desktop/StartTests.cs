@@ -4,7 +4,6 @@ using System.Runtime.Loader;
 using Microsoft.Extensions.DependencyInjection;
 using Welvarex.Application.UseCases.Accounts;
 using Welvarex.Core.Enums;
-using Welvarex.Core.Interfaces;
 using Welvarex.Desktop.Bootstrap;
 using Welvarex.Desktop.Localization;
 using Welvarex.Desktop.Updates;
@@ -41,8 +40,7 @@ public sealed class StartTests
     [Fact]
     public async Task Wizard_adds_a_tested_account_and_import_skips_known_and_bad_lines()
     {
-        await using var services = Build();
-        await services.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);
+        await using var services = await DataFolder.InitializedAsync(Build());
         var wizard = services.GetRequiredService<AccountWizardViewModel>();
         wizard.Kind = NewAccountKind.Imap;
         wizard.ManualServers = true;
@@ -66,8 +64,7 @@ public sealed class StartTests
     [Fact]
     public async Task Wizard_refuses_an_empty_or_malformed_address_and_says_why()
     {
-        await using var services = Build();
-        await services.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);
+        await using var services = await DataFolder.InitializedAsync(Build());
         var wizard = services.GetRequiredService<AccountWizardViewModel>();
         wizard.Kind = NewAccountKind.Imap;
 

@@ -21,8 +21,7 @@ public sealed class ViewModelTests : IDisposable
 
     public void Dispose()
     {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
+        DataFolder.Delete(_dir);
     }
 
     /// <summary>Takes the server side of flag changes, so read and star need no mail server: each call, and the first
@@ -90,8 +89,7 @@ public sealed class ViewModelTests : IDisposable
     [Fact]
     public async Task A_message_tab_gets_a_capped_title_and_comes_back_on_the_next_start()
     {
-        var provider = (ServiceProvider)AppBootstrapper.Build(dataDirectory: _dir);
-        await provider.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);
+        var provider = await DataFolder.InitializedAsync(AppBootstrapper.Build(dataDirectory: _dir));
         // Nothing listens on port 1, so the body fetch fails at once and the tab keeps its error.
         var (_, _, message) = await SeedMessageAsync(provider, "Quarterly figures for the northern region, final draft");
 

@@ -46,8 +46,7 @@ public sealed class FmpxJobTests : IAsyncLifetime
         var dir = Directory.CreateTempSubdirectory("welvarex-fmpx-job-").FullName;
         var services = (ServiceProvider)AppBootstrapper.Build(s => s.AddSingleton<IDialogService>(_screens), dir);
         _devices.Add((dir, services));
-        await services.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);
-        return services;
+        return await DataFolder.InitializedAsync(services);
     }
 
     /// <summary>The wizard's way: the connection test signs in with the password, the account keeps its token.</summary>

@@ -3,7 +3,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Microsoft.Extensions.DependencyInjection;
-using Welvarex.Core.Interfaces;
 using Welvarex.Desktop.Bootstrap;
 using Welvarex.Desktop.ViewModels;
 using Welvarex.Desktop.Views;
@@ -23,8 +22,7 @@ public sealed class RegistrationScreenTests : IDisposable
     [Fact]
     public Task A_new_address_waits_unpaid_and_once_paid_is_handed_to_the_wizard() => MailScreenTests.OnUi(async () =>
     {
-        await using var services = (ServiceProvider)AppBootstrapper.Build(null, _dir);
-        await services.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);
+        await using var services = await DataFolder.InitializedAsync(AppBootstrapper.Build(null, _dir));
         var main = new Window();
         using var desktop = new ClassicDesktopStyleApplicationLifetime { MainWindow = main };
         // The shared headless application has no lifetime and takes none once set up: given here as the program's start gives it.
@@ -66,8 +64,7 @@ public sealed class RegistrationScreenTests : IDisposable
 
     public void Dispose()
     {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
+        DataFolder.Delete(_dir);
     }
 
     private static bool Shows(Window window, string text) =>
