@@ -10,6 +10,7 @@ using Welvarex.Core.ValueObjects;
 using Welvarex.Desktop.Bootstrap;
 using Welvarex.Desktop.ViewModels;
 using Welvarex.Tests.Desktop;
+using Welvarex.Tests.Mail;
 
 namespace Welvarex.Tests.FmpxJobs;
 
@@ -21,7 +22,7 @@ namespace Welvarex.Tests.FmpxJobs;
 /// </summary>
 public sealed class FmpxJobTests : IAsyncLifetime
 {
-    internal static readonly int Port = int.TryParse(Environment.GetEnvironmentVariable("WELVAREX_FMPX_PORT"), out var p) ? p : 8443;
+    internal static readonly int Port = MailFixture.Port("WELVAREX_FMPX_PORT", 8443);
     internal static readonly string Root = Environment.GetEnvironmentVariable("WELVAREX_FMPX_ROOT") is { Length: > 0 } root ? root : "/tmp/welvarex-fmpx";
     internal static readonly string PaidFile = Path.Combine(Root, "paid");
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
@@ -59,9 +60,19 @@ public sealed class FmpxJobTests : IAsyncLifetime
         return account;
     }
 
+    /// <summary>The last line of the stand-in's log that matches.</summary>
+    internal static string LastLogLine(Func<string, bool> match) => File.ReadLines(Path.Combine(Root, "server.log")).Last(match);
+
     /// <summary>The last code the stand-in "mailed" to an address: it prints them to its log.</summary>
-    private static string CodeMailedTo(string address) =>
-        File.ReadLines(Path.Combine(Root, "server.log")).Last(l => l.StartsWith($"[mail to {address}]")).Split(": ")[1][..8];
+    private static string CodeMailedTo(string address) => LastLogLine(l => l.StartsWith($"[mail to {address}]")).Split(": ")[1][..8];
+
+    /// <summary>Opens a message as the reader does and downloads its one attachment: the body and the file's path.</summary>
+    private static async Task<(MessageBody? Body, string Path)> ReadAsync(IServiceProvider device, Guid messageId)
+    {
+        var body = await device.GetRequiredService<IMessageBodyService>().EnsureBodyAsync(messageId, default);
+        var attachment = Assert.Single(await device.GetRequiredService<IMessageBodyRepository>().GetAttachmentsAsync(messageId, default));
+        return (body, await device.GetRequiredService<IMessageBodyService>().DownloadAttachmentAsync(attachment.Id, default));
+    }
 
     private static async Task<IReadOnlyList<Message>> SyncedAsync(IServiceProvider device, Account account, FolderRole role)
     {
@@ -91,9 +102,7 @@ public sealed class FmpxJobTests : IAsyncLifetime
         var account = await AddAccountAsync(device, "carol@welvarex.test");
         var message = (await SyncedAsync(device, account, FolderRole.Inbox)).First(m => m.Subject == "Welcome to Welvarex, Carol");
 
-        var body = await device.GetRequiredService<IMessageBodyService>().EnsureBodyAsync(message.Id, default);
-        var attachment = Assert.Single(await device.GetRequiredService<IMessageBodyRepository>().GetAttachmentsAsync(message.Id, default));
-        var path = await device.GetRequiredService<IMessageBodyService>().DownloadAttachmentAsync(attachment.Id, default);
+        var (body, path) = await ReadAsync(device, message.Id);
 
         Assert.StartsWith("Hello Carol", body!.Text);
         Assert.Equal("Inbox, Sent and your settings are in the left pane.\n", await File.ReadAllTextAsync(path));
@@ -123,9 +132,7 @@ public sealed class FmpxJobTests : IAsyncLifetime
         var daveDevice = await DeviceAsync();
         var dave = await AddAccountAsync(daveDevice, "dave@welvarex.test");
         var received = (await SyncedAsync(daveDevice, dave, FolderRole.Inbox)).Single(m => m.Subject == subject);
-        await daveDevice.GetRequiredService<IMessageBodyService>().EnsureBodyAsync(received.Id, default);
-        var attachment = Assert.Single(await daveDevice.GetRequiredService<IMessageBodyRepository>().GetAttachmentsAsync(received.Id, default));
-        var path = await daveDevice.GetRequiredService<IMessageBodyService>().DownloadAttachmentAsync(attachment.Id, default);
+        var (_, path) = await ReadAsync(daveDevice, received.Id);
 
         Assert.Equal(content, await File.ReadAllBytesAsync(path));
         Assert.Equal("carol@welvarex.test", received.From?.Address);

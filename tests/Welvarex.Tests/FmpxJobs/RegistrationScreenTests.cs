@@ -46,8 +46,7 @@ public sealed class RegistrationScreenTests : IDisposable
             Assert.True(Shows(window, "Waiting for the payment"));
 
             // The test's own call: the stand-in's billing never turns paid by itself.
-            var id = File.ReadLines(Path.Combine(FmpxJobTests.Root, "server.log"))
-                .Last(l => l.EndsWith($" for {name}@welvarex.test: awaiting payment")).Split(' ')[1];
+            var id = FmpxJobTests.LastLogLine(l => l.EndsWith($" for {name}@welvarex.test: awaiting payment")).Split(' ')[1];
             await File.AppendAllTextAsync(FmpxJobTests.PaidFile, id + "\n");
             await MailScreenTests.Until(() => Shows(window, "Your mailbox is ready"));
             Click(window, "Sign in");

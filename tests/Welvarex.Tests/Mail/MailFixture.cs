@@ -134,6 +134,6 @@ public sealed class MailFixture : IAsyncDisposable
         Directory.Delete(_dir, recursive: true);
     }
 
-    private static int Port(string name, int fallback) =>
+    internal static int Port(string name, int fallback) =>
         int.TryParse(Environment.GetEnvironmentVariable(name), out var port) ? port : fallback;
 }
