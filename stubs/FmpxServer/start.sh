@@ -7,15 +7,12 @@
 # listed there has an active subscription, an order or registration id listed there is paid).
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
+. "$here/../lib.sh"
 root="${WELVAREX_FMPX_ROOT:-/tmp/welvarex-fmpx}"
 port="${WELVAREX_FMPX_PORT:-8443}"
 
-stop() {
-  [ -f "$root/server.pid" ] && kill "$(cat "$root/server.pid")" 2>/dev/null || true
-  rm -f "$root/server.pid"
-}
-if [ "${1:-}" = stop ]; then stop; exit 0; fi
-stop
+stop_pid "$root/server.pid"
+if [ "${1:-}" = stop ]; then exit 0; fi
 mkdir -p "$root" /usr/local/share/ca-certificates
 rm -f "$root/paid"
 
@@ -37,10 +34,7 @@ rm -rf "$root/run" && cp -r "$here/bin/Debug/net10.0" "$root/run"
 WELVAREX_FMPX_PORT="$port" WELVAREX_FMPX_ROOT="$root" \
   nohup dotnet "$root/run/FmpxServer.dll" "$here/users.json" > "$root/server.log" 2>&1 &
 echo $! > "$root/server.pid"
-for _ in $(seq 100); do
-  (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break
-  sleep 0.2
-done
+wait_port 100 "$port"
 kill -0 "$(cat "$root/server.pid")" 2>/dev/null || { cat "$root/server.log"; exit 1; }
 echo "FMPX stand-in on localhost:$port (TLS, certificate in the system trust store); log $root/server.log"
 echo "users: carol@, dave@, erin@, frank@welvarex.test (password: secret)"

@@ -5,16 +5,16 @@
 # WELVAREX_SMTP_PORT (10025). Users (password "secret"): alice@example.test, bob@example.test.
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
+. "$here/../lib.sh"
 root="${WELVAREX_MAIL_ROOT:-/tmp/welvarex-mail}"
 imap_port="${WELVAREX_IMAP_PORT:-10143}"
 smtp_port="${WELVAREX_SMTP_PORT:-10025}"
 
 stop() {
-  [ -f "$root/smtp.pid" ] && kill "$(cat "$root/smtp.pid")" 2>/dev/null || true
+  stop_pid "$root/smtp.pid"
   # Dovecot refuses to start while the old master runs, so its exit is awaited.
   [ -f "$root/run/master.pid" ] && pid=$(cat "$root/run/master.pid") && kill "$pid" 2>/dev/null \
     && while kill -0 "$pid" 2>/dev/null; do sleep 0.1; done || true
-  rm -f "$root/smtp.pid"
 }
 if [ "${1:-}" = stop ]; then stop; exit 0; fi
 stop
@@ -33,9 +33,6 @@ sed -e "s|@ROOT@|$root|g" -e "s|@IMAP_PORT@|$imap_port|g" "$here/dovecot.conf" >
 dovecot -c "$root/dovecot.conf"
 nohup /usr/bin/python3 "$here/smtp_server.py" "$root" "$smtp_port" > "$root/smtp.log" 2>&1 &
 echo $! > "$root/smtp.pid"
-for _ in $(seq 50); do
-  (exec 3<>"/dev/tcp/127.0.0.1/$imap_port") 2>/dev/null && (exec 3<>"/dev/tcp/127.0.0.1/$smtp_port") 2>/dev/null && break
-  sleep 0.2
-done
+wait_port 50 "$imap_port" "$smtp_port"
 echo "IMAP stand-in on 127.0.0.1:$imap_port, SMTP stand-in on 127.0.0.1:$smtp_port"
 echo "users: alice@example.test, bob@example.test (password: secret); mail under $root"

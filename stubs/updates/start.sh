@@ -6,17 +6,14 @@
 # WELVAREX_UPDATE_FEED line it prints.
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
+. "$here/../lib.sh"
 port="${WELVAREX_UPDATE_PORT:-10080}"
 pidfile="/tmp/welvarex-updates-$port.pid"
 
-[ -f "$pidfile" ] && kill "$(cat "$pidfile")" 2>/dev/null || true
-rm -f "$pidfile"
+stop_pid "$pidfile"
 if [ "${1:-}" = stop ]; then exit 0; fi
 nohup python3 -m http.server "$port" --bind 127.0.0.1 --directory "$here" > "/tmp/welvarex-updates-$port.log" 2>&1 &
 echo $! > "$pidfile"
-for _ in $(seq 50); do
-  (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break
-  sleep 0.2
-done
+wait_port 50 "$port"
 echo "update feed stand-in on http://127.0.0.1:$port/info.json"
 echo "WELVAREX_UPDATE_FEED=http://127.0.0.1:$port/info.json"
