@@ -56,6 +56,8 @@ sealed partial class StandInServer
 
     private static long NowMs => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     private static long NowUnix => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+    /// <summary>The expiry a refresh token issued now is given: 30 days on.</summary>
+    private static long TokenExpiresUnix => NowUnix + 30 * 86400;
 
     private static FmpxFrame PushFrame(FmpxOpcode opcode, byte[] body) => new(opcode, FmpxFlags.None, 0, body);
 
@@ -173,11 +175,10 @@ sealed partial class StandInServer
                 AskApproval(user, device, q.Str(7), q.Str(6), conn.Ip, pushes);
             user.Devices[device] = q.Bytes(8);
         }
-        var session = new Session(++_lastCtx, Guid.NewGuid().ToString("N"), user, device, conn);
-        _sessions.Add(session);
+        var session = NewSession(user, device, conn);
         Console.WriteLine($"{user.Login} signed in ({(q.Has(11) ? "refresh token" : "password")}), ctx {session.Ctx}");
         return FmpxMessages.EncodeAuthOk(new FmpxAuthOk(session.Ctx, session.Id, user.Id, NowUnix + 3600, ["mail"],
-            user.Login, NewToken(user, device), NowUnix + 30 * 86400));
+            user.Login, NewToken(user, device), TokenExpiresUnix));
     }
 
     /// <summary>Renewal on the same connection: the account keeps its ctx when it is already bound here.</summary>
@@ -185,12 +186,16 @@ sealed partial class StandInServer
     {
         var device = q.Str(2);
         var user = Refreshed(q, device);
-        var session = _sessions.FirstOrDefault(s => s.Conn == conn && s.User == user)
-            ?? new Session(++_lastCtx, Guid.NewGuid().ToString("N"), user, device, conn);
-        if (!_sessions.Contains(session))
-            _sessions.Add(session);
+        var session = _sessions.FirstOrDefault(s => s.Conn == conn && s.User == user) ?? NewSession(user, device, conn);
         return FmpxMessages.EncodeAccountSelectResult(new FmpxAccountSelectResult(session.Ctx, session.Id, user.Id,
-            (ulong)user.Log.Count, NewToken(user, device), NowUnix + 30 * 86400));
+            (ulong)user.Log.Count, NewToken(user, device), TokenExpiresUnix));
+    }
+
+    private Session NewSession(User user, string device, Conn conn)
+    {
+        var session = new Session(++_lastCtx, Guid.NewGuid().ToString("N"), user, device, conn);
+        _sessions.Add(session);
+        return session;
     }
 
     /// <summary>A refresh token is good for the device it was issued to, signed with that device's key within five
