@@ -33,7 +33,7 @@ sealed partial class StandInServer
             case FmpxOpcode.Confirm2Fa:
                 if (user.PendingTotp is null)
                     throw new Refusal(FmpxErrorCode.InvalidArgument, "no_pending_enrollment");
-                if (!Totp.Verify(user.PendingTotp, q.Str(2)))
+                if (!Totp.Verify(user.PendingTotp, FmpxSecurityMessages.DecodeCodeRequest(body)))
                     return FmpxSecurityMessages.EncodeConfirmed(new FmpxTwoFactorConfirmed(false, []));
                 (user.Totp, user.PendingTotp) = (user.PendingTotp, null);
                 user.RecoveryCodes = Enumerable.Range(0, 10).Select(_ => $"{Digits(4)}-{Digits(4)}").ToList();
@@ -49,7 +49,7 @@ sealed partial class StandInServer
                 return RequestRecoveryEmail(user, q.Str(2).Trim(), q.Str(3).Trim());
             case FmpxOpcode.ConfirmRecoveryEmail:
                 var pending = user.RecoveryChange;
-                return Op(CheckCode(pending, q.Str(2)), () =>
+                return Op(CheckCode(pending, FmpxSecurityMessages.DecodeCodeRequest(body)), () =>
                     (user.RecoveryEmail, user.RecoveryVerified, user.RecoveryChange) = (pending!.Address, true, null));
             case FmpxOpcode.RemoveRecoveryEmail:
                 var (totp, current) = FmpxSecurityMessages.DecodeDisable(body);
