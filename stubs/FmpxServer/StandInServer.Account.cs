@@ -193,8 +193,9 @@ sealed partial class StandInServer
     private FmpxRegisterResult RegisterStatus(string id)
     {
         var r = _registrations.GetValueOrDefault(id) ?? throw new Refusal(FmpxErrorCode.NotFound, "unknown_registration");
-        var state = Find(r.Address) is not null && Paid(id) ? "activated"
-            : Paid(id) && r.ExpiresUnix > NowUnix ? Activate(r)
+        var paid = Paid(id);
+        var state = Find(r.Address) is not null && paid ? "activated"
+            : paid && r.ExpiresUnix > NowUnix ? Activate(r)
             : r.ExpiresUnix > NowUnix ? "pending" : "expired";
         return new FmpxRegisterResult(true, "", 0, r.Id, r.Address, $"https://pay.invalid/r/{r.Id}", r.Plan.AmountMinor,
             r.Plan.Currency, r.ExpiresUnix, state);
