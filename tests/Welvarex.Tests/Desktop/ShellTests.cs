@@ -1,16 +1,15 @@
 using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using Welvarex.Core.DTOs;
-using Welvarex.Core.Entities;
 using Welvarex.Core.Enums;
 using Welvarex.Core.Interfaces;
-using Welvarex.Core.ValueObjects;
 using Welvarex.Desktop.Bootstrap;
 using Welvarex.Desktop.Themes;
 using Welvarex.Desktop.ViewModels;
 using Welvarex.Infrastructure.Notifications;
 using Welvarex.Notifications.Contracts;
 using Welvarex.Tests.Mail;
+using Welvarex.Tests.Notifications;
 
 namespace Welvarex.Tests.Desktop;
 
@@ -25,23 +24,7 @@ public sealed class ShellTests : IDisposable
 
     public void Dispose()
     {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
-    }
-
-    private sealed class NoLauncher : IHostLauncher
-    {
-        public void EnsureStarted() { }
-    }
-
-    private sealed class RecordedFlags : IMailActionService
-    {
-        public TaskCompletionSource<(MessageFlags, bool, Guid)> Set { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public Task SetFlagAsync(IReadOnlyCollection<Guid> ids, MessageFlags flag, bool set, CancellationToken ct)
-        { Set.TrySetResult((flag, set, ids.Single())); return Task.CompletedTask; }
-        public Task MoveAsync(IReadOnlyCollection<Guid> ids, Guid folderId, CancellationToken ct) => Task.CompletedTask;
-        public Task DeleteAsync(IReadOnlyCollection<Guid> ids, CancellationToken ct) => Task.CompletedTask;
-        public Task MarkAllReadAsync(Guid folderId, CancellationToken ct) => Task.CompletedTask;
+        DataFolder.Delete(_dir);
     }
 
     [Fact]
@@ -55,21 +38,14 @@ public sealed class ShellTests : IDisposable
             return Task.CompletedTask;
         });
         Task run = server.RunAsync(cts.Token);
-        var flags = new RecordedFlags();
-        await using var services = (ServiceProvider)AppBootstrapper.Build(s =>
+        var flags = new ViewModelTests.RecordedFlags();
+        await using var services = await DataFolder.InitializedAsync(AppBootstrapper.Build(s =>
         {
             AppBootstrapper.UseNotificationHost(s);
-            s.AddSingleton<IHostLauncher>(new NoLauncher());
+            s.AddSingleton<IHostLauncher>(new NotificationHostClientTests.NoLauncher());
             s.AddSingleton<IMailActionService>(flags);
-        }, _dir);
-        await services.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);
-        var account = new Account { Email = "ann@example.org", ImapHost = "127.0.0.1", ImapPort = 1, SyncEnabled = false };
-        await services.GetRequiredService<IAccountRepository>().SaveAsync(account, default);
-        var folder = new MailFolder { AccountId = account.Id, FullName = "INBOX", Role = FolderRole.Inbox };
-        await services.GetRequiredService<IFolderRepository>().SaveAsync(folder, default);
-        var message = new Message { AccountId = account.Id, FolderId = folder.Id, Uid = 1, DateUtc = DateTime.UtcNow,
-            From = new EmailAddress("bob@example.org", "Bob"), Subject = "Lunch" };
-        await services.GetRequiredService<IMessageRepository>().SaveAsync(message, default);
+        }, _dir));
+        var (account, folder, message) = await ViewModelTests.SeedMessageAsync(services, "Lunch");
         // The start resolves these two; the host client is the one AppBootstrapper.UseNotificationHost joins.
         services.GetRequiredService<NotificationCoordinator>();
         services.GetRequiredService<NotificationActionHandler>();
@@ -82,7 +58,8 @@ public sealed class ShellTests : IDisposable
         Assert.Equal((message.Id.ToString("N"), "Bob", "Lunch"), (toast.MessageId, toast.SenderName, toast.Subject));
 
         Assert.True(await server.TrySendAsync(new ActionMessage(toast.Id, NotificationActionKind.MarkRead, toast.MessageId, toast.AccountId)));
-        Assert.Equal((MessageFlags.Read, true, message.Id), await flags.Set.Task.WaitAsync(cts.Token));
+        var (flag, set, ids) = await flags.Set.Task.WaitAsync(cts.Token);
+        Assert.Equal((MessageFlags.Read, true, message.Id), (flag, set, ids.Single()));
         var shell = services.GetRequiredService<MainWindowViewModel>();
         Assert.True(await server.TrySendAsync(new ActionMessage(toast.Id, NotificationActionKind.Open, toast.MessageId, toast.AccountId)));
         while (shell.ActiveTab.MessageId != message.Id) await Task.Delay(50, cts.Token);
@@ -136,8 +113,7 @@ public sealed class ShellTests : IDisposable
             shell.Palette.ExecuteSelected();
             Assert.False(shell.Palette.IsOpen);
             var settings = services.GetRequiredService<ISettingsStore>();
-            for (var i = 0; i < 100 && (await settings.GetAsync("ui.layout.preset.v2") != "Focus" || await settings.GetAsync("ui.theme") != "Light"); i++)
-                await Task.Delay(50);
+            await MailScreenTests.WaitFor(async () => await settings.GetAsync("ui.layout.preset.v2") == "Focus" && await settings.GetAsync("ui.theme") == "Light");
             await shell.ShutdownAsync();
         }
 

@@ -2,13 +2,13 @@ using Microsoft.Extensions.DependencyInjection;
 using Welvarex.Core.Entities;
 using Welvarex.Core.Enums;
 using Welvarex.Core.Interfaces;
-using Welvarex.Core.ValueObjects;
 using Welvarex.Application.Services;
 using Welvarex.Desktop.Bootstrap;
 using Welvarex.Desktop.ViewModels;
 using Welvarex.Infrastructure;
 using Welvarex.Infrastructure.Database;
 using Welvarex.Infrastructure.Repositories;
+using Welvarex.Tests.Infrastructure;
 
 namespace Welvarex.Tests.Desktop;
 
@@ -21,19 +21,32 @@ public sealed class ViewModelTests : IDisposable
 
     public void Dispose()
     {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
+        DataFolder.Delete(_dir);
     }
 
-    /// <summary>Takes the server side of flag changes, so read and star need no mail server.</summary>
-    private sealed class RecordedFlags : IMailActionService
+    /// <summary>Takes the server side of flag changes, so read and star need no mail server: each call, and the first
+    /// one with its message ids.</summary>
+    internal sealed class RecordedFlags : IMailActionService
     {
         public List<(MessageFlags Flag, bool Set, int Count)> Calls { get; } = [];
+        public TaskCompletionSource<(MessageFlags, bool, Guid[])> Set { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public Task SetFlagAsync(IReadOnlyCollection<Guid> ids, MessageFlags flag, bool set, CancellationToken ct)
-        { Calls.Add((flag, set, ids.Count)); return Task.CompletedTask; }
+        { Calls.Add((flag, set, ids.Count)); Set.TrySetResult((flag, set, ids.ToArray())); return Task.CompletedTask; }
         public Task MoveAsync(IReadOnlyCollection<Guid> ids, Guid folderId, CancellationToken ct) => Task.CompletedTask;
         public Task DeleteAsync(IReadOnlyCollection<Guid> ids, CancellationToken ct) => Task.CompletedTask;
         public Task MarkAllReadAsync(Guid folderId, CancellationToken ct) => Task.CompletedTask;
+    }
+
+    /// <summary>Ann's account on 127.0.0.1 port 1, without sync, its INBOX, and in it one message from Bob.</summary>
+    internal static async Task<(Account Account, MailFolder Folder, Message Message)> SeedMessageAsync(IServiceProvider services, string subject)
+    {
+        var account = new Account { Email = "ann@example.org", ImapHost = "127.0.0.1", ImapPort = 1, SyncEnabled = false };
+        await services.GetRequiredService<IAccountRepository>().SaveAsync(account, default);
+        var folder = new MailFolder { AccountId = account.Id, FullName = "INBOX", Role = FolderRole.Inbox };
+        await services.GetRequiredService<IFolderRepository>().SaveAsync(folder, default);
+        var message = InfrastructureTests.NewMessage(account.Id, folder.Id, 1, subject, MessageFlags.None);
+        await services.GetRequiredService<IMessageRepository>().SaveAsync(message, default);
+        return (account, folder, message);
     }
 
     [Fact]
@@ -76,16 +89,9 @@ public sealed class ViewModelTests : IDisposable
     [Fact]
     public async Task A_message_tab_gets_a_capped_title_and_comes_back_on_the_next_start()
     {
-        var provider = (ServiceProvider)AppBootstrapper.Build(dataDirectory: _dir);
-        await provider.GetRequiredService<IDatabaseInitializer>().InitializeAsync(default);
+        var provider = await DataFolder.InitializedAsync(AppBootstrapper.Build(dataDirectory: _dir));
         // Nothing listens on port 1, so the body fetch fails at once and the tab keeps its error.
-        var account = new Account { Email = "ann@example.org", ImapHost = "127.0.0.1", ImapPort = 1, SyncEnabled = false };
-        await provider.GetRequiredService<IAccountRepository>().SaveAsync(account, default);
-        var folder = new MailFolder { AccountId = account.Id, FullName = "INBOX", Role = FolderRole.Inbox };
-        await provider.GetRequiredService<IFolderRepository>().SaveAsync(folder, default);
-        var message = new Message { AccountId = account.Id, FolderId = folder.Id, Uid = 1, DateUtc = DateTime.UtcNow,
-            From = new EmailAddress("bob@example.org", "Bob"), Subject = "Quarterly figures for the northern region, final draft" };
-        await provider.GetRequiredService<IMessageRepository>().SaveAsync(message, default);
+        var (_, _, message) = await SeedMessageAsync(provider, "Quarterly figures for the northern region, final draft");
 
         var shell = provider.GetRequiredService<MainWindowViewModel>();
         await shell.InitializeAsync();
@@ -94,8 +100,7 @@ public sealed class ViewModelTests : IDisposable
         Assert.Equal("Quarterly figures for the northern regi…", shell.ActiveTab.Title);
         // The open tabs are written in the background.
         var settings = provider.GetRequiredService<ISettingsStore>();
-        for (var i = 0; i < 100 && (await settings.GetAsync("ui.tabs.v1"))?.Contains(message.Id.ToString()) != true; i++)
-            await Task.Delay(50);
+        await MailScreenTests.WaitFor(async () => (await settings.GetAsync("ui.tabs.v1"))?.Contains(message.Id.ToString()) == true);
         await shell.ShutdownAsync();
         shell.Dispose();
         await provider.DisposeAsync();
