@@ -157,13 +157,6 @@ public sealed partial class TasksViewModel : ObservableObject
 
     public async Task CompleteAsync(TaskItem task, bool done)
     {
-        await SaveCompletionAsync(task, done);
-        await LoadAsync();
-    }
-
-    // The saving part of CompleteAsync, without the reload, so a bulk action reloads only once.
-    private async Task SaveCompletionAsync(TaskItem task, bool done)
-    {
         task.IsDone = done;
         // Only reopening touches CompletedUtc. Completing leaves it as it is.
         if (!done) task.CompletedUtc = null;
@@ -180,6 +173,7 @@ public sealed partial class TasksViewModel : ObservableObject
                 ReminderMinutes = task.ReminderMinutes, Recurrence = task.Recurrence, SortOrder = task.SortOrder
             });
         }
+        await LoadAsync();
     }
 
     public async Task DeleteAsync(TaskRowViewModel row) => await DeleteAsync(row.Task);
@@ -262,10 +256,9 @@ public sealed partial class TasksViewModel : ObservableObject
         Selection.Clear();
         await LoadAsync();
     }
-    // Saves each task as CompleteAsync does (the board's Done column goes through it too), so a
-    // recurring task gets its next occurrence; a task already done is left alone. BulkAsync then
-    // reloads once for them all.
-    public Task BulkCompleteAsync() => BulkAsync(t => t.IsDone ? Task.CompletedTask : SaveCompletionAsync(t, true));
+    // Goes through CompleteAsync, as the board's Done column does, so a recurring task gets its
+    // next occurrence; a task already done is left alone.
+    public Task BulkCompleteAsync() => BulkAsync(t => t.IsDone ? Task.CompletedTask : CompleteAsync(t, true));
     public Task BulkDeleteAsync() => BulkAsync(t => _repository.DeleteAsync(t.Id));
     public Task BulkPriorityAsync(TaskPriority priority) => BulkAsync(t => { t.Priority = priority; return _repository.SaveAsync(t); });
 
