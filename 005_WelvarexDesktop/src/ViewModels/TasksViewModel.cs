@@ -120,21 +120,13 @@ public sealed partial class TasksViewModel : ObservableObject
         // The picked date is stored as the UTC instant of local midnight. At UTC+2, the 5th
         // becomes the 4th at 22:00 UTC.
         var due = NewDue is { } d ? DateTime.SpecifyKind(d.Date, DateTimeKind.Local).ToUniversalTime() : (DateTime?)null;
-        await SaveNewAsync(NewTask(title, due));
+        if (due is null && View == TaskView.Today)
+            due = DateTime.Today.ToUniversalTime();
+        var task = new TaskItem { Title = title, DueUtc = due, ListName = View == TaskView.List ? ListFilter : string.Empty };
+        await SaveNewAsync(task);
         NewTitle = string.Empty; NewDue = null; Error = null;
         return true;
     }
-
-    /// <summary>
-    /// A task not yet saved, in the list being shown; without a due date it is due today in the
-    /// Today view.
-    /// </summary>
-    public TaskItem NewTask(string title, DateTime? dueUtc = null) => new()
-    {
-        Title = title,
-        DueUtc = dueUtc ?? (View == TaskView.Today ? DateTime.Today.ToUniversalTime() : null),
-        ListName = View == TaskView.List ? ListFilter : string.Empty,
-    };
 
     public async Task SaveNewAsync(TaskItem task)
     {

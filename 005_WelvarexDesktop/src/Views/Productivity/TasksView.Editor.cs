@@ -10,13 +10,18 @@ public sealed partial class TasksView
 {
     /// <summary>
     /// The task editor. With no task it adds one, starting from <paramref name="title"/> and, like
-    /// quick add (<see cref="TasksViewModel.NewTask"/>), in the list being shown and due today in the
-    /// Today view. The task is changed only once the dialog is confirmed.
+    /// quick add, in the list being shown and due today in the Today view. The task is changed only
+    /// once the dialog is confirmed.
     /// </summary>
     async Task EditAsync(TaskItem? task, string? title = null)
     {
         var isNew = task is null;
-        var item = task ?? _vm.NewTask(title?.Trim() ?? string.Empty);
+        var item = task ?? new TaskItem
+        {
+            Title = title?.Trim() ?? string.Empty,
+            ListName = _vm.View == TaskView.List ? _vm.ListFilter : string.Empty,
+            DueUtc = _vm.View == TaskView.Today ? DateTime.Today.ToUniversalTime() : null,
+        };
         var due = item.DueUtc?.ToLocalTime();
 
         var name = Kit.Input("Task title", item.Title);
