@@ -42,6 +42,14 @@ public sealed partial class CalendarView
         void ShowTimes() { startTimeField.IsVisible = !allDay; endTimeField.IsVisible = !allDay; }
         ShowTimes();
 
+        static Grid Pair(Control left, Control right)
+        {
+            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,12,*") };
+            grid.Children.Add(left);
+            grid.Children.Add(Ui.Col(right, 2));
+            return grid;
+        }
+
         // The range as picked: all-day runs from the first midnight to the one after the last day.
         (DateTime Start, DateTime End) Range()
         {
@@ -55,10 +63,10 @@ public sealed partial class CalendarView
         var body = new StackPanel { Spacing = 12 };
         body.Children.Add(Kit.Field("Title", title, IconKind.Calendar));
         body.Children.Add(Kit.Switch(allDay, "All-day event", on => { allDay = on; ShowTimes(); }));
-        body.Children.Add(Kit.Pair(Kit.Field("Start date", startDate, IconKind.Calendar), startTimeField));
-        body.Children.Add(Kit.Pair(Kit.Field("End date", endDate, IconKind.Calendar), endTimeField));
+        body.Children.Add(Pair(Kit.Field("Start date", startDate, IconKind.Calendar), startTimeField));
+        body.Children.Add(Pair(Kit.Field("End date", endDate, IconKind.Calendar), endTimeField));
         body.Children.Add(Kit.Field("Location", location, IconKind.MapPin));
-        body.Children.Add(Kit.Pair(Kit.Field("Calendar", calendarPick, IconKind.Calendar), Kit.Field("Repeat", repeat, IconKind.Repeat)));
+        body.Children.Add(Pair(Kit.Field("Calendar", calendarPick, IconKind.Calendar), Kit.Field("Repeat", repeat, IconKind.Repeat)));
         body.Children.Add(Kit.Field("Reminder", reminder, IconKind.Bell));
         body.Children.Add(Kit.Field("Colour", Swatches(color, c => color = c, allowDefault: true,
             defaultColor: _vm.CalendarOf(e.CalendarId)?.Color ?? Pd.CalendarColors[0]), IconKind.None));

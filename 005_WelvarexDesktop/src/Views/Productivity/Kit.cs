@@ -196,15 +196,6 @@ internal static class Kit
         sidebar.Children.Add(search);
     }
 
-    // Two controls side by side in equal halves, 12 apart.
-    public static Grid Pair(Control left, Control right)
-    {
-        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,12,*") };
-        grid.Children.Add(left);
-        grid.Children.Add(Ui.Col(right, 2));
-        return grid;
-    }
-
     public static ComboBox Dropdown<T>(IReadOnlyList<T> items, Func<T, string> label, int selected,
         Action<int>? changed = null, double minWidth = 0)
     {

@@ -36,12 +36,20 @@ public sealed partial class TasksView
             Math.Max(0, Array.IndexOf(TaskDates.ReminderChoices, item.ReminderMinutes)));
         var repeat = Kit.Dropdown(Enum.GetValues<Recurrence>(), CalendarViewModel.RecurrenceText, (int)item.Recurrence);
 
+        static Grid Pair(Control left, Control right)
+        {
+            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,12,*") };
+            grid.Children.Add(left);
+            grid.Children.Add(Ui.Col(right, 2));
+            return grid;
+        }
+
         var body = new StackPanel { Spacing = 14 };
         body.Children.Add(Kit.Field("Title", name, IconKind.Tasks));
         body.Children.Add(Kit.Field("Notes", notes, IconKind.Edit));
-        body.Children.Add(Kit.Pair(Kit.Field("Due date", date, IconKind.Calendar), Kit.Field("Due time", time, IconKind.Clock)));
-        body.Children.Add(Kit.Pair(Kit.Field("Priority", priority, IconKind.Flag), Kit.Field("List", list, IconKind.Folder)));
-        body.Children.Add(Kit.Pair(Kit.Field("Reminder", reminder, IconKind.Bell), Kit.Field("Repeat", repeat, IconKind.Repeat)));
+        body.Children.Add(Pair(Kit.Field("Due date", date, IconKind.Calendar), Kit.Field("Due time", time, IconKind.Clock)));
+        body.Children.Add(Pair(Kit.Field("Priority", priority, IconKind.Flag), Kit.Field("List", list, IconKind.Folder)));
+        body.Children.Add(Pair(Kit.Field("Reminder", reminder, IconKind.Bell), Kit.Field("Repeat", repeat, IconKind.Repeat)));
 
         var dialog = new KitDialog(isNew ? "Add task" : "Edit task", body, isNew ? "Add task" : "Save",
             () => string.IsNullOrWhiteSpace(name.Text) ? "Give the task a title." : null, width: 500);
