@@ -73,8 +73,23 @@ public sealed class ContactsView : Grid
 
     private void BuildSidebar()
     {
-        Kit.SidebarHead(_sidebar, "New contact", () => _vm.New(), null, "Search contacts",
-            () => _vm.Search, text => _vm.Search = text);
+        // The button and the search box are made once and kept: a box made anew on each change
+        // would lose the focus after the first letter typed.
+        if (_sidebar.Children.Count > 2) _sidebar.Children.RemoveRange(2, _sidebar.Children.Count - 2);
+        if (_sidebar.Children.Count == 0)
+        {
+            var newContact = Kit.Primary("New contact", IconKind.Plus, () => _vm.New());
+            newContact.HorizontalAlignment = HorizontalAlignment.Stretch;
+            newContact.HorizontalContentAlignment = HorizontalAlignment.Center;
+            _sidebar.Children.Add(newContact);
+            var search = Kit.Search("Search contacts");
+            search.Margin = new Thickness(0, 10, 0, 6);
+            search.Text = _vm.Search;
+            // Writes back only on a real difference, so the view model is not set again with the value
+            // it already holds.
+            search.Input.TextChanged += (_, _) => { if (_vm.Search != search.Text) _vm.Search = search.Text; };
+            _sidebar.Children.Add(search);
+        }
 
         _sidebar.Children.Add(Kit.Caption("Contacts"));
         _sidebar.Children.Add(Kit.SideItem(IconKind.Contacts, "All contacts", _vm.TotalCount, _vm.Filter == ContactFilter.All, () => _vm.Filter = ContactFilter.All));

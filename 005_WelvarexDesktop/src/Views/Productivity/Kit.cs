@@ -171,31 +171,6 @@ internal static class Kit
     public static SearchBox Search(string placeholder)
         => new(placeholder) { Height = 34, CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 0), Input = { FontSize = 13 } };
 
-    /// <summary>
-    /// The head of a side rail: a full-width primary button over a search box, kept at the top of
-    /// <paramref name="sidebar"/> while everything after them is dropped for the caller to add anew.
-    /// </summary>
-    public static void SidebarHead(Panel sidebar, string label, Action onClick, string? tip, string placeholder,
-        Func<string> getSearch, Action<string> setSearch)
-    {
-        // The button and the search box are made once and kept: a box made anew on each change
-        // would lose the focus after the first letter typed.
-        if (sidebar.Children.Count > 2) sidebar.Children.RemoveRange(2, sidebar.Children.Count - 2);
-        if (sidebar.Children.Count != 0) return;
-        var create = Primary(label, IconKind.Plus, onClick, tip);
-        create.HorizontalAlignment = HorizontalAlignment.Stretch;
-        create.HorizontalContentAlignment = HorizontalAlignment.Center;
-        sidebar.Children.Add(create);
-
-        var search = Search(placeholder);
-        search.Margin = new Thickness(0, 10, 0, 6);
-        search.Text = getSearch();
-        // Writes back only on a real difference, so text set from the view model doesn't write back
-        // a value the view model already holds.
-        search.Input.TextChanged += (_, _) => { if (getSearch() != search.Text) setSearch(search.Text); };
-        sidebar.Children.Add(search);
-    }
-
     public static ComboBox Dropdown<T>(IReadOnlyList<T> items, Func<T, string> label, int selected,
         Action<int>? changed = null, double minWidth = 0)
     {

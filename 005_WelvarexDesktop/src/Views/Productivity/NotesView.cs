@@ -172,8 +172,24 @@ public sealed partial class NotesView : Grid
 
     private void BuildSidebar()
     {
-        Kit.SidebarHead(_sidebar, "New note", () => _ = _vm.NewAsync(), "New note (Ctrl+N)", "Search notes",
-            () => _vm.Search, text => _vm.Search = text);
+        // The button and the search box are made once and kept: a box made anew on each change
+        // would lose the focus after the first letter typed.
+        if (_sidebar.Children.Count > 2) _sidebar.Children.RemoveRange(2, _sidebar.Children.Count - 2);
+        if (_sidebar.Children.Count == 0)
+        {
+            var create = Kit.Primary("New note", IconKind.Plus, () => _ = _vm.NewAsync(), "New note (Ctrl+N)");
+            create.HorizontalAlignment = HorizontalAlignment.Stretch;
+            create.HorizontalContentAlignment = HorizontalAlignment.Center;
+            _sidebar.Children.Add(create);
+
+            var search = Kit.Search("Search notes");
+            search.Margin = new Thickness(0, 10, 0, 6);
+            search.Text = _vm.Search;
+            // Skips assigning when equal, so text set from the view model doesn't write back a value
+            // the view model already holds.
+            search.Input.TextChanged += (_, _) => { if (_vm.Search != search.Text) _vm.Search = search.Text; };
+            _sidebar.Children.Add(search);
+        }
 
         _sidebar.Children.Add(Kit.Caption("Notes"));
         _sidebar.Children.Add(Kit.SideItem(IconKind.Edit, "All notes", _vm.AllCount, _vm.Scope == NoteScope.All,

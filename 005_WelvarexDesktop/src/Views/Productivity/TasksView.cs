@@ -156,8 +156,26 @@ public sealed partial class TasksView : Grid
 
     void BuildSidebar()
     {
-        Kit.SidebarHead(_sidebar, "New task", () => EditAsync(null), null, "Search tasks",
-            () => _vm.Search, text => _vm.Search = text);
+        // The button and the search box are made once and kept: a box made anew on each change
+        // would lose the focus after the first letter typed.
+        if (_sidebar.Children.Count > 2) _sidebar.Children.RemoveRange(2, _sidebar.Children.Count - 2);
+        if (_sidebar.Children.Count == 0)
+        {
+            var add = Kit.Primary("New task", IconKind.Plus, () => EditAsync(null));
+            add.HorizontalAlignment = HorizontalAlignment.Stretch;
+            add.HorizontalContentAlignment = HorizontalAlignment.Center;
+            _sidebar.Children.Add(add);
+
+            var search = Kit.Search("Search tasks");
+            search.Margin = new Thickness(0, 10, 0, 6);
+            search.Text = _vm.Search;
+            search.Input.TextChanged += (_, _) =>
+            {
+                // Writes only when the text differs, so an equal value never reassigns Search.
+                if (_vm.Search != search.Text) _vm.Search = search.Text;
+            };
+            _sidebar.Children.Add(search);
+        }
 
         _sidebar.Children.Add(Kit.Caption("Tasks"));
 
