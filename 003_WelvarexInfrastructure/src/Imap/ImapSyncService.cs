@@ -257,7 +257,13 @@ public sealed class ImapSyncService : IImapSyncService
             // A round ended only by the renewal timer skips the sync and goes straight back into
             // IDLE.
             if (changed)
-                (account, folder) = await RereadAndSyncAsync(account, folder, inbox, ct).ConfigureAwait(false);
+            {
+                // Read again, so notify switches changed while this session idles count for what
+                // arrives now.
+                account = await _accounts.GetByIdAsync(account.Id, ct).ConfigureAwait(false) ?? account;
+                folder = await _folders.GetByIdAsync(folder.Id, ct).ConfigureAwait(false) ?? folder;
+                await _engine.SyncAsync(account, folder, inbox, ct).ConfigureAwait(false);
+            }
         }
     }
 
@@ -271,19 +277,10 @@ public sealed class ImapSyncService : IImapSyncService
             await Task.Delay(AppConstants.PollingInterval, ct).ConfigureAwait(false);
             // NOOP gives the server a chance to report mailbox changes before the sync.
             await client.NoOpAsync(ct).ConfigureAwait(false);
-            (account, folder) = await RereadAndSyncAsync(account, folder, inbox, ct).ConfigureAwait(false);
+            account = await _accounts.GetByIdAsync(account.Id, ct).ConfigureAwait(false) ?? account;
+            folder = await _folders.GetByIdAsync(folder.Id, ct).ConfigureAwait(false) ?? folder;
+            await _engine.SyncAsync(account, folder, inbox, ct).ConfigureAwait(false);
         }
-    }
-
-    private async Task<(Account Account, MailFolder Folder)> RereadAndSyncAsync(Account account, MailFolder folder,
-        IMailFolder inbox, CancellationToken ct)
-    {
-        // Read again, so notify switches changed while this session idles or polls count for
-        // what arrives now.
-        account = await _accounts.GetByIdAsync(account.Id, ct).ConfigureAwait(false) ?? account;
-        folder = await _folders.GetByIdAsync(folder.Id, ct).ConfigureAwait(false) ?? folder;
-        await _engine.SyncAsync(account, folder, inbox, ct).ConfigureAwait(false);
-        return (account, folder);
     }
 
     private async Task<IReadOnlyList<MailFolder>> RefreshFolderListAsync(Account account,
