@@ -231,12 +231,12 @@ public static class FmpxSecurityMessages
     /// <summary>
     /// Fills the record by meaning, not by position: the id becomes the RequestId string that
     /// Decide sends back, os the Platform, and the millisecond times the record's Unix seconds.
-    /// Country and browser have no place in the record and are skipped; Ctx stays 0.
+    /// Country and browser have no place in the record; Ctx stays 0.
     /// </summary>
     public static FmpxLoginApproval DecodeLoginApproval(ReadOnlySpan<byte> data)
     {
         uint id = 0;
-        string device = string.Empty, ip = string.Empty, os = string.Empty;
+        string device = string.Empty, ip = string.Empty, country = string.Empty, os = string.Empty, browser = string.Empty;
         long requested = 0, expires = 0;
         string code = string.Empty;
         ProtoReader r = new(data);
@@ -249,7 +249,9 @@ public static class FmpxSecurityMessages
                 case 1 when r.Type == WireType.Varint: id = (uint)r.ReadVarint(); break;
                 case 2 when r.Type == WireType.LengthDelimited: device = r.ReadString(); break;
                 case 3 when r.Type == WireType.LengthDelimited: ip = r.ReadString(); break;
+                case 4 when r.Type == WireType.LengthDelimited: country = r.ReadString(); break;
                 case 5 when r.Type == WireType.LengthDelimited: os = r.ReadString(); break;
+                case 6 when r.Type == WireType.LengthDelimited: browser = r.ReadString(); break;
                 case 7 when r.Type == WireType.Varint: requested = (long)r.ReadVarint(); break;
                 case 8 when r.Type == WireType.Varint: expires = (long)r.ReadVarint(); break;
                 case 9 when r.Type == WireType.LengthDelimited: code = r.ReadString(); break;
