@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Threading.Channels;
-using Welvarex.Notifications.Contracts;
 
 namespace Welvarex.NotificationHost;
 
@@ -83,9 +82,9 @@ internal sealed class SoundEngine : IDisposable
                 {
                     if (request.Item2 == 0) continue; // volume zero is silence
                     string popPath = request.Item1;
-                    // A custom path that is null or rejected by NotificationConfig.IsPlayableWav falls
-                    // back to the extracted default sound.
-                    string path = popPath != null && NotificationConfig.IsPlayableWav(popPath)
+                    // A custom path that is null or rejected by SoundPlanner falls back to the
+                    // extracted default sound.
+                    string path = popPath != null && SoundPlanner.IsPlayableWav(popPath)
                         ? popPath
                         : _chimePath;
                     // Played counts only sounds the player reports as played. The gap below also

@@ -8,9 +8,6 @@ public sealed record NotificationConfig
     public const int MaxDurationSeconds = 30;
     public const int MaxVisibleLimit = 8;
 
-    /// <summary>The largest sound file the settings page accepts and the host plays.</summary>
-    public const long MaxWavBytes = 20 * 1024 * 1024;
-
     public bool Enabled { get; init; } = true;
 
     public bool IsDark { get; init; }
@@ -36,23 +33,6 @@ public sealed record NotificationConfig
 
     /// <summary>A WAV file to play; empty selects the built-in sound.</summary>
     public string DefaultSoundPath { get; init => field = value ?? string.Empty; } = string.Empty;
-
-    /// <summary>True for an existing file of at most 20 MB that starts with a RIFF/WAVE header.</summary>
-    public static bool IsPlayableWav(string path)
-    {
-        try
-        {
-            var info = new FileInfo(path);
-            if (!info.Exists || info.Length < 12 || info.Length > MaxWavBytes) return false;
-            Span<byte> header = stackalloc byte[12];
-            using (FileStream stream = info.OpenRead()) stream.ReadExactly(header);
-            return header[..4].SequenceEqual("RIFF"u8) && header[8..].SequenceEqual("WAVE"u8);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
-        {
-            return false;
-        }
-    }
 
     /// <summary>The same configuration with every value brought back into the range the settings page offers.</summary>
     public NotificationConfig Normalized() => this with

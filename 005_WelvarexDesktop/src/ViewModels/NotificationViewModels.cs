@@ -396,7 +396,7 @@ public sealed partial class NotificationSettingsViewModel : ObservableObject
             return;
         }
 
-        if (!NotificationConfig.IsPlayableWav(path))
+        if (!IsValidWav(path))
         {
             Status = "That file is not a valid WAV sound (or it is larger than 20 MB).";
             return;
@@ -404,6 +404,23 @@ public sealed partial class NotificationSettingsViewModel : ObservableObject
 
         SoundPath = path;
         Status = "Sound changed.";
+    }
+
+    /// <summary>True for a file of at most 20 MB that starts with a RIFF/WAVE header.</summary>
+    private static bool IsValidWav(string path)
+    {
+        try
+        {
+            var info = new FileInfo(path);
+            if (!info.Exists || info.Length < 12 || info.Length > 20L * 1024 * 1024) return false;
+            var header = new byte[12];
+            using (var stream = info.OpenRead()) stream.ReadExactly(header);
+            return header.AsSpan(0, 4).SequenceEqual("RIFF"u8) && header.AsSpan(8, 4).SequenceEqual("WAVE"u8);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return false;
+        }
     }
 
     public void UseBuiltInSound()

@@ -36,9 +36,9 @@ public sealed class NotificationRulesTests : IDisposable
         string path = Path.Combine(_dir, "sound.wav");
         if (kind == "text") File.WriteAllText(path, "RIFF0000 not a wave file");
         if (kind is "wav" or "huge") File.WriteAllBytes(path, ChimeGenerator.Create());
-        if (kind == "huge") using (var file = File.OpenWrite(path)) file.SetLength(NotificationConfig.MaxWavBytes + 1);
+        if (kind == "huge") using (var file = File.OpenWrite(path)) file.SetLength(SoundPlanner.MaxWavBytes + 1);
 
-        Assert.Equal(playable, NotificationConfig.IsPlayableWav(path));
+        Assert.Equal(playable, SoundPlanner.IsPlayableWav(path));
     }
 
     [Fact]
