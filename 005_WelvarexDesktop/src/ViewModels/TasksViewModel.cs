@@ -120,21 +120,13 @@ public sealed partial class TasksViewModel : ObservableObject
         // The picked date is stored as the UTC instant of local midnight. At UTC+2, the 5th
         // becomes the 4th at 22:00 UTC.
         var due = NewDue is { } d ? DateTime.SpecifyKind(d.Date, DateTimeKind.Local).ToUniversalTime() : (DateTime?)null;
-        await SaveNewAsync(NewTask(title, due));
+        if (due is null && View == TaskView.Today)
+            due = DateTime.Today.ToUniversalTime();
+        var task = new TaskItem { Title = title, DueUtc = due, ListName = View == TaskView.List ? ListFilter : string.Empty };
+        await SaveNewAsync(task);
         NewTitle = string.Empty; NewDue = null; Error = null;
         return true;
     }
-
-    /// <summary>
-    /// A task not yet saved, in the list being shown; without a due date it is due today in the
-    /// Today view.
-    /// </summary>
-    public TaskItem NewTask(string title, DateTime? dueUtc = null) => new()
-    {
-        Title = title,
-        DueUtc = dueUtc ?? (View == TaskView.Today ? DateTime.Today.ToUniversalTime() : null),
-        ListName = View == TaskView.List ? ListFilter : string.Empty,
-    };
 
     public async Task SaveNewAsync(TaskItem task)
     {
@@ -157,13 +149,6 @@ public sealed partial class TasksViewModel : ObservableObject
 
     public async Task CompleteAsync(TaskItem task, bool done)
     {
-        await SaveCompletionAsync(task, done);
-        await LoadAsync();
-    }
-
-    // The saving part of CompleteAsync, without the reload, so a bulk action reloads only once.
-    private async Task SaveCompletionAsync(TaskItem task, bool done)
-    {
         task.IsDone = done;
         // Only reopening touches CompletedUtc. Completing leaves it as it is.
         if (!done) task.CompletedUtc = null;
@@ -180,6 +165,7 @@ public sealed partial class TasksViewModel : ObservableObject
                 ReminderMinutes = task.ReminderMinutes, Recurrence = task.Recurrence, SortOrder = task.SortOrder
             });
         }
+        await LoadAsync();
     }
 
     public async Task DeleteAsync(TaskRowViewModel row) => await DeleteAsync(row.Task);
@@ -262,10 +248,9 @@ public sealed partial class TasksViewModel : ObservableObject
         Selection.Clear();
         await LoadAsync();
     }
-    // Saves each task as CompleteAsync does (the board's Done column goes through it too), so a
-    // recurring task gets its next occurrence; a task already done is left alone. BulkAsync then
-    // reloads once for them all.
-    public Task BulkCompleteAsync() => BulkAsync(t => t.IsDone ? Task.CompletedTask : SaveCompletionAsync(t, true));
+    // Goes through CompleteAsync, as the board's Done column does, so a recurring task gets its
+    // next occurrence; a task already done is left alone.
+    public Task BulkCompleteAsync() => BulkAsync(t => t.IsDone ? Task.CompletedTask : CompleteAsync(t, true));
     public Task BulkDeleteAsync() => BulkAsync(t => _repository.DeleteAsync(t.Id));
     public Task BulkPriorityAsync(TaskPriority priority) => BulkAsync(t => { t.Priority = priority; return _repository.SaveAsync(t); });
 
