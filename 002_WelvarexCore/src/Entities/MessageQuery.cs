@@ -27,7 +27,7 @@ public sealed class MessageQuery
     public string? To { get; set; }
     public DateTime? DateFromUtc { get; set; }
     public DateTime? DateToUtc { get; set; }
-    public MessageSortOrder Sort { get; set; } = MessageSortOrder.DateDescending;
+    public MessageSortOrder Sort { get; set; } = MessageSortOrder.Newest;
     public int Offset { get; set; }
     /// <summary>
     /// Offset and Limit page the results. With the default limit of 100, the third page starts at
