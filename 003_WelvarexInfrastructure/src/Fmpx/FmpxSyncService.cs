@@ -135,7 +135,7 @@ public sealed partial class FmpxSyncService : IImapSyncService
 
         // Detached from the caller: a listener started at sign-in must outlive the
         // command that asked for it.
-        var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        var cts = new CancellationTokenSource();
         // The count is unbounded, so every signal that arrives while the loop is busy stays
         // counted.
         var wake = new SemaphoreSlim(0, int.MaxValue);
@@ -278,6 +278,11 @@ public sealed partial class FmpxSyncService : IImapSyncService
                 .ConfigureAwait(false);
             loaded += added.Count;
             newlyLoaded.AddRange(added);
+            // A mailbox rebuilt on the server resends its messages, which are not new mail.
+            if (page.Changes.Any(c => c.Type == FmpxChangeType.MailboxReset))
+            {
+                initial = true;
+            }
 
             var advanced = page.NextCursor > cursor;
             if (advanced)
