@@ -121,7 +121,8 @@ public sealed class FolderSyncEngine
         var loaded = new List<Message>();
         // Each page of 100 is saved before the next fetch, so a cancel or failure keeps earlier
         // pages. The sync state is not saved in that case.
-        foreach (var page in newUids.Chunk(100))
+        // Pages go in ascending UID order, so an interrupted pass leaves only UIDs above the saved maximum.
+        foreach (var page in newUids.OrderBy(u => u).Chunk(100))
         {
             ct.ThrowIfCancellationRequested();
             var uids = page.Select(u => new UniqueId(u)).ToList();
