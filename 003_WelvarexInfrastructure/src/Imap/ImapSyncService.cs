@@ -288,6 +288,7 @@ public sealed class ImapSyncService : IImapSyncService
     {
         var remoteFolders = new Dictionary<string, IMailFolder>(StringComparer.Ordinal);
         var queue = new Queue<IMailFolder>();
+        var unlisted = new List<IMailFolder>();
 
         foreach (var ns in client.PersonalNamespaces)
         {
@@ -313,7 +314,8 @@ public sealed class ImapSyncService : IImapSyncService
             }
             catch (Exception ex) when (ex is ImapCommandException or FolderNotFoundException)
             {
-                // A failed listing drops only that folder's subtree.
+                // A failed listing skips only that folder's subtree; its stored folders are kept.
+                unlisted.Add(folder);
                 continue;
             }
             foreach (var sub in subfolders)
@@ -346,7 +348,8 @@ public sealed class ImapSyncService : IImapSyncService
         }
 
         // Folders that disappeared on the server.
-        foreach (var gone in existing.Values.Where(f => !remoteFolders.ContainsKey(f.FullName)))
+        foreach (var gone in existing.Values.Where(f => !remoteFolders.ContainsKey(f.FullName) &&
+                     !unlisted.Any(p => f.FullName.StartsWith(p.FullName + p.DirectorySeparator, StringComparison.Ordinal))))
             await _folders.DeleteAsync(gone.Id, ct).ConfigureAwait(false);
 
         _events.Publish(new AccountsChangedEvent());
