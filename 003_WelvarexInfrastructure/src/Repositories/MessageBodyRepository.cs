@@ -78,6 +78,7 @@ ON CONFLICT(MessageId) DO UPDATE SET Text = excluded.Text, Html = excluded.Html,
             // two nulls match. A match keeps its old Id, and a cached path already on disk wins
             // over the incoming one.
             var old = existing.FirstOrDefault(e => e.PartSpecifier == a.PartSpecifier && e.FileName == a.FileName);
+            if (old != null) existing.Remove(old);
             await connection.ExecuteAsync(
                 @"INSERT INTO Attachments (Id, MessageId, FileName, ContentType, Size, IsInline, ContentId, PartSpecifier, LocalPath)
 VALUES (@Id, @MessageId, @FileName, @ContentType, @Size, @IsInline, @ContentId, @PartSpecifier, @LocalPath)",
