@@ -276,7 +276,7 @@ public sealed class OutboxProcessor : IOutboxProcessor, IDisposable
         AuthenticationException => true,
 
         // A 5xx from the server is a verdict, not a network problem
-        SmtpCommandException smtp => (int)smtp.StatusCode >= 500 || smtp.ErrorCode is SmtpErrorCode.SenderNotAccepted or SmtpErrorCode.RecipientNotAccepted,
+        SmtpCommandException smtp => (int)smtp.StatusCode >= 500,
 
         NotConfiguredException => true,
         SendingNotAvailableException => true,

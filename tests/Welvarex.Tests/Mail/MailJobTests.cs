@@ -119,6 +119,9 @@ public sealed class MailJobTests : IAsyncLifetime
         await sync.ProcessOutboxAsync(default);
         var retry = (await outbox.GetAsync(item.Id, default))!;
         Assert.Equal(OutboxState.RetryScheduled, retry.State);
+        // A recipient refused for now (450, mailbox busy) is retried too; only a 5xx is final.
+        Assert.False(Welvarex.Infrastructure.Synchronization.OutboxProcessor.IsPermanent(
+            new MailKit.Net.Smtp.SmtpCommandException(MailKit.Net.Smtp.SmtpErrorCode.RecipientNotAccepted, MailKit.Net.Smtp.SmtpStatusCode.MailboxBusy, "Try again later")));
 
         _m.Account.SmtpPort = MailFixture.SmtpPort;
         await accounts.SaveAsync(_m.Account, default);
