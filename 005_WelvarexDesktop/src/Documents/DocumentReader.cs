@@ -142,9 +142,32 @@ public static class DocumentReader
             stream.ReadExactly(buffer);
         }
 
-        var text = Decode(buffer);
+        var text = Decode(truncated ? buffer[..Utf8CompleteLength(buffer)] : buffer);
         return new DocumentContent(DocumentKind.Text, fileName, text, [], [],
             truncated ? $"Only the first {MaxTextBytes / (1024 * 1024)} MB are shown." : null);
+    }
+
+    /// <summary>Length of the data without a UTF-8 sequence cut off at its end; UTF-16 data is kept whole.</summary>
+    private static int Utf8CompleteLength(byte[] data)
+    {
+        if (data.Length >= 2 && ((data[0] == 0xFF && data[1] == 0xFE) || (data[0] == 0xFE && data[1] == 0xFF)))
+        {
+            return data.Length;
+        }
+
+        for (var back = 1; back <= Math.Min(3, data.Length); back++)
+        {
+            var value = data[^back];
+            if ((value & 0xC0) == 0x80)
+            {
+                continue;
+            }
+
+            var need = value >= 0xF0 ? 4 : value >= 0xE0 ? 3 : value >= 0xC0 ? 2 : 1;
+            return need > back ? data.Length - back : data.Length;
+        }
+
+        return data.Length;
     }
 
     /// <summary>Decodes text honouring a BOM, UTF-8, UTF-16, Windows-1251 and a Latin-1 fallback.</summary>

@@ -168,6 +168,9 @@ public sealed class MailScreenTests : IAsyncLifetime
         _screens.SavePath = Path.Combine(dir, "notes.txt");
         await text.SaveAsAsync();
         Assert.Equal("line one", File.ReadAllText(_screens.SavePath));
+        // A UTF-8 text past the 2 MB shown is cut inside a letter and still reads as UTF-8.
+        File.WriteAllText(_screens.SavePath, "a" + new string('я', 1_100_000));
+        Assert.StartsWith("aяя", Welvarex.Desktop.Documents.DocumentReader.Read(_screens.SavePath, "notes.txt", "text/plain").Text);
         _screens.SavePath = Path.Combine(dir, "files.eml");
         await _shell.Preview.ExportMessageAsync();
         Assert.Equal(["notes.txt", "setup.exe"], (await MimeMessage.LoadAsync(_screens.SavePath)).Attachments.Select(a => a.ContentDisposition.FileName));
