@@ -86,7 +86,7 @@ public static class Loc
                 var translated = Translate(text);
                 if (translated is not null && translated != text)
                 {
-                    box.Text = translated;
+                    box.SetCurrentValue(TextBlock.TextProperty, translated);
                 }
             }
         });
