@@ -264,7 +264,8 @@ public static partial class HtmlRepair
             System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             // Turns the text back into the bytes it was wrongly read from, then reads them as
             // UTF-8. "Ã©" becomes bytes C3 A9, which decode to "é".
-            var raw = System.Text.Encoding.GetEncoding(1252).GetBytes(text);
+            var raw = System.Text.Encoding.GetEncoding(1252, System.Text.EncoderFallback.ExceptionFallback,
+                System.Text.DecoderFallback.ExceptionFallback).GetBytes(text);
             // A correct accented letter elsewhere usually turns into a byte that is not valid
             // UTF-8. The decode then throws and null is returned.
             var fixedText = new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: false,
