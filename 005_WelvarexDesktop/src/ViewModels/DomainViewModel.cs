@@ -49,19 +49,19 @@ public sealed class DomainViewModel : IDisposable
 
     /// <summary>Highest-priority alert: a blocked or expired mailbox first, then the next-closest
     /// expiry. An expiry warning dismissed today stays out until midnight.</summary>
-    public DomainAlert? Top => _alerts.Values
+    public DomainAlert? Top { get { lock (_alerts) return _alerts.Values
         .Where(a => a.Kind != DomainAlertKind.Expiring || !_dismissed.TryGetValue(a.Account.Id, out var d) || d != DateTime.Today)
         .OrderByDescending(a => a.Kind).ThenBy(a => a.Status.DaysLeft)
-        .FirstOrDefault();
+        .FirstOrDefault(); } }
 
     /// <summary>
     /// Counts every cached alert, dismissed ones included; three alerts give 2.
     /// </summary>
-    public int OthersCount => Math.Max(0, _alerts.Count - 1);
+    public int OthersCount { get { lock (_alerts) return Math.Max(0, _alerts.Count - 1); } }
 
     /// <summary>The cached states (used by the account settings page to show the domain's status for
     /// its own account without asking the server again).</summary>
-    public IReadOnlyList<DomainAlert> All => _alerts.Values.ToList();
+    public IReadOnlyList<DomainAlert> All { get { lock (_alerts) return _alerts.Values.ToList(); } }
 
     /// <summary>Starts the automatic part: check after start-up, then on the timer and whenever the
     /// account list changes. Fire-and-forget per check; see <see cref="RefreshAsync"/>.</summary>
@@ -92,10 +92,13 @@ public sealed class DomainViewModel : IDisposable
             var changed = false;
             // Alerts for accounts that are gone or no longer FMPX are dropped. ToList snapshots
             // the keys before the dictionary is modified.
-            foreach (var gone in _alerts.Keys.Where(id => accounts.All(a => a.Id != id)).ToList())
+            lock (_alerts)
             {
-                _alerts.Remove(gone);
-                changed = true;
+                foreach (var gone in _alerts.Keys.Where(id => accounts.All(a => a.Id != id)).ToList())
+                {
+                    _alerts.Remove(gone);
+                    changed = true;
+                }
             }
             foreach (var account in accounts)
             {
@@ -112,7 +115,7 @@ public sealed class DomainViewModel : IDisposable
                         status.ExpiresAt, status.MailboxBlocked, status.Renewable);
                     // Changes are collected across accounts so Changed fires at most once per
                     // pass.
-                    changed |= Apply(account, status);
+                    lock (_alerts) changed |= Apply(account, status);
                 }
                 // Catch all — this handler is also reached through a fire-and-forget timer callback,
                 // where an escaped exception would go unobserved.
