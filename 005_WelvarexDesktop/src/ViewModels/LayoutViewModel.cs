@@ -88,10 +88,10 @@ public sealed partial class LayoutViewModel : ObservableObject
     /// <summary>Loads the saved layout, falling back to the default preset's arrangement.</summary>
     public async Task LoadAsync()
     {
-        // With ConfigureAwait(false), the Preset and State assignments below may run off the
-        // calling thread.
-        var presetRaw = await _settings.GetAsync(PresetKey).ConfigureAwait(false);
-        var stateRaw = await _settings.GetAsync(StateKey).ConfigureAwait(false);
+        // The awaits resume on the calling context, so the Preset and State assignments below run
+        // on the calling thread.
+        var presetRaw = await _settings.GetAsync(PresetKey).ConfigureAwait(true);
+        var stateRaw = await _settings.GetAsync(StateKey).ConfigureAwait(true);
 
         // A missing or unparsable preset leaves Preset unchanged.
         if (Enum.TryParse<LayoutPreset>(presetRaw, out var preset))
