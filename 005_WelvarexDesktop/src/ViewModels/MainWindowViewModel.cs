@@ -560,11 +560,16 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     private async Task SetStarAsync(IReadOnlyList<Message> messages, bool starred, bool recordUndo)
     {
+        var before = messages.Select(m => (message: m, wasStarred: m.IsStarred)).ToList();
         await _actions.SetStarredAsync(messages, starred, CancellationToken.None);
         RefreshRows(messages);
         if (recordUndo)
             Push(new UndoEntry(starred ? "Star" : "Unstar",
-                () => SetStarAsync(messages, !starred, false),
+                async () =>
+                {
+                    foreach (var group in before.GroupBy(b => b.wasStarred))
+                        await SetStarAsync(group.Select(b => b.message).ToList(), group.Key, false);
+                },
                 () => SetStarAsync(messages, starred, false)));
     }
 

@@ -80,9 +80,14 @@ public sealed class ViewModelTests : IDisposable
         Assert.True(unread.IsRead);
         await shell.ToggleStarAsync(read);
         Assert.False(shell.CanRedo);
+        // Unstarring a mixed selection and undoing it gives each message back its own star.
+        await shell.ToggleStarAsync();
+        await shell.UndoAsync();
+        Assert.True(read.IsStarred && !unread.IsStarred);
         Assert.Equal(
             [(MessageFlags.Seen, true, 2), (MessageFlags.Flagged, true, 1), (MessageFlags.Flagged, false, 1),
-             (MessageFlags.Seen, true, 1), (MessageFlags.Seen, false, 1), (MessageFlags.Seen, true, 2), (MessageFlags.Flagged, true, 1)],
+             (MessageFlags.Seen, true, 1), (MessageFlags.Seen, false, 1), (MessageFlags.Seen, true, 2), (MessageFlags.Flagged, true, 1),
+             (MessageFlags.Flagged, false, 2), (MessageFlags.Flagged, true, 1), (MessageFlags.Flagged, false, 1)],
             server.Calls);
     }
 
