@@ -189,6 +189,9 @@ public sealed partial class MessageListViewModel : ObservableObject, IDisposable
         // With no folder, the list and counts are cleared without a query.
         if (Folder is null)
         {
+            _loadCts?.Cancel();
+            Interlocked.Increment(ref _version);
+            IsLoading = false;
             Items.Clear();
             TotalCount = UnreadCount = 0;
             IsEmpty = true;
@@ -298,12 +301,14 @@ public sealed partial class MessageListViewModel : ObservableObject, IDisposable
         _loadingMore = true;
         try
         {
+            var version = _version;
             var query = BuildQuery(Items.Count, 200);
             (IReadOnlyList<Message> items, int total) result;
             if (IsSearching && !string.IsNullOrWhiteSpace(SearchText))
                 result = await _search.ExecuteAsync(SearchText, query, CancellationToken.None).ConfigureAwait(true);
             else
                 result = await _get.ExecuteAsync(query, CancellationToken.None).ConfigureAwait(true);
+            if (version != _version) return;
 
             // Set.Add returns false for Ids already listed, so messages that moved between pages
             // are not added twice.
