@@ -299,8 +299,9 @@ public sealed partial class PreviewViewModel : ObservableObject
             return;
         }
 
+        var version = _version;
         var details = await _details.ExecuteAsync(Message.Id, true, false).ConfigureAwait(true);
-        if (details is null)
+        if (details is null || version != _version)
         {
             return;
         }
