@@ -126,6 +126,8 @@ public sealed partial class RegistrationViewModel : IAsyncDisposable
             return Fail("Enter a valid personal e-mail that is not on our domains. It becomes your backup address.");
         if (password.Length == 0)
             return Fail("Enter a password.");
+        if (password.Length < MinPasswordLength)
+            return Fail($"The new password must be at least {MinPasswordLength} characters.");
         if (password != repeat)
             return Fail("The two passwords do not match.");
 
