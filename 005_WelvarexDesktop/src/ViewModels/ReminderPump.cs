@@ -84,6 +84,8 @@ public sealed class ReminderPump : IDisposable
     public async Task<IReadOnlyList<DueReminder>> DueAsync(DateTime fromLocal, DateTime toLocal)
     {
         var result = new List<DueReminder>();
+        // Keys are recorded in _fired only once both listings have succeeded.
+        var pending = new HashSet<string>();
 
         // Tasks: due time minus the lead, in local time.
         foreach (var task in await _tasks.ListAsync().ConfigureAwait(false))
@@ -100,7 +102,8 @@ public sealed class ReminderPump : IDisposable
 
             // The key includes the computed time, so changing the due time or lead produces a new
             // reminder. The same time fires at most once per session.
-            if (_fired.Add($"task:{task.Id}:{at.Ticks}"))
+            var key = $"task:{task.Id}:{at.Ticks}";
+            if (!_fired.Contains(key) && pending.Add(key))
                 result.Add(new DueReminder($"task:{task.Id}", "Task reminder", $"{task.Title} · {TaskDates.Describe(task)}"));
         }
 
@@ -119,7 +122,8 @@ public sealed class ReminderPump : IDisposable
                 if (at <= fromLocal || at > toLocal)
                     continue;
 
-                if (!_fired.Add($"event:{ev.Id}:{at.Ticks}"))
+                var key = $"event:{ev.Id}:{at.Ticks}";
+                if (_fired.Contains(key) || !pending.Add(key))
                     continue;
 
                 // An all-day occurrence has no meaningful clock time, so it is shown as "today".
@@ -128,6 +132,7 @@ public sealed class ReminderPump : IDisposable
             }
         }
 
+        _fired.UnionWith(pending);
         return result;
     }
 
