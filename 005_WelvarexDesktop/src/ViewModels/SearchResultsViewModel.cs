@@ -43,6 +43,7 @@ public sealed partial class SearchResultsViewModel : ObservableObject
             Results.Clear();
             Total = 0;
             HasSearched = false;
+            IsBusy = false;
             // Summary is computed, so its change must be raised by hand after Total and
             // HasSearched are updated.
             OnPropertyChanged(nameof(Summary));
