@@ -54,7 +54,7 @@ public sealed partial class UpdateViewModel : ObservableObject
         // Repeated calls are ignored, so only one timer ever runs.
         if (_timer is not null) { return; }
         // With no delay given, the first check runs after 20 seconds and then every CheckInterval.
-        _timer = new Timer(_ => _ = Ui_CheckAsync(), null,
+        _timer = new Timer(_ => _ = Ui.InvokeAsync(() => { _ = Ui_CheckAsync(); }), null,
             firstDelay ?? TimeSpan.FromSeconds(20), CheckInterval);
     }
 
