@@ -368,7 +368,7 @@ public sealed partial class CalendarView : Grid
             var independent = occurrences.Where(o => Covers(o, day)).ToList();
             // At most three chips are shown per cell, and the rest become "+N more". Five events
             // show three chips and "+2 more".
-            foreach (var o in independent.Take(3)) stack.Children.Add(Chip(o, grid, (_, p) => DropOnMonthAsync(o, p, cells, start)));
+            foreach (var o in independent.Take(3)) stack.Children.Add(Chip(o, grid, (_, p) => DropOnMonthAsync(o, p, cells, start - (day - o.Start.Date))));
             if (independent.Count > 3)
             {
                 var more = Kit.Label($"+{independent.Count - 3} more", 11, Palette.TextSecondary);
