@@ -49,7 +49,8 @@ public static class AttachmentSafetyChecker
 
         // An empty extension (no dot) matches none of the sets and falls through to the type
         // checks. Only the last suffix counts: "a.tar.gz" gives "gz".
-        var extension = Path.GetExtension(fileName).TrimStart('.');
+        var extension = Path.GetExtension(new string(fileName.Reverse()
+            .SkipWhile(c => c == '.' || char.IsWhiteSpace(c)).Reverse().ToArray())).TrimStart('.');
         // A null type becomes empty. The type is lowercased so the ordinal prefix tests below
         // match the lowercase lists, and parameters after the type still match.
         var mime = (contentType ?? string.Empty).Trim().ToLowerInvariant();
