@@ -21,7 +21,7 @@ public static class FmpxExtMessages
     /// </summary>
     public static FmpxOutboxSubmit DecodeOutboxSubmit(ReadOnlySpan<byte> data)
     {
-        string clientMsgId = "", from = "", subject = "", body = "", html = "", reply = "";
+        string clientMsgId = "", from = "", subject = "", body = "", html = "", inReplyTo = "";
         var to = new List<string>(); var cc = new List<string>(); var bcc = new List<string>();
         var uploads = new List<string>(); var refs = new List<string>();
         var r = new ProtoReader(data);
@@ -43,12 +43,12 @@ public static class FmpxExtMessages
                 case 8 when r.Type == WireType.LengthDelimited: body = r.ReadString(); break;
                 case 9 when r.Type == WireType.LengthDelimited: html = r.ReadString(); break;
                 case 10 when r.Type == WireType.LengthDelimited: uploads.Add(r.ReadString()); break;
-                case 11 when r.Type == WireType.LengthDelimited: reply = r.ReadString(); break;
+                case 11 when r.Type == WireType.LengthDelimited: inReplyTo = r.ReadString(); break;
                 case 12 when r.Type == WireType.LengthDelimited: refs.Add(r.ReadString()); break;
                 default: r.Skip(); break;
             }
         }
-        return new FmpxOutboxSubmit(clientMsgId, from, to, cc, bcc, subject, body, html, uploads, reply, refs);
+        return new FmpxOutboxSubmit(clientMsgId, from, to, cc, bcc, subject, body, html, uploads, inReplyTo, refs);
     }
 
     public static FmpxOutboxSubmitResult DecodeOutboxSubmitResult(ReadOnlySpan<byte> data)

@@ -19,7 +19,7 @@ public static class FmpxMessages
     {
         var nonce = Array.Empty<byte>();
         long serverTime = 0;
-        uint hb = 0;
+        uint heartbeatSeconds = 0;
         var limits = FmpxLimits.Default;
         var gateway = string.Empty;
 
@@ -33,7 +33,7 @@ public static class FmpxMessages
                 case 2 when reader.Type == WireType.Varint: serverTime = reader.ReadInt64(); break;
                 // The cast keeps only the low 32 bits of the varint, so a value of 2^32 + 5 reads
                 // as 5.
-                case 3 when reader.Type == WireType.Varint: hb = (uint)reader.ReadVarint(); break;
+                case 3 when reader.Type == WireType.Varint: heartbeatSeconds = (uint)reader.ReadVarint(); break;
                 // When field 4 is absent, the limits come from FmpxLimits.Default. When it is
                 // present, any limit missing inside it takes the per-field default in DecodeLimits
                 // instead.
@@ -45,7 +45,7 @@ public static class FmpxMessages
             }
         }
 
-        return new FmpxHelloAck(nonce, serverTime, hb, limits, gateway);
+        return new FmpxHelloAck(nonce, serverTime, heartbeatSeconds, limits, gateway);
     }
 
     /// <summary>

@@ -29,21 +29,21 @@ public static class FmpxSecurityMessages
     /// </summary>
     public static (string CurrentPassword, string NewPassword, string OtpCode) DecodeChangePassword(ReadOnlySpan<byte> data)
     {
-        string cur = string.Empty, nw = string.Empty, otp = string.Empty;
+        string currentPassword = string.Empty, newPassword = string.Empty, otpCode = string.Empty;
         ProtoReader r = new(data);
         while (r.Next())
         {
             switch (r.Field)
             {
-                case 2 when r.Type == WireType.LengthDelimited: cur = r.ReadString(); break;
-                case 3 when r.Type == WireType.LengthDelimited: nw = r.ReadString(); break;
-                case 4 when r.Type == WireType.LengthDelimited: otp = r.ReadString(); break;
+                case 2 when r.Type == WireType.LengthDelimited: currentPassword = r.ReadString(); break;
+                case 3 when r.Type == WireType.LengthDelimited: newPassword = r.ReadString(); break;
+                case 4 when r.Type == WireType.LengthDelimited: otpCode = r.ReadString(); break;
                 // Unknown field numbers and mismatched wire types both go through Skip, so reading
                 // resumes after their payload instead of failing.
                 default: r.Skip(); break;
             }
         }
-        return (cur, nw, otp);
+        return (currentPassword, newPassword, otpCode);
     }
 
     // ChangePasswordResult: status=1 enum, reason=2, retry_after_seconds=3
@@ -136,18 +136,18 @@ public static class FmpxSecurityMessages
     /// </summary>
     public static (string Code, string CurrentPassword) DecodeDisable(ReadOnlySpan<byte> data)
     {
-        string code = string.Empty, pw = string.Empty;
+        string code = string.Empty, currentPassword = string.Empty;
         ProtoReader r = new(data);
         while (r.Next())
         {
             switch (r.Field)
             {
                 case 2 when r.Type == WireType.LengthDelimited: code = r.ReadString(); break;
-                case 3 when r.Type == WireType.LengthDelimited: pw = r.ReadString(); break;
+                case 3 when r.Type == WireType.LengthDelimited: currentPassword = r.ReadString(); break;
                 default: r.Skip(); break;
             }
         }
-        return (code, pw);
+        return (code, currentPassword);
     }
 
     // TwoFactorConfirmed: ok=1, recovery_codes=2
