@@ -94,7 +94,7 @@ public sealed class FmpxClient : IAsyncDisposable
             var reply = await connection.ControlAsync(FmpxOpcode.Hello,
                 FmpxMessages.EncodeHello(ClientVersion, device.DeviceUuid, Platform),
                 HelloTimeout, cancellationToken).ConfigureAwait(false);
-            if ((FmpxOpcode)reply.Opcode != FmpxOpcode.HelloAck)
+            if (reply.Opcode != FmpxOpcode.HelloAck)
                 throw new WelvarexException("The server did not answer the FMPX handshake.");
 
             var ack = FmpxMessages.DecodeHelloAck(reply.Payload);
@@ -141,7 +141,7 @@ public sealed class FmpxClient : IAsyncDisposable
         // Sign-in goes over the control path with the 10-second handshake timeout, not the
         // 30-second request timeout.
         var reply = await _connection.ControlAsync(FmpxOpcode.Auth, payload, HelloTimeout, cancellationToken).ConfigureAwait(false);
-        if ((FmpxOpcode)reply.Opcode != FmpxOpcode.AuthOk)
+        if (reply.Opcode != FmpxOpcode.AuthOk)
             throw new WelvarexException("The server answered the sign-in with an unexpected message.");
 
         var ok = FmpxMessages.DecodeAuthOk(reply.Payload);
@@ -535,11 +535,11 @@ public sealed class FmpxClient : IAsyncDisposable
     {
         try
         {
-            switch ((FmpxOpcode)frame.Opcode)
+            switch (frame.Opcode)
             {
                 case FmpxOpcode.MailNew:
                     // A push whose change decodes to null raises nothing.
-                    var change = FmpxMessages.DecodeMailNew(frame.Payload).Item2;
+                    var change = FmpxMessages.DecodeMailNew(frame.Payload).Change;
                     if (change is not null) MailNew?.Invoke(change);
                     break;
                 case FmpxOpcode.ReauthRequired:
