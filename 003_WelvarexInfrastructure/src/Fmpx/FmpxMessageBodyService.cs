@@ -4,6 +4,7 @@ using Welvarex.Core.Entities;
 using Welvarex.Core.Exceptions;
 using Welvarex.Core.Interfaces;
 using Welvarex.Core.ValueObjects;
+using Welvarex.Shared.Constants;
 using Welvarex.Shared.Helpers;
 using Welvarex.Infrastructure.Fmpx;
 
@@ -97,7 +98,7 @@ public sealed class FmpxMessageBodyService : IMessageBodyService
         // Recipients are replaced as a whole. Values that fail to parse are left out.
         message.To = ToAddresses(remote.To);
         message.Cc = ToAddresses(remote.Cc);
-        message.Snippet = TextSnippet.Create(body.Text, 160);
+        message.Snippet = TextSnippet.Create(body.Text, AppConstants.SnippetLength);
         // With |=, a flag that is already set stays set when the body lists no attachments.
         message.HasAttachments |= attachmentCount > 0;
         // Only a missing subject is filled in; an existing one is kept.

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using Welvarex.Core.DTOs;
 using Welvarex.Core.Entities;
 using Welvarex.Core.Interfaces;
+using Welvarex.Shared.Constants;
 using MailKit;
 using MailKit.Search;
 using Microsoft.Extensions.Logging;
@@ -122,7 +123,7 @@ public sealed class FolderSyncEngine
         // Each page of 100 is saved before the next fetch, so a cancel or failure keeps earlier
         // pages. The sync state is not saved in that case.
         // Pages go in ascending UID order, so an interrupted pass leaves only UIDs above the saved maximum.
-        foreach (var page in newUids.OrderBy(u => u).Chunk(100))
+        foreach (var page in newUids.OrderBy(u => u).Chunk(AppConstants.SyncBatchSize))
         {
             ct.ThrowIfCancellationRequested();
             var uids = page.Select(u => new UniqueId(u)).ToList();
