@@ -1,5 +1,6 @@
 using Welvarex.Core.Entities;
 using Welvarex.Core.ValueObjects;
+using Welvarex.Shared.Constants;
 using Welvarex.Shared.Helpers;
 using MailKit;
 using MimeKit;
@@ -68,10 +69,10 @@ public static class EnvelopeMapper
             Cc = ToAddresses(env?.Cc),
             DateUtc = (env?.Date ?? summary.InternalDate)?.UtcDateTime ?? DateTime.UtcNow,
             Size = summary.Size ?? 0,
-            Snippet = TextSnippet.Create(summary.PreviewText, 160),
+            Snippet = TextSnippet.Create(summary.PreviewText, AppConstants.SnippetLength),
             Flags = MapFlags(summary.Flags),
             Importance = Core.Enums.MessageImportance.Normal,
-            HasAttachments = ((IEnumerable<BodyPartBasic>?)summary.Attachments)?.Any() == true,
+            HasAttachments = summary.Attachments?.Any() == true,
         };
         return message;
     }
