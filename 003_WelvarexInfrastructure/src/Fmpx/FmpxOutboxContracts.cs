@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Welvarex.Infrastructure.Fmpx;
 
 /// <summary>
-/// Result of queueing an <c>.fmpx</c> container locally.
+/// Result of queueing a message in the server's outbox.
 /// </summary>
 public sealed record FmpxOutboxSubmitResult(
     string QueueId,

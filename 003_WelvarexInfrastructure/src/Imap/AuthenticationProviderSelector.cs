@@ -34,7 +34,7 @@ public sealed class PasswordAuthenticationProvider : IAuthenticationProvider
 }
 
 /// <summary>
-/// Reserved for an account-setup slice that supports OAuth2 sign-in; today it produces a
+/// Reserved for OAuth2 sign-in, which no account setup offers yet; it produces a
 /// clear "not configured" failure instead of silently attempting a password connection.
 /// </summary>
 public sealed class OAuth2AuthenticationProvider : IAuthenticationProvider
