@@ -7,7 +7,7 @@ public static class LoggingSetup
 {
     public static Serilog.Core.Logger Create(IAppPaths paths, InMemoryLogSink memory)
     {
-        var file = new LoggerConfiguration()
+        var fileLogger = new LoggerConfiguration()
             .WriteTo.File(
                 Path.Combine(paths.LogsDirectory, "welvarex-.log"),
                 rollingInterval: RollingInterval.Day,
@@ -20,7 +20,7 @@ public static class LoggingSetup
         return new LoggerConfiguration()
             .MinimumLevel.Debug()
             // Secrets are scrubbed on the way out, to the file and the in-memory sink alike.
-            .WriteTo.Sink(new RedactingSink(file))
+            .WriteTo.Sink(new RedactingSink(fileLogger))
             .WriteTo.Sink(memory)
             .CreateLogger();
     }

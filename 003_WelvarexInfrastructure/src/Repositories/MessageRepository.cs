@@ -254,8 +254,8 @@ public sealed class MessageRepository : IMessageRepository
 
         // Dates form a half-open range: DateFrom is inclusive and DateTo is exclusive, so
         // consecutive ranges never count a message twice.
-        if (q.DateFromUtc is { } from1) { conditions.Add("m.DateUtc >= @DateFrom"); parameters.Add("DateFrom", DbConvert.ToDb(from1)); }
-        if (q.DateToUtc is { } to1) { conditions.Add("m.DateUtc < @DateTo"); parameters.Add("DateTo", DbConvert.ToDb(to1)); }
+        if (q.DateFromUtc is { } dateFrom) { conditions.Add("m.DateUtc >= @DateFrom"); parameters.Add("DateFrom", DbConvert.ToDb(dateFrom)); }
+        if (q.DateToUtc is { } dateTo) { conditions.Add("m.DateUtc < @DateTo"); parameters.Add("DateTo", DbConvert.ToDb(dateTo)); }
 
         var whereClause = conditions.Count == 0 ? string.Empty : "WHERE " + string.Join(" AND ", conditions);
         return (from.ToString(), whereClause, parameters);
