@@ -15,21 +15,21 @@ internal sealed class SoundEngine : IDisposable
     /// Capacity one with DropOldest means a new request replaces the one still waiting. A burst
     /// plays the current sound plus only the latest call.
     /// </summary>
-    private readonly Channel<(string, int)> _queue = Channel.CreateBounded<(string, int)>(
+    private readonly Channel<(string Path, int Volume)> _queue = Channel.CreateBounded<(string Path, int Volume)>(
         new BoundedChannelOptions(1)
         {
             FullMode = BoundedChannelFullMode.DropOldest,
             SingleReader = true,
         });
     private readonly Func<string, int, bool> _player;
-    private readonly string _chimePath;
+    private readonly string _defaultSoundPath;
     private readonly Thread _thread;
 
     public SoundEngine(string cacheDirectory, Func<string, int, bool>? player = null)
     {
         _player = player ?? WindowsAudio.Play;
         Directory.CreateDirectory(cacheDirectory);
-        _chimePath = ExtractDefaultSound(cacheDirectory);
+        _defaultSoundPath = ExtractDefaultSound(cacheDirectory);
         // The sound runs on its own thread because the player blocks until the sound ends. It is a
         // background thread, so it never holds the process open.
         _thread = new Thread(Loop) { IsBackground = true, Name = "Welvarex sound" };
@@ -80,16 +80,16 @@ internal sealed class SoundEngine : IDisposable
             {
                 while (reader.TryRead(out var request))
                 {
-                    if (request.Item2 == 0) continue; // volume zero is silence
-                    string popPath = request.Item1;
+                    if (request.Volume == 0) continue; // volume zero is silence
+                    string customPath = request.Path;
                     // A custom path that is null or rejected by SoundPlanner falls back to the
                     // extracted default sound.
-                    string path = popPath != null && SoundPlanner.IsPlayableWav(popPath)
-                        ? popPath
-                        : _chimePath;
+                    string path = customPath != null && SoundPlanner.IsPlayableWav(customPath)
+                        ? customPath
+                        : _defaultSoundPath;
                     // Played counts only sounds the player reports as played. The gap below also
                     // follows a failed play.
-                    if (_player(path, request.Item2)) Played++;
+                    if (_player(path, request.Volume)) Played++;
                     Thread.Sleep(MinGap); // never back-to-back
                 }
                 // The loop drains first, then blocks. WaitToReadAsync returns false only once the
