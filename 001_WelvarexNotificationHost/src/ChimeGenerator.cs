@@ -14,13 +14,13 @@ internal static class ChimeGenerator
         const int rate = 44100;
         // 0.56 s at 44100 Hz. The second note ends at sample 4851 + 18522 = 23373, so both notes
         // decay inside the buffer.
-        const int duration = 24696;
-        var samples = new double[duration];
+        const int sampleCount = 24696;
+        var samples = new double[sampleCount];
         foreach (var (freq, at, seconds) in notes)
         {
             int start = (int)(at * rate);
             int count = (int)(seconds * rate);
-            for (int i = 0; i < count && start + i < duration; i++)
+            for (int i = 0; i < count && start + i < sampleCount; i++)
             {
                 double t = i / (double)rate;
                 // 6ms attack and an exponential decay, as a bell actually rings
@@ -34,7 +34,7 @@ internal static class ChimeGenerator
 
         using var stream = new MemoryStream();
         using var writer = new BinaryWriter(stream);
-        int dataSize = duration * 2;
+        int dataSize = sampleCount * 2;
         writer.Write("RIFF"u8);
         // The RIFF size counts everything after its own 8 bytes: 36 header bytes plus 49392 sample
         // bytes.

@@ -28,7 +28,7 @@ internal sealed class ToastWindow : Window, IToastView
     private readonly ToastTheme _theme;
     private readonly NotificationConfig _config;
     private readonly Border _card;
-    private readonly DispatcherTimer _topmost;
+    private readonly DispatcherTimer _topmostTimer;
 
     private PixelPoint _pressScreen;
     private bool _pressed, _dragging;
@@ -73,7 +73,7 @@ internal sealed class ToastWindow : Window, IToastView
         // anti-aliased. The margin area is NOT part of the click target.
         _card = new Border
         {
-            Margin = new Thickness(14),
+            Margin = new Thickness(ToastLayout.ShadowMargin),
             Background = _theme.Card,
             BorderBrush = _theme.Border,
             BorderThickness = new Thickness(1),
@@ -111,8 +111,8 @@ internal sealed class ToastWindow : Window, IToastView
 
         // Topmost is reasserted through the native handle every two seconds. The timer starts only
         // in Show and stops on Closed, so it never ticks against a closed window.
-        _topmost = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-        _topmost.Tick += (_, _) =>
+        _topmostTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+        _topmostTimer.Tick += (_, _) =>
         {
             var handle = TryGetPlatformHandle();
             if (handle is not null)
@@ -120,7 +120,7 @@ internal sealed class ToastWindow : Window, IToastView
                 NativeWindow.KeepTopmost(handle.Handle);
             }
         };
-        Closed += (_, _) => _topmost.Stop();
+        Closed += (_, _) => _topmostTimer.Stop();
     }
 
     public ToastNotification Notification { get; }
@@ -137,7 +137,7 @@ internal sealed class ToastWindow : Window, IToastView
         _lastPosition = Position;
         Opacity = opacity;
         Show();
-        _topmost.Start();
+        _topmostTimer.Start();
     }
 
     void IToastView.Update(int x, int y, double opacity)
