@@ -53,14 +53,13 @@ public sealed partial class CalendarViewModel : ObservableObject
             if (calendars.Count == 0)
             {
                 // A calendar is never empty — the desktop app owns the account level.
-                var first = new CalendarInfo { Name = "Personal", Color = "#65B5A6", IsDefault = true };
+                var first = new CalendarInfo { Name = "Personal", Color = AccentColors.Default, IsDefault = true };
                 await _repository.SaveCalendarAsync(first, CancellationToken.None);
                 calendars.Add(first);
             }
             Calendars.Clear();
             foreach (var c in calendars) Calendars.Add(c);
-            var events = await _repository.ListEventsAsync(CancellationToken.None);
-            _events = events.ToList();
+            _events = (await _repository.ListEventsAsync(CancellationToken.None)).ToList();
             Changed?.Invoke();
         }
         finally { IsLoading = false; }
@@ -124,11 +123,11 @@ public sealed partial class CalendarViewModel : ObservableObject
 
     public void ShowDay(DateTime day)
     {
-        _cursorQuiet(day);
+        MoveCursorTo(day);
         View = CalendarViewKind.Day;
     }
 
-    private void _cursorQuiet(DateTime day) => Cursor = day.Date;
+    private void MoveCursorTo(DateTime day) => Cursor = day.Date;
 
     // ---- events -------------------------------------------------------------
 

@@ -836,7 +836,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             r.Register($"layout.{preset}", $"Layout: {preset}", "View", () => Layout.ApplyPreset(preset));
 
         // Dynamic commands — computed on demand, cheap (no I/O).
-        r.AddProvider(_draftCommands);
+        r.AddProvider(DraftCommands);
         r.AddProvider(MoveCommands);
     }
 
@@ -860,7 +860,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     /// This returns the cache filled by RefreshDraftCommandsAsync, which runs when the palette
     /// opens. Drafts saved after that appear only on the next opening.
     /// </summary>
-    private IEnumerable<AppCommand> _draftCommands() => _draftCache;
+    private IEnumerable<AppCommand> DraftCommands() => _draftCache;
 
     public async Task RefreshDraftCommandsAsync()
     {

@@ -20,7 +20,7 @@ public sealed partial class UpdateViewModel : ObservableObject
     private readonly string _workRoot;
     private readonly Func<string, string, Task>? _install;
     private Timer? _timer;
-    private bool _declined;
+    private bool _offered;
     [ObservableProperty] private UpdateState _state = UpdateState.Idle;
     [ObservableProperty] private UpdateInfo? _update;
     [ObservableProperty] private double _progress;
@@ -54,7 +54,7 @@ public sealed partial class UpdateViewModel : ObservableObject
         // Repeated calls are ignored, so only one timer ever runs.
         if (_timer is not null) { return; }
         // With no delay given, the first check runs after 20 seconds and then every CheckInterval.
-        _timer = new Timer(_ => _ = Ui.InvokeAsync(() => { _ = Ui_CheckAsync(); }), null,
+        _timer = new Timer(_ => _ = Ui.InvokeAsync(() => { _ = CheckAndOfferAsync(); }), null,
             firstDelay ?? TimeSpan.FromSeconds(20), CheckInterval);
     }
 
@@ -63,14 +63,14 @@ public sealed partial class UpdateViewModel : ObservableObject
     /// (a declined release is not pushed again every six hours; Settings → Check now still
     /// works any time).
     /// </summary>
-    private async Task Ui_CheckAsync()
+    private async Task CheckAndOfferAsync()
     {
         if (IsBusy) { return; }
         var available = await CheckAsync(manual: false).ConfigureAwait(false);
-        if (!available || _declined) { return; }
+        if (!available || _offered) { return; }
         // Set before the dialog opens and never reset here, so later ticks only refresh state and
         // do not offer again.
-        _declined = true;
+        _offered = true;
         // The dialog task is discarded so the timer tick ends without waiting for the user to
         // answer.
         await Ui.InvokeAsync(() => { _ = _dialogs.ShowUpdateAsync(); }).ConfigureAwait(false);
