@@ -128,8 +128,7 @@ public sealed partial class ContactsViewModel : ObservableObject
         {
             // The repository applies only Search. Filter and sort run in memory, which is why
             // their changes call Rebuild without reloading.
-            var all = await _repository.ListAsync(Search);
-            _all = all;
+            _all = await _repository.ListAsync(Search);
             Rebuild();
         }
         finally

@@ -8,6 +8,7 @@ using Welvarex.Core.Entities;
 using Welvarex.Core.Enums;
 using Welvarex.Core.Interfaces;
 using Welvarex.Desktop.Controls;
+using Welvarex.Shared.Constants;
 
 namespace Welvarex.Desktop.ViewModels;
 
@@ -209,7 +210,7 @@ public sealed partial class MessageListViewModel : ObservableObject, IDisposable
             // A background refresh asks for at least as many rows as are loaded, so pages added by
             // LoadMoreAsync stay. With 450 rows loaded the limit is 450. A reset goes back to the
             // first 200.
-            var limit = resetSelection ? 200 : Math.Max(200, Items.Count);
+            var limit = resetSelection ? AppConstants.MessagePageSize : Math.Max(AppConstants.MessagePageSize, Items.Count);
             var query = BuildQuery(0, limit);
             (IReadOnlyList<Message> items, int total) result;
             // The search use case is used only when there is text. Filters alone go through the
@@ -302,7 +303,7 @@ public sealed partial class MessageListViewModel : ObservableObject, IDisposable
         try
         {
             var version = _version;
-            var query = BuildQuery(Items.Count, 200);
+            var query = BuildQuery(Items.Count, AppConstants.MessagePageSize);
             (IReadOnlyList<Message> items, int total) result;
             if (IsSearching && !string.IsNullOrWhiteSpace(SearchText))
                 result = await _search.ExecuteAsync(SearchText, query, CancellationToken.None).ConfigureAwait(true);

@@ -219,7 +219,7 @@ public sealed partial class NotificationSettingsViewModel : ObservableObject
 
     public IReadOnlyList<string> ModeOptions { get; } = new[] { "Compact", "Expanded (with preview)" };
 
-    public IReadOnlyList<int> MaxVisibleOptions { get; } = Enumerable.Range(1, 8).ToArray();
+    public IReadOnlyList<int> MaxVisibleOptions { get; } = Enumerable.Range(1, NotificationConfig.MaxVisibleLimit).ToArray();
 
     [ObservableProperty]
     private IReadOnlyList<string> _monitorOptions = new[] { "Primary monitor" };

@@ -55,8 +55,7 @@ public sealed class SecurityViewModel
         if (_dialogs is null) return false;
         // ConfigureAwait(true) here and throughout resumes on the captured context, so state
         // changes and Changed happen there.
-        var sent = await _dialogs.ShowPasswordRecoveryAsync(Account.Email, Account.FmpxHost, Account.FmpxPort).ConfigureAwait(true);
-        return sent;
+        return await _dialogs.ShowPasswordRecoveryAsync(Account.Email, Account.FmpxHost, Account.FmpxPort).ConfigureAwait(true);
     }
 
     public Account Account { get; }
