@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Welvarex.Desktop.Controls;
+using Welvarex.Desktop.ViewModels;
 
 namespace Welvarex.Desktop.Views;
 
@@ -19,11 +20,11 @@ public sealed class WorkspaceView : Grid
     private readonly GridSplitter _splitDock;
     private readonly Control _dock;
 
-    private readonly ColumnDefinition _folderColumn = new(220, GridUnitType.Pixel) { MinWidth = 160 };
-    private readonly ColumnDefinition _folderSplitter = new(4, GridUnitType.Pixel);
-    private readonly ColumnDefinition _listColumn = new(0.4, GridUnitType.Star) { MinWidth = 280 };
-    private readonly ColumnDefinition _previewSplitter = new(4, GridUnitType.Pixel);
-    private readonly ColumnDefinition _previewColumn = new(0.6, GridUnitType.Star) { MinWidth = 350 };
+    private readonly ColumnDefinition _folderColumn = new(LayoutState.DefaultFolderWidth, GridUnitType.Pixel) { MinWidth = LayoutState.MinFolderWidth };
+    private readonly ColumnDefinition _folderSplitterColumn = new(4, GridUnitType.Pixel);
+    private readonly ColumnDefinition _listColumn = new(LayoutState.DefaultListRatio, GridUnitType.Star) { MinWidth = LayoutState.MinListWidth };
+    private readonly ColumnDefinition _previewSplitterColumn = new(4, GridUnitType.Pixel);
+    private readonly ColumnDefinition _previewColumn = new(0.6, GridUnitType.Star) { MinWidth = LayoutState.MinPreviewWidth };
     private readonly RowDefinition _paneRow = new(1, GridUnitType.Star) { MinHeight = 120 };
     private readonly RowDefinition _dockSplitterRow = new(4, GridUnitType.Pixel);
     private readonly RowDefinition _dockRow = new(230, GridUnitType.Pixel);
@@ -43,7 +44,7 @@ public sealed class WorkspaceView : Grid
 
         var panes = new Grid
         {
-            ColumnDefinitions = { _folderColumn, _folderSplitter, _listColumn, _previewSplitter, _previewColumn },
+            ColumnDefinitions = { _folderColumn, _folderSplitterColumn, _listColumn, _previewSplitterColumn, _previewColumn },
         };
         _splitFolders = NewVerticalSplitter();
         _splitPreview = NewVerticalSplitter();
@@ -84,10 +85,10 @@ public sealed class WorkspaceView : Grid
         {
             // A hidden pane's minimum is dropped to 0 as well. Otherwise the minimum of 160 would
             // keep the collapsed column open.
-            _folderColumn.MinWidth = s.FolderVisible ? 160 : 0;
+            _folderColumn.MinWidth = s.FolderVisible ? LayoutState.MinFolderWidth : 0;
             _folderColumn.Width = new GridLength(s.FolderVisible ? s.FolderWidth : 0);
             // The splitter column is collapsed too, so no 4 px gap or drag handle remains.
-            _folderSplitter.Width = new GridLength(s.FolderVisible ? 4 : 0);
+            _folderSplitterColumn.Width = new GridLength(s.FolderVisible ? 4 : 0);
             _folders.IsVisible = s.FolderVisible;
             _splitFolders.IsVisible = s.FolderVisible;
 
@@ -96,9 +97,9 @@ public sealed class WorkspaceView : Grid
                 // These are star weights that split the width left after the pixel columns. A
                 // ratio of 0.4 gives 0.4* for the list and 0.6* for the preview.
                 _listColumn.Width = new GridLength(s.ListRatio, GridUnitType.Star);
-                _previewColumn.MinWidth = 350;
+                _previewColumn.MinWidth = LayoutState.MinPreviewWidth;
                 _previewColumn.Width = new GridLength(1 - s.ListRatio, GridUnitType.Star);
-                _previewSplitter.Width = new GridLength(4);
+                _previewSplitterColumn.Width = new GridLength(4);
             }
             else
             {
@@ -106,12 +107,12 @@ public sealed class WorkspaceView : Grid
                 _listColumn.Width = new GridLength(1, GridUnitType.Star);
                 _previewColumn.MinWidth = 0;
                 _previewColumn.Width = new GridLength(0);
-                _previewSplitter.Width = new GridLength(0);
+                _previewSplitterColumn.Width = new GridLength(0);
             }
             _preview.IsVisible = s.PreviewVisible;
             _splitPreview.IsVisible = s.PreviewVisible;
 
-            _dockRow.MinHeight = s.DockVisible ? 90 : 0;
+            _dockRow.MinHeight = s.DockVisible ? LayoutState.MinDockHeight : 0;
             _dockRow.Height = new GridLength(s.DockVisible ? s.DockHeight : 0);
             _dockSplitterRow.Height = new GridLength(s.DockVisible ? 4 : 0);
             _dock.IsVisible = s.DockVisible;
