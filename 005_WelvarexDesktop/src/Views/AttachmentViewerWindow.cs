@@ -78,13 +78,13 @@ public sealed class AttachmentViewerWindow : BaseModalWindow
         actions.Children.Add(Kit.Secondary("Open in app", IconKind.Open, openExternal));
         bar.Children.Add(Ui.Col(actions, 2));
 
-        var window = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*") };
-        window.Children.Add(new Border
+        var root = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*") };
+        root.Children.Add(new Border
         {
             BorderBrush = Palette.Border, BorderThickness = new Thickness(0, 0, 0, 1), Background = Palette.PanelBg, Child = bar
         });
-        window.Children.Add(Ui.Row(_content, 2));
-        Content = window;
+        root.Children.Add(Ui.Row(_content, 2));
+        Content = root;
 
         KeyDown += (_, e) =>
         {

@@ -401,9 +401,9 @@ public sealed class ComposeWindow : BaseModalWindow
     private void Prefix(Func<int, string> prefix)
     {
         if (!_vm.IsRichText) return;
-        var (s, a, b) = MarkupEditor.PrefixLines(
+        var (text, start, end) = MarkupEditor.PrefixLines(
             _editor.Text ?? string.Empty, _editor.SelectionStart, _editor.SelectionEnd, prefix);
-        Apply(s, a, b);
+        Apply(text, start, end);
     }
 
     private void InsertLink()

@@ -159,14 +159,14 @@ public sealed class MessageViewerView : Border
         leftColumn.Children.Add(Label("Date:", date));
         leftColumn.Children.Add(extra);
 
-        var headerLeft = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), RowDefinitions = new RowDefinitions("Auto,Auto") };
-        headerLeft.Children.Add(Ui.Row(subject, 0));
+        var headerGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), RowDefinitions = new RowDefinitions("Auto,Auto") };
+        headerGrid.Children.Add(Ui.Row(subject, 0));
 
         var actionsColumn = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 0) };
         actionsColumn.Children.Add(detailsToggle);
 
-        headerLeft.Children.Add(Ui.Col(Ui.Row(actions, 0), 1));
-        headerLeft.Children.Add(Ui.Col(Ui.Row(
+        headerGrid.Children.Add(Ui.Col(Ui.Row(actions, 0), 1));
+        headerGrid.Children.Add(Ui.Col(Ui.Row(
             new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("Auto,*"),
@@ -194,7 +194,7 @@ public sealed class MessageViewerView : Border
             BorderThickness = new Thickness(0, 0, 0, 1),
             Padding = new Thickness(12, 10, 12, 8),
             Background = Palette.PanelBg,
-            Child = headerLeft
+            Child = headerGrid
         };
         return border;
 

@@ -199,7 +199,7 @@ public sealed class SecurityWindow : BaseModalWindow
 		{
 			// The password has been changed and the server ended every session, so the only way back is signing in again.
 			column.Children.Add(Text("The password was changed and the server ended your sessions. Enter a new code from your authenticator app to sign in again."));
-			column.Children.Add(F("Authenticator code", _reconnectCode));
+			column.Children.Add(DetachedField("Authenticator code", _reconnectCode));
 			column.Children.Add(Notice("password"));
 			KitButton again = Kit.Primary("Sign in again", IconKind.Check, () => ReconnectAsync());
 			// Each action button is disabled while the view model is busy, so a request cannot be
@@ -209,13 +209,13 @@ public sealed class SecurityWindow : BaseModalWindow
 			return Kit.Card(column);
 		}
 
-		column.Children.Add(F("Current password", _currentPassword));
-		column.Children.Add(F("New password", _newPassword));
-		column.Children.Add(F("Repeat the new password", _confirmPassword));
+		column.Children.Add(DetachedField("Current password", _currentPassword));
+		column.Children.Add(DetachedField("New password", _newPassword));
+		column.Children.Add(DetachedField("Repeat the new password", _confirmPassword));
 		// The code field appears only while two-factor is known to be on. An unloaded status
 		// counts as off.
 		if (_vm.TwoFactor is { Enabled: true })
-			column.Children.Add(F("Authenticator code", _passwordCode));
+			column.Children.Add(DetachedField("Authenticator code", _passwordCode));
 		column.Children.Add(Text("At least 10 characters, two kinds of characters, not your login, not a password you used recently. After the change every other device has to sign in again."));
 		column.Children.Add(Notice("password"));
 
@@ -266,7 +266,7 @@ public sealed class SecurityWindow : BaseModalWindow
 			column.Children.Add(Secretive("Key", enrollment.Secret));
 			column.Children.Add(Secretive("Link", enrollment.OtpAuthUri));
 			column.Children.Add(Text("The key is shown only now. Keep it safe: it restores access when you change your phone."));
-			column.Children.Add(F("Code from the app", _enrollCode));
+			column.Children.Add(DetachedField("Code from the app", _enrollCode));
 			column.Children.Add(Notice("twofactor"));
 			KitButton ok = Kit.Primary("Turn on", IconKind.Check, () => ConfirmAsync());
 			ok.IsEnabled = !_vm.IsBusy;
@@ -295,8 +295,8 @@ public sealed class SecurityWindow : BaseModalWindow
 		{
 			column.Children.Add(Pill("Two-factor authentication is on", true));
 			column.Children.Add(Text("To turn it off enter a code from the app and your password."));
-			column.Children.Add(F("Authenticator code", _disableCode));
-			column.Children.Add(F("Password", _disablePassword));
+			column.Children.Add(DetachedField("Authenticator code", _disableCode));
+			column.Children.Add(DetachedField("Password", _disablePassword));
 			column.Children.Add(Notice("twofactor"));
 			KitButton turnOff = Kit.DangerButton("Turn off", IconKind.Close, () => DisableAsync());
 			turnOff.IsEnabled = !_vm.IsBusy;
@@ -351,7 +351,7 @@ public sealed class SecurityWindow : BaseModalWindow
 		if (_vm.EmailCodeSent)
 		{
 			column.Children.Add(Text("Enter the 8-digit code we sent to the new address. It is valid for 15 minutes."));
-			column.Children.Add(F("Code from the e-mail", _emailCode));
+			column.Children.Add(DetachedField("Code from the e-mail", _emailCode));
 			column.Children.Add(Notice("email"));
 			KitButton ok = Kit.Primary("Confirm", IconKind.Check, () => ConfirmEmailAsync());
 			ok.IsEnabled = !_vm.IsBusy;
@@ -362,7 +362,7 @@ public sealed class SecurityWindow : BaseModalWindow
 		if (_vm.OldCodeNeeded)
 		{
 			column.Children.Add(Text("To replace the address with " + _vm.PendingNewEmail + ", enter the 8-digit code we sent to the current one. It is valid for 15 minutes."));
-			column.Children.Add(F("Code from the e-mail at the current address", _oldEmailCode));
+			column.Children.Add(DetachedField("Code from the e-mail at the current address", _oldEmailCode));
 			column.Children.Add(Notice("email"));
 			// This path passes the pending address and the old-address code, so the new-address
 			// box is not read.
@@ -372,7 +372,7 @@ public sealed class SecurityWindow : BaseModalWindow
 			return Kit.Card(column);
 		}
 
-		column.Children.Add(F(status.HasEmail ? "Replace with" : "Address", _newEmail));
+		column.Children.Add(DetachedField(status.HasEmail ? "Replace with" : "Address", _newEmail));
 		KitButton send = Kit.Primary(status.HasEmail ? "Send code to the new address" : "Add and send code", IconKind.Send, () => RequestEmailAsync());
 		send.IsEnabled = !_vm.IsBusy;
 		column.Children.Add(send);
@@ -384,8 +384,8 @@ public sealed class SecurityWindow : BaseModalWindow
 			// asks only for what applies.
 			column.Children.Add(Text(_vm.TwoFactor is { Enabled: true } ? "To remove the address enter a code from the app and your password." : "To remove the address enter your password."));
 			if (_vm.TwoFactor is { Enabled: true })
-				column.Children.Add(F("Authenticator code", _removeCode));
-			column.Children.Add(F("Password", _removePassword));
+				column.Children.Add(DetachedField("Authenticator code", _removeCode));
+			column.Children.Add(DetachedField("Password", _removePassword));
 			column.Children.Add(Notice("email"));
 			KitButton remove = Kit.DangerButton("Remove second e-mail", IconKind.Trash, () => RemoveEmailAsync());
 			remove.IsEnabled = !_vm.IsBusy;
@@ -424,7 +424,7 @@ public sealed class SecurityWindow : BaseModalWindow
 	/// A labelled field that may already belong to another panel: a control sits in at most one parent,
 	/// and the same box ends up in different cards depending on the state, so it is taken out first.
 	/// </summary>
-	private static Control F(string label, TextBox box)
+	private static Control DetachedField(string label, TextBox box)
 	{
 		(box.Parent as Panel)?.Children.Remove(box);
 		// The box is detached before Kit.Field places it in a new parent.

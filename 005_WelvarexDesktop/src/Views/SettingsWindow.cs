@@ -191,10 +191,10 @@ public sealed class SettingsWindow : BaseModalWindow
 
     private Control Notifications()
     {
-        var n = _vm.Notify;
+        var notify = _vm.Notify;
         // The monitor list follows the current screen count, so it is refreshed each time the page
         // is built.
-        n.SetMonitors(Screens.All.Count);
+        notify.SetMonitors(Screens.All.Count);
 
         // byItem binds SelectedItem instead of SelectedIndex, for properties that hold the chosen
         // value itself rather than its position in the list.
@@ -203,13 +203,13 @@ public sealed class SettingsWindow : BaseModalWindow
             var box = new Avalonia.Controls.ComboBox { ItemsSource = items, MinWidth = 220, HorizontalAlignment = HorizontalAlignment.Left };
             box.Bind(byItem ? (AvaloniaProperty)Avalonia.Controls.Primitives.SelectingItemsControl.SelectedItemProperty
                             : Avalonia.Controls.Primitives.SelectingItemsControl.SelectedIndexProperty,
-                new Avalonia.Data.Binding(path, Avalonia.Data.BindingMode.TwoWay) { Source = n });
+                new Avalonia.Data.Binding(path, Avalonia.Data.BindingMode.TwoWay) { Source = notify });
             return box;
         }
         TextBlock Readout(string path, bool muted = true)
         {
             var text = new TextBlock { Foreground = muted ? Palette.TextMuted : Palette.TextSecondary, FontSize = 11, VerticalAlignment = VerticalAlignment.Center, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
-            text.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(path) { Source = n });
+            text.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(path) { Source = notify });
             return text;
         }
         // TickFrequency 1 with snapping keeps the bound value whole. For example, "Show for" gives
@@ -217,7 +217,7 @@ public sealed class SettingsWindow : BaseModalWindow
         Control Slider(double min, double max, string valuePath, string labelPath)
         {
             var slider = new Avalonia.Controls.Slider { Minimum = min, Maximum = max, TickFrequency = 1, IsSnapToTickEnabled = true, MinWidth = 200, MaxWidth = 280, HorizontalAlignment = HorizontalAlignment.Left };
-            slider.Bind(Avalonia.Controls.Primitives.RangeBase.ValueProperty, new Avalonia.Data.Binding(valuePath, Avalonia.Data.BindingMode.TwoWay) { Source = n });
+            slider.Bind(Avalonia.Controls.Primitives.RangeBase.ValueProperty, new Avalonia.Data.Binding(valuePath, Avalonia.Data.BindingMode.TwoWay) { Source = notify });
             var label = Readout(labelPath, muted: false);
             label.Margin = new Avalonia.Thickness(10, 0, 0, 0);
             var row = new StackPanel { Orientation = Orientation.Horizontal };
@@ -233,30 +233,30 @@ public sealed class SettingsWindow : BaseModalWindow
         // ---- appearance
         page.Children.Add(Welvarex.Desktop.Controls.Ui.Text("Appearance", Palette.TextPrimary, 13, FontWeight.SemiBold, false));
         page.Children.Add(Welvarex.Desktop.Controls.Ui.Text("Notifications are Welvarex's own windows, shown above other windows without taking keyboard focus. They are made by a separate background process, so they keep working when the main window is minimised or closed.", Palette.TextMuted, 11, FontWeight.Normal, false));
-        page.Children.Add(FormHelpers.Labeled("Position", Options(n.CornerOptions, nameof(NotificationSettingsViewModel.CornerIndex))));
+        page.Children.Add(FormHelpers.Labeled("Position", Options(notify.CornerOptions, nameof(NotificationSettingsViewModel.CornerIndex))));
         var monitors = new ComboBox { MinWidth = 220, HorizontalAlignment = HorizontalAlignment.Left };
         // Unlike the other option lists, ItemsSource is bound rather than assigned, so the list
         // follows MonitorOptions when it changes.
-        monitors.Bind(ItemsControl.ItemsSourceProperty, new Avalonia.Data.Binding(nameof(NotificationSettingsViewModel.MonitorOptions)) { Source = n });
-        monitors.Bind(Avalonia.Controls.Primitives.SelectingItemsControl.SelectedIndexProperty, new Avalonia.Data.Binding(nameof(NotificationSettingsViewModel.MonitorIndex), Avalonia.Data.BindingMode.TwoWay) { Source = n });
+        monitors.Bind(ItemsControl.ItemsSourceProperty, new Avalonia.Data.Binding(nameof(NotificationSettingsViewModel.MonitorOptions)) { Source = notify });
+        monitors.Bind(Avalonia.Controls.Primitives.SelectingItemsControl.SelectedIndexProperty, new Avalonia.Data.Binding(nameof(NotificationSettingsViewModel.MonitorIndex), Avalonia.Data.BindingMode.TwoWay) { Source = notify });
         page.Children.Add(FormHelpers.Labeled("Monitor", monitors));
-        page.Children.Add(FormHelpers.Labeled("Style", Options(n.ModeOptions, nameof(NotificationSettingsViewModel.ModeIndex))));
+        page.Children.Add(FormHelpers.Labeled("Style", Options(notify.ModeOptions, nameof(NotificationSettingsViewModel.ModeIndex))));
         page.Children.Add(FormHelpers.Labeled("Show for", Slider(2, 30, nameof(NotificationSettingsViewModel.DurationSeconds), nameof(NotificationSettingsViewModel.DurationLabel))));
         // Bound by item, so MaxVisible holds the chosen entry from MaxVisibleOptions rather than
         // its index.
-        page.Children.Add(FormHelpers.Labeled("Visible at once (the rest wait in a queue)", Options(n.MaxVisibleOptions, nameof(NotificationSettingsViewModel.MaxVisible), byItem: true)));
-        page.Children.Add(Check("Newest notification next to the screen corner", n, nameof(NotificationSettingsViewModel.NewestNearCorner)));
-        page.Children.Add(Check("Allow dragging notifications to another place", n, nameof(NotificationSettingsViewModel.Draggable)));
+        page.Children.Add(FormHelpers.Labeled("Visible at once (the rest wait in a queue)", Options(notify.MaxVisibleOptions, nameof(NotificationSettingsViewModel.MaxVisible), byItem: true)));
+        page.Children.Add(Check("Newest notification next to the screen corner", notify, nameof(NotificationSettingsViewModel.NewestNearCorner)));
+        page.Children.Add(Check("Allow dragging notifications to another place", notify, nameof(NotificationSettingsViewModel.Draggable)));
         page.Children.Add(Welvarex.Desktop.Controls.Ui.Text("Hovering a notification pauses its timer. Swipe it sideways or press ✕ to close it.", Palette.TextMuted, 11, FontWeight.Normal, false));
 
         // ---- sound
         page.Children.Add(Welvarex.Desktop.Controls.Ui.HorizontalLine());
         page.Children.Add(Welvarex.Desktop.Controls.Ui.Text("Sound", Palette.TextPrimary, 13, FontWeight.SemiBold, false));
-        page.Children.Add(Check("Play a sound for new mail", n, nameof(NotificationSettingsViewModel.SoundEnabled)));
+        page.Children.Add(Check("Play a sound for new mail", notify, nameof(NotificationSettingsViewModel.SoundEnabled)));
         page.Children.Add(FormHelpers.Labeled("Volume", Slider(0, 100, nameof(NotificationSettingsViewModel.Volume), nameof(NotificationSettingsViewModel.VolumeLabel))));
-        var browse = ToolButton.Labeled(IconKind.Open, "Choose WAV…", () => _ = n.BrowseSoundAsync(), ButtonVariant.Outline);
-        var builtIn = ToolButton.Labeled(IconKind.None, "Use built-in", n.UseBuiltInSound, ButtonVariant.Flat);
-        var test = ToolButton.Labeled(IconKind.Bell, "Test sound", () => _ = n.TestSoundAsync(), ButtonVariant.Outline);
+        var browse = ToolButton.Labeled(IconKind.Open, "Choose WAV…", () => _ = notify.BrowseSoundAsync(), ButtonVariant.Outline);
+        var builtIn = ToolButton.Labeled(IconKind.None, "Use built-in", notify.UseBuiltInSound, ButtonVariant.Flat);
+        var test = ToolButton.Labeled(IconKind.Bell, "Test sound", () => _ = notify.TestSoundAsync(), ButtonVariant.Outline);
         page.Children.Add(FormHelpers.Labeled("Sound file", new StackPanel
         {
             Spacing = 6,
@@ -269,14 +269,14 @@ public sealed class SettingsWindow : BaseModalWindow
 
         // ---- background
         page.Children.Add(Welvarex.Desktop.Controls.Ui.HorizontalLine());
-        page.Children.Add(Check("Start the notification service when I sign in to Windows", n, nameof(NotificationSettingsViewModel.AutostartHost)));
+        page.Children.Add(Check("Start the notification service when I sign in to Windows", notify, nameof(NotificationSettingsViewModel.AutostartHost)));
         page.Children.Add(new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 10,
             Children =
             {
-                ToolButton.Labeled(IconKind.Bell, "Send test notification", () => _ = n.SendTestAsync(), ButtonVariant.Accent)
+                ToolButton.Labeled(IconKind.Bell, "Send test notification", () => _ = notify.SendTestAsync(), ButtonVariant.Accent)
             }
         });
         page.Children.Add(Readout(nameof(NotificationSettingsViewModel.Status), muted: false));

@@ -28,9 +28,9 @@ public sealed class ToolbarView : StackPanel
         var reply = ToolButton.Icon(IconKind.Reply, "Reply", () => _ = shell.ReplyAsync(), "Ctrl+R");
         var replyAll = ToolButton.Icon(IconKind.ReplyAll, "Reply all", () => _ = shell.ReplyAllAsync(), "Ctrl+Shift+R");
         var forward = ToolButton.Icon(IconKind.Forward, "Forward", () => _ = shell.ForwardAsync(), "Ctrl+Shift+F");
-        var message = ToolButton.Icon(IconKind.More, "More message actions", () => { });
+        var messageMenu = ToolButton.Icon(IconKind.More, "More message actions", () => { });
         // The menus are built on each click, so the folder list and the enabled states are current.
-        message.Click += (_, _) => MenuBuilder.ShowBelow(message,
+        messageMenu.Click += (_, _) => MenuBuilder.ShowBelow(messageMenu,
             new MenuEntry("Mark read / unread", IconKind.MarkRead, () => _ = shell.ToggleReadAsync(), "Ctrl+Q"),
             new MenuEntry("Star", IconKind.Star, () => _ = shell.ToggleStarAsync()),
             new MenuEntry("Archive", IconKind.Archive, () => _ = shell.ArchiveAsync()),
@@ -57,7 +57,7 @@ public sealed class ToolbarView : StackPanel
         Children.Add(reply);
         Children.Add(replyAll);
         Children.Add(forward);
-        Children.Add(message);
+        Children.Add(messageMenu);
         Children.Add(Separator());
         Children.Add(sync);
         Children.Add(more);
@@ -66,7 +66,7 @@ public sealed class ToolbarView : StackPanel
         {
             undo.IsEnabled = shell.CanUndo;
             redo.IsEnabled = shell.CanRedo;
-            reply.IsEnabled = replyAll.IsEnabled = forward.IsEnabled = message.IsEnabled = shell.HasSelection;
+            reply.IsEnabled = replyAll.IsEnabled = forward.IsEnabled = messageMenu.IsEnabled = shell.HasSelection;
             // The button stays lit while a synchronisation runs.
             sync.IsActive = shell.IsSyncing;
         }

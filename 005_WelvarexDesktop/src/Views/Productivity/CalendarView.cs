@@ -365,13 +365,13 @@ public sealed partial class CalendarView : Grid
             dayNumber.PointerPressed += (_, e) => { e.Handled = true; _vm.ShowDay(target); };
             stack.Children.Add(dayNumber);
 
-            var independent = occurrences.Where(o => Covers(o, day)).ToList();
+            var onDay = occurrences.Where(o => Covers(o, day)).ToList();
             // At most three chips are shown per cell, and the rest become "+N more". Five events
             // show three chips and "+2 more".
-            foreach (var o in independent.Take(3)) stack.Children.Add(Chip(o, grid, (_, p) => DropOnMonthAsync(o, p, cells, start - (day - o.Start.Date))));
-            if (independent.Count > 3)
+            foreach (var o in onDay.Take(3)) stack.Children.Add(Chip(o, grid, (_, p) => DropOnMonthAsync(o, p, cells, start - (day - o.Start.Date))));
+            if (onDay.Count > 3)
             {
-                var more = Kit.Label($"+{independent.Count - 3} more", 11, Palette.TextSecondary);
+                var more = Kit.Label($"+{onDay.Count - 3} more", 11, Palette.TextSecondary);
                 more.Cursor = new Cursor(StandardCursorType.Hand);
                 more.Margin = new Thickness(4, 1, 0, 0);
                 more.PointerPressed += (_, e) => { e.Handled = true; _vm.ShowDay(target); };
@@ -427,7 +427,7 @@ public sealed partial class CalendarView : Grid
         var head = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*"), Margin = new Thickness(0, 0, 0, 10) };
         // The gutter takes column 0, so day i goes in column i + 1, in line with the hour grid
         // below.
-        var days_ = new Grid { ColumnDefinitions = new ColumnDefinitions($"{GutterWidth},{definitions}") };
+        var dayHeaders = new Grid { ColumnDefinitions = new ColumnDefinitions($"{GutterWidth},{definitions}") };
         for (var i = 0; i < days; i++)
         {
             var day = start.AddDays(i);
@@ -443,9 +443,9 @@ public sealed partial class CalendarView : Grid
             var target = day;
             box.Cursor = new Cursor(StandardCursorType.Hand);
             box.PointerPressed += (_, _) => { if (days > 1) _vm.ShowDay(target); };
-            days_.Children.Add(Ui.Col(box, i + 1));
+            dayHeaders.Children.Add(Ui.Col(box, i + 1));
         }
-        head.Children.Add(days_);
+        head.Children.Add(dayHeaders);
 
         // All-day band.
         var allDayGrid = new Grid { ColumnDefinitions = new ColumnDefinitions($"{GutterWidth},{definitions}"), MinHeight = 0 };

@@ -365,7 +365,7 @@ public sealed partial class NotesView : Grid
     private Grid BuildEditor()
     {
         // The editor starts hidden; SyncFields shows it once a note is open.
-        var g = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*"), IsVisible = false };
+        var editor = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*"), IsVisible = false };
 
         var header = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(32, 18, 24, 6) };
         var titles = new StackPanel { Spacing = 2 };
@@ -378,12 +378,12 @@ public sealed partial class NotesView : Grid
         header.Children.Add(titles);
 
         header.Children.Add(Ui.Col(_headerActions, 1));
-        g.Children.Add(header);
-        g.Children.Add(Ui.Row(_toolbarHost, 1));
+        editor.Children.Add(header);
+        editor.Children.Add(Ui.Row(_toolbarHost, 1));
 
         _bodyHost.Margin = new Thickness(0);
-        g.Children.Add(Ui.Row(_bodyHost, 2));
-        return g;
+        editor.Children.Add(Ui.Row(_bodyHost, 2));
+        return editor;
     }
 
     private Avalonia.Controls.Control BuildToolbar()
