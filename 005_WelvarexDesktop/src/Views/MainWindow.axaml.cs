@@ -7,6 +7,7 @@ using Avalonia.Platform;
 using Welvarex.Desktop.Controls;
 using Welvarex.Desktop.Themes;
 using Welvarex.Desktop.Views.Productivity;
+using Welvarex.Shared.Constants;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -34,8 +35,8 @@ public sealed class MainWindow : AppWindow
     {
         _shell = shell;
         Title = "Welvarex";
-        MinWidth = 1000;
-        MinHeight = 620;
+        MinWidth = AppConstants.MinWindowWidth;
+        MinHeight = AppConstants.MinWindowHeight;
         Width = 1280;
         Height = 800;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -48,7 +49,7 @@ public sealed class MainWindow : AppWindow
             ExtendClientAreaChromeHints = ExtendClientAreaChromeHints.NoChrome;
             // No visible caption, but Windows still needs a real caption region for
             // native move/resize while chrome is extended into the client area.
-            ExtendClientAreaTitleBarHeightHint = 38;
+            ExtendClientAreaTitleBarHeightHint = TitleBarView.BarHeight;
         }
 
         // ---- Host instances ----

@@ -82,7 +82,7 @@ public sealed class PasswordRecoveryWindow : BaseModalWindow
         };
         // With no login filled in, focus starts on the address field. Otherwise it starts on the
         // code field.
-        Opened += (_, _) => (vm.Login.Length == 0 ? (InputElement)_login : _code).Focus();
+        Opened += (_, _) => (vm.Login.Length == 0 ? _login : _code).Focus();
 
         Render();
     }
@@ -163,8 +163,7 @@ public sealed class PasswordRecoveryWindow : BaseModalWindow
         _body.Children.Add(Kit.Field("New password", Detach(_password), IconKind.Lock));
         _body.Children.Add(StrengthMeter());
         _body.Children.Add(Kit.Field("Repeat the new password", Detach(_confirm)));
-        // The minimum length is repeated in UpdateStrength, so change both together.
-        _body.Children.Add(Hint($"At least {10} characters, two kinds of characters, not your login and not a password you used before. Every device is signed out afterwards."));
+        _body.Children.Add(Hint($"At least {PasswordRecoveryViewModel.MinPasswordLength} characters, two kinds of characters, not your login and not a password you used before. Every device is signed out afterwards."));
         // This redraws the meter for any password still in the reused box when the step is shown
         // again.
         UpdateStrength();
@@ -325,7 +324,7 @@ public sealed class PasswordRecoveryWindow : BaseModalWindow
         // (warning colour, "Okay"). "correct horse battery" has 21 characters and 2 kinds (the
         // spaces count as symbols), so 1 + 1 + 0 + 1 = 3 ("Good"). Below 10 characters the score
         // is always 1.
-        var score = p.Length == 0 ? 0 : p.Length < 10 ? 1
+        var score = p.Length == 0 ? 0 : p.Length < PasswordRecoveryViewModel.MinPasswordLength ? 1
             : 1 + (kinds >= 2 ? 1 : 0) + (p.Length >= 14 && kinds >= 3 ? 1 : 0) + (p.Length >= 18 ? 1 : 0);
         score = Math.Min(score, 4);
 
@@ -336,10 +335,9 @@ public sealed class PasswordRecoveryWindow : BaseModalWindow
         }
 
         // The single space keeps the label one line tall, so the layout does not jump when the
-        // field is emptied. The 10 here, in the score and in the hint text must stay the same
-        // value.
+        // field is emptied.
         _strengthText.Text = p.Length == 0 ? " "
-            : p.Length < 10 ? "Too short: " + p.Length + " of " + 10
+            : p.Length < PasswordRecoveryViewModel.MinPasswordLength ? "Too short: " + p.Length + " of " + PasswordRecoveryViewModel.MinPasswordLength
             : kinds < 2 ? "Add another kind of characters: upper case, digits or symbols"
             : score switch { <= 2 => "Okay", 3 => "Good", _ => "Strong" };
     }

@@ -7,7 +7,6 @@ using Welvarex.Core.DTOs;
 using Welvarex.Desktop.Controls;
 using Welvarex.Desktop.ViewModels;
 using Welvarex.Desktop.Views.Productivity;
-using Pd = Welvarex.Desktop.Views.Productivity.Pd;
 
 namespace Welvarex.Desktop.Views;
 
@@ -342,7 +341,7 @@ public sealed class RegistrationWindow : BaseModalWindow
         // 1 and gains one each for two or more character kinds, for 14+ characters with three
         // kinds, and for 18+ characters. For example, "abcdefgh12XY" (12 chars, 3 kinds) gives 2,
         // and a 16-char password with all 4 kinds gives 3.
-        int level = p.Length == 0 ? 0 : p.Length >= 10 ? 1 + (kinds >= 2 ? 1 : 0) + (p.Length >= 14 && kinds >= 3 ? 1 : 0) + (p.Length >= 18 ? 1 : 0) : 1;
+        int level = p.Length == 0 ? 0 : p.Length >= RegistrationViewModel.MinPasswordLength ? 1 + (kinds >= 2 ? 1 : 0) + (p.Length >= 14 && kinds >= 3 ? 1 : 0) + (p.Length >= 18 ? 1 : 0) : 1;
         level = Math.Min(level, 4);
 
         // Levels 0 and 1 are red, 2 is amber, and 3 and 4 are green. Bars past the level keep the
@@ -356,7 +355,7 @@ public sealed class RegistrationWindow : BaseModalWindow
         // Level 1 with 10+ characters always means fewer than two kinds, which the branch before
         // catches. So the default arm only shows for level 4.
         _strengthText.Text = p.Length == 0 ? " "
-            : p.Length < 10 ? $"Too short: {p.Length} of {10}"
+            : p.Length < RegistrationViewModel.MinPasswordLength ? $"Too short: {p.Length} of {RegistrationViewModel.MinPasswordLength}"
             : kinds < 2 ? "Add another kind of characters: upper case, digits or symbols"
             : level switch { 3 => "Good", 2 => "Okay", _ => "Strong" };
     }

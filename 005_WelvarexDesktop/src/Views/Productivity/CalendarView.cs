@@ -170,10 +170,10 @@ public sealed partial class CalendarView : Grid
 
         var more = Kit.IconButton(IconKind.More, "Calendar options", () => { }, compact: true);
         more.Click += (_, _) => Kit.Menu(more,
-            ("Edit", IconKind.Edit, (Action)(() => EditCalendarAsync(calendar)), false),
-            ("Make default", IconKind.Check, (Action)(() => MakeDefaultAsync(calendar)), false),
-            (string.Empty, IconKind.None, (Action)(() => { }), false),
-            ("Delete", IconKind.Trash, (Action)(() => DeleteCalendarAsync(calendar)), true));
+            ("Edit", IconKind.Edit, () => EditCalendarAsync(calendar), false),
+            ("Make default", IconKind.Check, () => MakeDefaultAsync(calendar), false),
+            (string.Empty, IconKind.None, () => { }, false),
+            ("Delete", IconKind.Trash, () => DeleteCalendarAsync(calendar), true));
         grid.Children.Add(Ui.Col(more, 2));
 
         var tile = new Tile { Padding = new Thickness(8, 3, 4, 3), Child = grid, Margin = new Thickness(0, 1) };
@@ -312,7 +312,7 @@ public sealed partial class CalendarView : Grid
         var colour = ColorOf(o.Event);
         var stack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
         if (showTime && !o.IsAllDay)
-            stack.Children.Add(Kit.Label(o.Start.ToString("HH:mm"), 10.5, Pd.Brush(colour).Also(_ => { }), FontWeight.SemiBold));
+            stack.Children.Add(Kit.Label(o.Start.ToString("HH:mm"), 10.5, Pd.Brush(colour), FontWeight.SemiBold));
         var title = Kit.Label(o.Event.Title.Length == 0 ? "(No title)" : o.Event.Title, 11.5, Palette.TextPrimary, FontWeight.Medium);
         title.TextTrimming = TextTrimming.CharacterEllipsis;
         stack.Children.Add(title);
@@ -695,12 +695,11 @@ public sealed partial class CalendarView : Grid
         var occurrences = _vm.Between(_vm.RangeStart, _vm.RangeEnd);
         if (occurrences.Count == 0)
         {
-            // The 60 days in this message match the 60 days the agenda loop walks from RangeStart.
-            return Kit.Empty(IconKind.Calendar, _vm.Search.Length > 0 ? "No matching events" : "Nothing planned", $"No events in the next {60} days.", Kit.Primary("New event", IconKind.Plus, () => EditEventAsync(_vm.NewEvent(DefaultStart()))));
+            return Kit.Empty(IconKind.Calendar, _vm.Search.Length > 0 ? "No matching events" : "Nothing planned", $"No events in the next {CalendarViewModel.AgendaDays} days.", Kit.Primary("New event", IconKind.Plus, () => EditEventAsync(_vm.NewEvent(DefaultStart()))));
         }
 
         var list = new StackPanel { Spacing = 4, Margin = new Thickness(20, 0, 20, 24), HorizontalAlignment = HorizontalAlignment.Left };
-        for (var day = 0; day < 60; day++)
+        for (var day = 0; day < CalendarViewModel.AgendaDays; day++)
         {
             var date = _vm.RangeStart.AddDays(day);
             // An event that spans days is listed under every day it covers.
