@@ -23,9 +23,9 @@ public sealed class Avatar : Border
         CornerRadius = new CornerRadius(size / 2);
 
         // Stable hash of the seed — not string.GetHashCode(), which is randomised per process.
-        int h = seed.ToLowerInvariant().Aggregate(7, (h, c) => h * 31 + c);
+        int hash = seed.ToLowerInvariant().Aggregate(7, (acc, c) => acc * 31 + c);
         // The remainder maps the hash onto the twelve hues, index 0 to 11.
-        int idx = Math.Abs(h) % Palette12.Length;
+        int idx = Math.Abs(hash) % Palette12.Length;
         Background = new SolidColorBrush(Color.Parse(Palette12[idx]));
 
         Child = new TextBlock

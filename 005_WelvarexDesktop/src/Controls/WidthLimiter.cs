@@ -18,10 +18,10 @@ public sealed class WidthLimiter : Avalonia.Controls.Decorator
     {
         var width = Math.Min(availableSize.Width, MaxContentWidth);
         Child?.Measure(new Size(width, availableSize.Height));
-        var child = Child?.DesiredSize ?? new Size();
+        var childSize = Child?.DesiredSize ?? new Size();
         // Under unbounded width, reports the child's own width instead of infinity. Otherwise it
         // takes the full width up to the cap.
-        return new Size(double.IsInfinity(availableSize.Width) ? child.Width : width, child.Height);
+        return new Size(double.IsInfinity(availableSize.Width) ? childSize.Width : width, childSize.Height);
     }
 
     protected override Size ArrangeOverride(Size finalSize)

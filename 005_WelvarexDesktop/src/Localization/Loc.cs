@@ -79,14 +79,14 @@ public static class Loc
         // Class handlers fire for every instance of the type, including controls created later.
         // Assigning the translation raises the handler again, and the inequality check ends that
         // once Translate hands back its input unchanged.
-        TextBlock.TextProperty.Changed.AddClassHandler<TextBlock>((box, e) =>
+        TextBlock.TextProperty.Changed.AddClassHandler<TextBlock>((block, e) =>
         {
             if (e.NewValue is string text)
             {
                 var translated = Translate(text);
                 if (translated is not null && translated != text)
                 {
-                    box.SetCurrentValue(TextBlock.TextProperty, translated);
+                    block.SetCurrentValue(TextBlock.TextProperty, translated);
                 }
             }
         });

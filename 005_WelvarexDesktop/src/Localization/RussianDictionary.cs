@@ -18,17 +18,17 @@ internal static class RussianDictionary
   private static string Plural(long n, string one, string few, string many)
   {
     // Only the last two digits decide the form, so 1021 behaves like 21 and 1000012 like 12. After
-    // this line `a` is in 0–99 and `b` is in 0–9.
-    long a = Math.Abs(n) % 100, b = a % 10;
+    // this line `lastTwo` is in 0–99 and `lastDigit` is in 0–9.
+    long lastTwo = Math.Abs(n) % 100, lastDigit = lastTwo % 10;
     // The teens must be tested before the last digit. Without this check, 11 would end in 1 and
     // come out as "11 день", and 12 would come out as "12 дня"; the correct forms are "11 дней"
-    // and "12 дней". The test also covers 111–119 and 1011–1019, because `a` keeps only the last
+    // and "12 дней". The test also covers 111–119 and 1011–1019, because `lastTwo` keeps only the last
     // two digits. The range is exclusive at both ends, so 10 and 20 skip it and still reach `many`
-    // on the next line through `b == 0`.
-    if (a is > 10 and < 20) return many;
-    // Zero has `b == 0` and falls through to `many`, giving "0 писем". 21 gives "21 письмо", 22
+    // on the next line through `lastDigit == 0`.
+    if (lastTwo is > 10 and < 20) return many;
+    // Zero has `lastDigit == 0` and falls through to `many`, giving "0 писем". 21 gives "21 письмо", 22
     // gives "22 письма" and 25 gives "25 писем".
-    return b == 1 ? one : b is >= 2 and <= 4 ? few : many;
+    return lastDigit == 1 ? one : lastDigit is >= 2 and <= 4 ? few : many;
   }
 
   /// <summary>

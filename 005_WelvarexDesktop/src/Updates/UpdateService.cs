@@ -145,9 +145,9 @@ public sealed class UpdateService
         foreach (string key in PlatformKeys)
         {
             JsonElement? found = Find(root, key);
-            if (found is { ValueKind: JsonValueKind.Object } devices)
+            if (found is { ValueKind: JsonValueKind.Object } platform)
             {
-                container = devices;
+                container = platform;
                 break;
             }
         }
