@@ -6,7 +6,7 @@ using Welvarex.Core.Entities;
 using Welvarex.Core.Enums;
 using Welvarex.Core.Interfaces;
 using Welvarex.Core.ValueObjects;
-using Kit = MailKit.MessageFlags;
+using ImapFlags = MailKit.MessageFlags;
 
 namespace Welvarex.Tests.Mail;
 
@@ -66,7 +66,7 @@ public sealed class MailJobTests : IAsyncLifetime
         Assert.Equal(1, details.Html.BlockedResources);
         var attachment = Assert.Single(details.Attachments);
         Assert.Equal("1,2,3", File.ReadAllText(await _m.Get<IMessageBodyService>().DownloadAttachmentAsync(attachment.Id, default)));
-        Assert.True((await MailFixture.ServerAsync("alice"))["Quarterly figures"].Flags.HasFlag(Kit.Seen));
+        Assert.True((await MailFixture.ServerAsync("alice"))["Quarterly figures"].Flags.HasFlag(ImapFlags.Seen));
     }
 
     [Fact]
@@ -88,15 +88,15 @@ public sealed class MailJobTests : IAsyncLifetime
         await actions.DeleteAsync(One("Delete"), default);
         var server = await MailFixture.ServerAsync("alice");
 
-        Assert.True(server["Read"].Flags.HasFlag(Kit.Seen));
-        Assert.False(server["Unread"].Flags.HasFlag(Kit.Seen));
-        Assert.True(server["Star"].Flags.HasFlag(Kit.Flagged));
+        Assert.True(server["Read"].Flags.HasFlag(ImapFlags.Seen));
+        Assert.False(server["Unread"].Flags.HasFlag(ImapFlags.Seen));
+        Assert.True(server["Star"].Flags.HasFlag(ImapFlags.Flagged));
         Assert.Equal(["Sent", "Archive", "Junk", "Trash"],
             new[] { "Move", "Archive", "Spam", "Delete" }.Select(s => server[s].Folder));
 
         await actions.MarkAllReadAsync((await _m.FolderAsync(FolderRole.Inbox)).Id, _m.Account.Id, default);
         Assert.All((await MailFixture.ServerAsync("alice")).Values.Where(v => v.Folder == "INBOX"),
-            v => Assert.True(v.Flags.HasFlag(Kit.Seen)));
+            v => Assert.True(v.Flags.HasFlag(ImapFlags.Seen)));
     }
 
     [Fact]
@@ -145,6 +145,6 @@ public sealed class MailJobTests : IAsyncLifetime
         Assert.True(await _m.Get<DraftUseCases>().SaveAsync(message, pushToServer: true, default));
 
         var draft = (await MailFixture.ServerAsync("alice"))["Unfinished"];
-        Assert.Equal(("Drafts", true), (draft.Folder, draft.Flags.HasFlag(Kit.Draft)));
+        Assert.Equal(("Drafts", true), (draft.Folder, draft.Flags.HasFlag(ImapFlags.Draft)));
     }
 }
