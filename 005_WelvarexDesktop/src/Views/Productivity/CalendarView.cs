@@ -170,10 +170,10 @@ public sealed partial class CalendarView : Grid
 
         var more = Kit.IconButton(IconKind.More, "Calendar options", () => { }, compact: true);
         more.Click += (_, _) => Kit.Menu(more,
-            ("Edit", IconKind.Edit, (Action)(() => EditCalendarAsync(calendar)), false),
-            ("Make default", IconKind.Check, (Action)(() => MakeDefaultAsync(calendar)), false),
-            (string.Empty, IconKind.None, (Action)(() => { }), false),
-            ("Delete", IconKind.Trash, (Action)(() => DeleteCalendarAsync(calendar)), true));
+            ("Edit", IconKind.Edit, () => EditCalendarAsync(calendar), false),
+            ("Make default", IconKind.Check, () => MakeDefaultAsync(calendar), false),
+            (string.Empty, IconKind.None, () => { }, false),
+            ("Delete", IconKind.Trash, () => DeleteCalendarAsync(calendar), true));
         grid.Children.Add(Ui.Col(more, 2));
 
         var tile = new Tile { Padding = new Thickness(8, 3, 4, 3), Child = grid, Margin = new Thickness(0, 1) };
@@ -312,7 +312,7 @@ public sealed partial class CalendarView : Grid
         var colour = ColorOf(o.Event);
         var stack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
         if (showTime && !o.IsAllDay)
-            stack.Children.Add(Kit.Label(o.Start.ToString("HH:mm"), 10.5, Pd.Brush(colour).Also(_ => { }), FontWeight.SemiBold));
+            stack.Children.Add(Kit.Label(o.Start.ToString("HH:mm"), 10.5, Pd.Brush(colour), FontWeight.SemiBold));
         var title = Kit.Label(o.Event.Title.Length == 0 ? "(No title)" : o.Event.Title, 11.5, Palette.TextPrimary, FontWeight.Medium);
         title.TextTrimming = TextTrimming.CharacterEllipsis;
         stack.Children.Add(title);
@@ -365,13 +365,13 @@ public sealed partial class CalendarView : Grid
             dayNumber.PointerPressed += (_, e) => { e.Handled = true; _vm.ShowDay(target); };
             stack.Children.Add(dayNumber);
 
-            var independent = occurrences.Where(o => Covers(o, day)).ToList();
+            var onDay = occurrences.Where(o => Covers(o, day)).ToList();
             // At most three chips are shown per cell, and the rest become "+N more". Five events
             // show three chips and "+2 more".
-            foreach (var o in independent.Take(3)) stack.Children.Add(Chip(o, grid, (_, p) => DropOnMonthAsync(o, p, cells, start - (day - o.Start.Date))));
-            if (independent.Count > 3)
+            foreach (var o in onDay.Take(3)) stack.Children.Add(Chip(o, grid, (_, p) => DropOnMonthAsync(o, p, cells, start - (day - o.Start.Date))));
+            if (onDay.Count > 3)
             {
-                var more = Kit.Label($"+{independent.Count - 3} more", 11, Palette.TextSecondary);
+                var more = Kit.Label($"+{onDay.Count - 3} more", 11, Palette.TextSecondary);
                 more.Cursor = new Cursor(StandardCursorType.Hand);
                 more.Margin = new Thickness(4, 1, 0, 0);
                 more.PointerPressed += (_, e) => { e.Handled = true; _vm.ShowDay(target); };
@@ -427,7 +427,7 @@ public sealed partial class CalendarView : Grid
         var head = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*"), Margin = new Thickness(0, 0, 0, 10) };
         // The gutter takes column 0, so day i goes in column i + 1, in line with the hour grid
         // below.
-        var days_ = new Grid { ColumnDefinitions = new ColumnDefinitions($"{GutterWidth},{definitions}") };
+        var dayHeaders = new Grid { ColumnDefinitions = new ColumnDefinitions($"{GutterWidth},{definitions}") };
         for (var i = 0; i < days; i++)
         {
             var day = start.AddDays(i);
@@ -443,9 +443,9 @@ public sealed partial class CalendarView : Grid
             var target = day;
             box.Cursor = new Cursor(StandardCursorType.Hand);
             box.PointerPressed += (_, _) => { if (days > 1) _vm.ShowDay(target); };
-            days_.Children.Add(Ui.Col(box, i + 1));
+            dayHeaders.Children.Add(Ui.Col(box, i + 1));
         }
-        head.Children.Add(days_);
+        head.Children.Add(dayHeaders);
 
         // All-day band.
         var allDayGrid = new Grid { ColumnDefinitions = new ColumnDefinitions($"{GutterWidth},{definitions}"), MinHeight = 0 };
@@ -695,12 +695,11 @@ public sealed partial class CalendarView : Grid
         var occurrences = _vm.Between(_vm.RangeStart, _vm.RangeEnd);
         if (occurrences.Count == 0)
         {
-            // The 60 days in this message match the 60 days the agenda loop walks from RangeStart.
-            return Kit.Empty(IconKind.Calendar, _vm.Search.Length > 0 ? "No matching events" : "Nothing planned", $"No events in the next {60} days.", Kit.Primary("New event", IconKind.Plus, () => EditEventAsync(_vm.NewEvent(DefaultStart()))));
+            return Kit.Empty(IconKind.Calendar, _vm.Search.Length > 0 ? "No matching events" : "Nothing planned", $"No events in the next {CalendarViewModel.AgendaDays} days.", Kit.Primary("New event", IconKind.Plus, () => EditEventAsync(_vm.NewEvent(DefaultStart()))));
         }
 
         var list = new StackPanel { Spacing = 4, Margin = new Thickness(20, 0, 20, 24), HorizontalAlignment = HorizontalAlignment.Left };
-        for (var day = 0; day < 60; day++)
+        for (var day = 0; day < CalendarViewModel.AgendaDays; day++)
         {
             var date = _vm.RangeStart.AddDays(day);
             // An event that spans days is listed under every day it covers.
