@@ -127,7 +127,7 @@ public sealed partial class AccountNodeViewModel : ObservableObject
 }
 
 /// <summary>
-/// The accounts column: a single ordered, indented, expandable list
+/// The redesigned accounts column: a single ordered, indented, expandable list
 /// of everything — accounts first, then each account's folders in their
 /// hierarchy, sorted alphabetically.
 /// </summary>
