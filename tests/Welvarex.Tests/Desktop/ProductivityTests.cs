@@ -9,6 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Welvarex.Core.Entities;
 using Welvarex.Core.Interfaces;
 using Welvarex.Desktop.Bootstrap;
+using Welvarex.Desktop.Controls;
 using Welvarex.Desktop.Styles;
 using Welvarex.Desktop.ViewModels;
 using Welvarex.Desktop.Views.Productivity;
@@ -132,6 +133,25 @@ public sealed class ProductivityTests : IAsyncDisposable
         Assert.Equal((0, 2), (tasks.CompletedCount, tasks.InboxCount));
         Assert.True(tasks.All.Single(t => t.Title == "Buy milk").InProgress);
     }
+
+    [Fact]
+    public Task Typing_in_the_tasks_search_box_filters_and_keeps_the_focus() => MailScreenTests.OnUi(async () =>
+    {
+        var shell = (await StartAsync()).GetRequiredService<MainWindowViewModel>();
+        var app = Avalonia.Application.Current!;
+        if (!app.Styles.OfType<FluentTheme>().Any()) { app.Styles.Add(new FluentTheme()); AppStyles.Install(app); }
+        var window = new Window { Width = 1400, Height = 900, Content = new TasksView(shell) };
+        window.Show();
+        await shell.Tasks.LoadAsync();
+        var search = window.GetVisualDescendants().OfType<SearchBox>().Single().Input;
+        search.Focus();
+        window.KeyTextInput("m");
+        Dispatcher.UIThread.RunJobs();
+        window.KeyTextInput("i");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(("mi", search), (shell.Tasks.Search, window.FocusManager!.GetFocusedElement()));
+        window.Close();
+    });
 
     /// <summary>Clicked with the pointer, as a button takes the focus, on the program's themed notes view.</summary>
     [Fact]
